@@ -14,7 +14,6 @@ using WindowsNotch.Animation;
 using WindowsNotch.Controls;
 using WindowsNotch.Interop;
 using WindowsNotch.Services;
-using WindowsNotch.Utilities;
 using WindowsNotch.ViewModels;
  
 namespace WindowsNotch;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using WindowsNotch.Interop.Native;
+using static WindowsNotch.Interop.Native;
 using Point = System.Windows.Point;
 
 namespace WindowsNotch;

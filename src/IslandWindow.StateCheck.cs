@@ -8,7 +8,7 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using WindowsNotch.Animation;
 using WindowsNotch.Controls;
-using WindowsNotch.Interop.Native;
+using static WindowsNotch.Interop.Native;
 using WindowsNotch.Services;
 using WindowsNotch.ViewModels;
 using WindowsNotch.Views;
