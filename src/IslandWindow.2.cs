@@ -107,7 +107,7 @@ public partial class IslandWindow : Window
     {
         if (_expanded) return;
         if (HoldBubble(() => ShowSongBubble(art))) return;
-        _vm.SetBubble(art, isSong: true);
+        _vm.SetBubble(art, isArt: true);
         ShowBubble(notification: false, seconds: 3.5);
     }
 
@@ -208,7 +208,7 @@ public partial class IslandWindow : Window
 
     private void Collapse()
     {
-        EndTyping(save: true);
+        EndTyping(giveKeyboardBack: true);
         _expanded = false;
         _dragOver = false;
         _vm.OnPanelClosed();

@@ -82,7 +82,7 @@ public partial class IslandWindow
         }
         UpdateBackdropMotion(
             BackdropImage.Fill is not null && BackdropHost.Visibility == Visibility.Visible
-            && _mode != IslandMode.Idle);
+            && _mode != Mode.Idle);
 
         double slotH = Math.Min(h, DockX);
         MusicLayer.Height = slotH;

@@ -27,7 +27,7 @@ public partial class IslandWindow : Window
         public List<(DateTime At, Point Dip)> Samples { get; } = [];
     }
 
-    readonly partial struct IntroLook : IEquatable<IntroLook>
+    readonly partial record struct IntroLook : IEquatable<IntroLook>
     {
         /// <summary>
         /// EqualityComparer&lt;double&gt;.Default uses double.Equals, so NaN matches NaN and the
@@ -35,16 +35,16 @@ public partial class IslandWindow : Window
         /// ten fields must match exactly, with no tolerance.
         /// </summary>
         public bool Equals(IntroLook other) =>
-            EqualityComparer<double>.Default.Equals(ws, other.ws)
-            && EqualityComparer<double>.Default.Equals(wt, other.wt)
-            && EqualityComparer<double>.Default.Equals(wu, other.wu)
-            && EqualityComparer<double>.Default.Equals(wv, other.wv)
-            && EqualityComparer<double>.Default.Equals(ww, other.ww)
-            && EqualityComparer<double>.Default.Equals(wx, other.wx)
-            && EqualityComparer<double>.Default.Equals(wy, other.wy)
-            && EqualityComparer<double>.Default.Equals(wz, other.wz)
-            && EqualityComparer<double>.Default.Equals(xa, other.xa)
-            && EqualityComparer<double>.Default.Equals(xb, other.xb);
+            EqualityComparer<double>.Default.Equals(Root, other.Root)
+            && EqualityComparer<double>.Default.Equals(Body, other.Body)
+            && EqualityComparer<double>.Default.Equals(Light, other.Light)
+            && EqualityComparer<double>.Default.Equals(Rim, other.Rim)
+            && EqualityComparer<double>.Default.Equals(Bloom, other.Bloom)
+            && EqualityComparer<double>.Default.Equals(Trace, other.Trace)
+            && EqualityComparer<double>.Default.Equals(Spin, other.Spin)
+            && EqualityComparer<double>.Default.Equals(Floor, other.Floor)
+            && EqualityComparer<double>.Default.Equals(Settle, other.Settle)
+            && EqualityComparer<double>.Default.Equals(Ring, other.Ring);
 
         public void Deconstruct(out double Root, out double Body, out double Light, out double Rim,
             out double Bloom, out double Trace, out double Spin, out double Floor, out double Settle, out double Ring)

@@ -15,7 +15,7 @@ public partial class IslandWindow : Window
         // Dwell only counts while nothing else claims the island: no button held, no press
         // underway, not held open, and the cursor within 6 DIPs of its bounds.
         var still = _settings.HoverToOpen
-            && _mode is Mode.Rest or Mode.Bubble
+            && _mode is Mode.Dot or Mode.Bubble
             && !buttonDown && !_vm.IsHeldOpen && _press == null && !_noDwellUntilLeave
             && IsPointOverIsland(p, 6);
         if (!still)
@@ -116,7 +116,7 @@ public partial class IslandWindow : Window
             return;
         }
 
-        var lifted = _mode is Mode.Rest or Mode.Bubble or Mode.Lyrics;
+        var lifted = _mode is Mode.Dot or Mode.Bubble or Mode.Lyrics;
 
         // When the island can be dragged aside, the decision waits for mouse-up: a lift puts it
         // down, a short click advances.
@@ -147,7 +147,7 @@ public partial class IslandWindow : Window
             // A lifted press ends as a put-down, never as a click.
             if (press.Lifted) { PutDown(press, CursorPoint(), Now); return; }
             if (_expanded) return;
-            if (_mode is Mode.Rest or Mode.Bubble or Mode.Lyrics)
+            if (_mode is Mode.Dot or Mode.Bubble or Mode.Lyrics)
             {
                 AdvanceFromClick();
                 return;

@@ -216,7 +216,7 @@ public partial class IslandWindow
         if (_intro is not null) return;   // something else took over in the meantime — let it have the window
 
         // Something that came up in the meantime wins: bring the island back instead.
-        if (_mode is not (Mode.Rest or Mode.Bubble or Mode.Hud or Mode.Lyrics or Mode.Notification
+        if (_mode is not (Mode.Dot or Mode.Bubble or Mode.Hud or Mode.Lyrics or Mode.Notification
                           or Mode.Intro) || _mid || _glance)
         {
             // A default mode stays hidden rather than fading back.
@@ -350,10 +350,10 @@ public partial class IslandWindow
             Light: (again ? 1 : 1 + 0.45 * (1 - Smooth(Seg(ms, 200, 420))))
                    + 0.25 * Math.Sin(Math.PI * Seg(ms, IntroMeetAt, 1600)),
             Trace: EaseInOut(Seg(ms, IntroTraceFrom, IntroMeetAt)),
-            Rim:   Smooth(Seg(ms, IntroEaseFrom, IntroEaseTo)),
+            Settle: Smooth(Seg(ms, IntroEaseFrom, IntroEaseTo)),
             Spin:  ms is > IntroOpenAt and < TuckFlick
                    ? IntroTraceFrom * Math.Pow(Math.Sin(Math.PI * (ms - IntroOpenAt) / 1000), 2) : 0,
-            Settle: again ? 0 : 0.8 * (1 - Smooth(Seg(ms, IntroMeetAt, 1420))),
+            Rim:   again ? 0 : 0.8 * (1 - Smooth(Seg(ms, IntroMeetAt, 1420))),
             Bloom: Smooth(Seg(ms, IntroRingBackFrom, IntroEndAt)));
 
     /// <summary>

@@ -165,7 +165,7 @@ public partial class IslandWindow : Window
         bool flag = _away || _tucked || _lifted || _press != null;
         // Any change to home position, display bounds or DPI scale invalidates drag offsets, so
         // the pill snaps home before the new home is stored.
-        bool flag2 = tuple.Item1 != _home.X || tuple.Item2 != _home.Y || displayBounds != _displayBounds || Math.Abs(monitorScale - _homeScale) > 0.001;
+        bool flag2 = tuple.Item1 != _home.left || tuple.Item2 != _home.top || displayBounds != _displayBounds || Math.Abs(monitorScale - _homeScale) > 0.001;
         if (flag2)
         {
             SnapHome();
@@ -314,7 +314,7 @@ public partial class IslandWindow : Window
         _vm.ApplyVolume();
         if (_settings.ShowVolumeHud && !InStartupGrace)
         {
-            ShowHud(HudKind.Volume, "", "", 1.6, isAlert: false);
+            ShowHud(HudKind.Volume, "", "", 1.6, mustSee: false);
         }
     }
 
@@ -322,7 +322,7 @@ public partial class IslandWindow : Window
     {
         _vm.ApplyVolume();
         string text = (string.IsNullOrWhiteSpace(_audio.DeviceName) ? "Audio device" : _audio.DeviceName);
-        ShowHud(HudKind.Device, text, "Now playing here", 2.6, isAlert: false);
+        ShowHud(HudKind.Device, text, "Now playing here", 2.6, mustSee: false);
     }
 
     private void OnPowerChanged(object sender, PowerEvent kind)
@@ -332,13 +332,13 @@ public partial class IslandWindow : Window
         {
             case PowerEvent.PluggedIn:
                 // "Charging" is shown unless the battery reports full and not charging.
-                ShowHud(HudKind.Power, (_power.IsCharging || _power.Percent < 100) ? "Charging" : "Plugged in", "", 3.0, isAlert: false);
+                ShowHud(HudKind.Power, (_power.IsCharging || _power.Percent < 100) ? "Charging" : "Plugged in", "", 3.0, mustSee: false);
                 break;
             case PowerEvent.Unplugged:
-                ShowHud(HudKind.Power, "On battery", "", 2.5, isAlert: false);
+                ShowHud(HudKind.Power, "On battery", "", 2.5, mustSee: false);
                 break;
             case PowerEvent.LowBattery:
-                ShowHud(HudKind.Power, "Low battery", "", 4.0, isAlert: true);
+                ShowHud(HudKind.Power, "Low battery", "", 4.0, mustSee: true);
                 break;
         }
     }

@@ -186,21 +186,21 @@ public sealed class LiveLook
 {
     /// <summary>The preset name, or "custom".</summary>
 
-    public string? ColorSource { get; set; }
+    public string? ColorSource { get; set; } = "glow";
 
     public List<string>? Colors { get; set; }
 
-    public string? Motion { get; set; }
+    public string? Motion { get; set; } = "drift";
 
-    public double Speed { get; set; }
+    public double Speed { get; set; } = 0.5;
 
-    public double Size { get; set; }
+    public double Size { get; set; } = 0.5;
 
-    public double Softness { get; set; }
+    public double Softness { get; set; } = 0.5;
 
-    public double Brightness { get; set; }
+    public double Brightness { get; set; } = 0.5;
 
-    public int Lights { get; set; }
+    public int Lights { get; set; } = 4;
 
     public bool WithMusic { get; set; }
 }

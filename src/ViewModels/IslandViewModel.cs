@@ -371,7 +371,7 @@ public sealed class IslandViewModel : ObservableObject
     /// The flag is set before the image so the derived Show flags, raised last, see both new
     /// values.
     /// </summary>
-    public void SetBubble(ImageSource? image, bool isArt)
+    public void SetBubble(ImageSource? image, bool isArt = false)
     {
         BubbleIsArt = isArt;
         BubbleImage = image;

@@ -337,7 +337,7 @@ public sealed partial class NotesViewModel : ObservableObject
     }
 
     /// <summary>Fills the list with sample notes.</summary>
-    internal void ShowDemo(IEnumerable<(string Text, TimeSpan Edited)> notes)
+    internal void ShowDemo(params (string Text, TimeSpan Edited)[] notes)
     {
         // These notes are not watched and no save is scheduled, so the sample list never reaches
         // disk.

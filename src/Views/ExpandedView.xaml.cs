@@ -65,6 +65,7 @@ public partial class ExpandedView : UserControl
         IslandTab.Notes => NotesTab,
         IslandTab.Controls => ControlsTab,
         IslandTab.Focus => FocusTab,
+        IslandTab.Usage => UsageTab,
         IslandTab.Alerts => AlertsTab,
         IslandTab.Settings => SettingsTab,
         _ => HomeTab,

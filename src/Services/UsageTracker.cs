@@ -1,0 +1,286 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Text.Json;
+using System.Windows.Threading;
+using WindowsNotch.Interop;
+
+namespace WindowsNotch.Services;
+
+/// <summary>
+/// App usage: every couple of seconds, the app in front gets the time since the last look, while
+/// the user is at the desk, or while that app plays or fills the screen. The days are kept in
+/// usage.json in Islet's folder.
+/// </summary>
+public sealed partial class UsageTracker : IDisposable
+{
+    private static readonly TimeSpan SampleEvery = TimeSpan.FromSeconds(2);
+    private static readonly TimeSpan SaveEvery = TimeSpan.FromMinutes(1);
+
+    /// <summary>Names cost a read of the exe's version block, so each key is looked up once.</summary>
+    private static readonly Dictionary<string, string> s_names = new();
+
+    private readonly Func<string?> _playingAppId;
+    private readonly bool _save;
+    private readonly DispatcherTimer _timer;
+    private readonly Stopwatch _sinceSample = new();
+    private bool _enabled;
+    private bool _displayOn = true;
+    private bool _dirty;
+    private DateTime _savedAt = DateTime.UtcNow;
+
+    /// <param name="playingAppId">The media app id while something plays, else null.</param>
+    /// <param name="save">Whether the data is read from and written to disk; off in read-only modes.</param>
+    public UsageTracker(Dispatcher dispatcher, Func<string?> playingAppId, bool save)
+    {
+        _playingAppId = playingAppId;
+        _save = save;
+        if (save)
+            Data = SafeFile.Read(FilePath, text => JsonSerializer.Deserialize<UsageData>(text)) ?? new UsageData();
+        _timer = new DispatcherTimer(DispatcherPriority.Background, dispatcher) { Interval = SampleEvery };
+        _timer.Tick += (_, _) => Sample();
+    }
+
+    /// <summary>Raised after time is added or the history is cleared.</summary>
+    public event EventHandler? Changed;
+
+    private static string FilePath => Path.Combine(SettingsStore.Folder, "usage.json");
+
+    /// <summary>Counting runs only while on; what was collected stays when it is turned off.</summary>
+    public bool Enabled
+    {
+        get => _enabled;
+        set
+        {
+            if (_enabled == value) return;
+            _enabled = value;
+            if (value)
+            {
+                _sinceSample.Restart();
+                _timer.Start();
+            }
+            else
+            {
+                _timer.Stop();
+                Save();
+            }
+        }
+    }
+
+    /// <summary>With the display off nobody is looking, whatever is in front.</summary>
+    public void SetDisplayOn(bool on) => _displayOn = on;
+
+    public void Clear()
+    {
+        Data.Days.Clear();
+        Data.Apps.Clear();
+        _dirty = true;
+        Save();
+        Changed?.Invoke(this, EventArgs.Empty);
+    }
+
+    private void Sample()
+    {
+        // A tick held up by a busy thread or by sleep counts at most two periods.
+        var seconds = Math.Min(_sinceSample.Elapsed.TotalSeconds, 2 * SampleEvery.TotalSeconds);
+        _sinceSample.Restart();
+        if (!_displayOn) return;
+
+        var window = Native.GetForegroundWindow();
+        if (AppIn(window) is not { } app) return;
+        var playing = IsPlaying(app, _playingAppId()) || FillsScreen(window);
+        if (!ShouldCount(IdleSeconds(), playing)) return;
+
+        Add(DateTime.Today, app, seconds);
+        _dirty = true;
+        Changed?.Invoke(this, EventArgs.Empty);
+        if (DateTime.UtcNow - _savedAt >= SaveEvery) Save();
+    }
+
+    /// <summary>The media id comes as an AppUserModelId or as an exe name, with or without ".exe".</summary>
+    private static bool IsPlaying(UsedApp app, string? playingAppId)
+        => !string.IsNullOrEmpty(playingAppId)
+           && (string.Equals(app.AppId, playingAppId, StringComparison.OrdinalIgnoreCase)
+               || string.Equals(app.Exe, Path.GetFileNameWithoutExtension(playingAppId), StringComparison.OrdinalIgnoreCase));
+
+    private void Save()
+    {
+        _savedAt = DateTime.UtcNow;
+        if (!_save || !_dirty) return;
+        try
+        {
+            SafeFile.Write(FilePath, JsonSerializer.Serialize(Data));
+            _dirty = false;
+        }
+        catch (Exception e)
+        {
+            // Still dirty, so the next minute tries again.
+            ErrorLog.Write("saving app usage", e);
+        }
+    }
+
+    /// <summary>Seconds since the last key press or mouse move anywhere in the session.</summary>
+    private static double IdleSeconds()
+    {
+        var info = new LASTINPUTINFO { cbSize = (uint)Marshal.SizeOf<LASTINPUTINFO>() };
+        if (!GetLastInputInfo(ref info)) return 0;
+        return unchecked((uint)Environment.TickCount - info.dwTime) / 1000.0;
+    }
+
+    /// <summary>Whether the window covers its whole display, as a game, a film or a slideshow does.</summary>
+    public static bool FillsScreen(nint hwnd)
+    {
+        if (hwnd == IntPtr.Zero || !Native.GetWindowRect(hwnd, out var r)) return false;
+        var screen = Native.GetMonitorInfo(MonitorFromWindow(hwnd, MONITOR_DEFAULTTONEAREST)).rcMonitor;
+        return screen.Width > 0
+               && r.Left <= screen.Left && r.Top <= screen.Top && r.Right >= screen.Right && r.Bottom >= screen.Bottom;
+    }
+
+    /// <summary>
+    /// The app that owns the window; null for no window, for the desktop and taskbar (Windows
+    /// itself), and for a process that can't be read.
+    /// </summary>
+    public static UsedApp? AppIn(nint hwnd)
+    {
+        if (hwnd == IntPtr.Zero || IsShell(hwnd)) return null;
+        GetWindowThreadProcessId(hwnd, out var pid);
+        var path = ProcessPath(pid, out var appId);
+        if (path is null) return null;
+
+        // Store apps are drawn inside ApplicationFrameHost's frame; the app's own process owns a
+        // child window of it.
+        if (string.Equals(Path.GetFileNameWithoutExtension(path), "ApplicationFrameHost", StringComparison.OrdinalIgnoreCase))
+        {
+            var framePid = pid;
+            uint childPid = 0;
+            EnumChildWindows(hwnd, (child, _) =>
+            {
+                GetWindowThreadProcessId(child, out var p);
+                if (p == framePid) return true;
+                childPid = p;
+                return false;
+            }, IntPtr.Zero);
+            if (childPid != 0 && ProcessPath(childPid, out var childAppId) is { } childPath)
+            {
+                path = childPath;
+                appId = childAppId;
+            }
+        }
+
+        var key = appId ?? path.ToLowerInvariant();
+        if (!s_names.TryGetValue(key, out var name))
+            s_names[key] = name = NameOf(path, appId);
+        return new UsedApp(key, name, appId, path);
+    }
+
+    private static bool IsShell(nint hwnd)
+    {
+        var cls = new StringBuilder(64);
+        GetClassName(hwnd, cls, cls.Capacity);
+        return cls.ToString() is "Progman" or "WorkerW" or "Shell_TrayWnd" or "Shell_SecondaryTrayWnd";
+    }
+
+    /// <summary>The exe's full path and, for a packaged app, its AppUserModelId.</summary>
+    private static string? ProcessPath(uint pid, out string? appId)
+    {
+        appId = null;
+        var process = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
+        if (process == IntPtr.Zero) return null;
+        try
+        {
+            var buffer = new StringBuilder(1024);
+            var size = (uint)buffer.Capacity;
+            if (!QueryFullProcessImageName(process, 0, buffer, ref size)) return null;
+
+            var id = new StringBuilder(APPLICATION_USER_MODEL_ID_MAX_LENGTH);
+            var idLength = (uint)id.Capacity;
+            if (GetApplicationUserModelId(process, ref idLength, id) == 0)
+                appId = id.ToString();
+            return buffer.ToString();
+        }
+        finally
+        {
+            CloseHandle(process);
+        }
+    }
+
+    /// <summary>A packaged app's display name, else the exe's description ("Google Chrome"), else its file name.</summary>
+    private static string NameOf(string path, string? appId)
+    {
+        if (appId is not null)
+        {
+            try
+            {
+                var name = Windows.ApplicationModel.AppInfo.GetFromAppUserModelId(appId).DisplayInfo.DisplayName;
+                if (!string.IsNullOrWhiteSpace(name)) return name;
+            }
+            catch (Exception)
+            {
+                // Not every id resolves (a package being updated, say); the exe still names it.
+            }
+        }
+
+        try
+        {
+            var info = FileVersionInfo.GetVersionInfo(path);
+            if (!string.IsNullOrWhiteSpace(info.FileDescription)) return info.FileDescription.Trim();
+            if (!string.IsNullOrWhiteSpace(info.ProductName)) return info.ProductName.Trim();
+        }
+        catch (Exception)
+        {
+            // An exe that can't be opened is named by its file name.
+        }
+
+        return Path.GetFileNameWithoutExtension(path);
+    }
+
+    public void Dispose()
+    {
+        _timer.Stop();
+        Save();
+    }
+
+    private const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
+    private const uint MONITOR_DEFAULTTONEAREST = 2;
+    private const int APPLICATION_USER_MODEL_ID_MAX_LENGTH = 130;
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct LASTINPUTINFO
+    {
+        public uint cbSize;
+        public uint dwTime;
+    }
+
+    private delegate bool EnumWindowsProc(nint hwnd, nint lParam);
+
+    [DllImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool GetLastInputInfo(ref LASTINPUTINFO info);
+
+    [DllImport("user32.dll")]
+    private static extern uint GetWindowThreadProcessId(nint hwnd, out uint processId);
+
+    [DllImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool EnumChildWindows(nint parent, EnumWindowsProc callback, nint lParam);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    private static extern int GetClassName(nint hwnd, StringBuilder name, int capacity);
+
+    [DllImport("user32.dll")]
+    private static extern nint MonitorFromWindow(nint hwnd, uint flags);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern nint OpenProcess(uint access, bool inherit, uint processId);
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, EntryPoint = "QueryFullProcessImageNameW")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool QueryFullProcessImageName(nint process, uint flags, StringBuilder name, ref uint size);
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+    private static extern int GetApplicationUserModelId(nint process, ref uint length, StringBuilder appId);
+
+    [DllImport("kernel32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool CloseHandle(nint handle);
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace WindowsNotch.Views;
+
+public partial class BubbleView : UserControl
+{
+    public BubbleView()
+    {
+        InitializeComponent();
+    }
+}
