@@ -592,7 +592,7 @@ public partial class IslandWindow : Window
 
     private bool CanDragAside =>
         _settings.DragAside && !_hiddenForFullscreen && !_tucked && _mode is
-            Mode.Idle or Mode.Bubble or Mode.Music or Mode.MusicCard or Mode.Lyrics
+            Mode.Dot or Mode.Idle or Mode.Bubble or Mode.Music or Mode.MusicCard or Mode.Lyrics
             or Mode.Hud or Mode.Notification or Mode.Expanded;
 
     private bool IslandInUse =>

@@ -52,22 +52,22 @@ public partial class IslandWindow : Window
 
         _settings.SleepWhenIdle = false;
         ApplySettings();
-        CursorFor(OffIsland, SleepDelay.TotalSeconds + 1, dwell: false);
+        CursorFor(OffIsland, SleepDelay.TotalSeconds + 1, hold: false);
         ExpectMode("resting off: it stays awake", Mode.Idle);
         _settings.SleepWhenIdle = true;
         ApplySettings();
         // Half a second past SleepDelay here, a full second earlier: both overshoot the delay, so
         // only SleepWhenIdle decides the outcome.
-        CursorFor(OffIsland, SleepDelay.TotalSeconds + 0.5, dwell: false);
+        CursorFor(OffIsland, SleepDelay.TotalSeconds + 0.5, hold: false);
         ExpectMode("resting on: it rests", Mode.Dot);
 
         _settings.HoverToOpen = false;
-        CursorFor(OnIsland, 2, dwell: false);
+        CursorFor(OnIsland, 2, hold: false);
         ExpectMode("'rest to open' off: resting on the dot does nothing", Mode.Dot);
         _settings.HoverToOpen = true;
         // Moving the cursor off again keeps the re-enabled hover from opening the island in later
         // steps.
-        CursorFor(OffIsland, 0.1, dwell: false);
+        CursorFor(OffIsland, 0.1, hold: false);
 
         _vm.ApplyMedia(song);
         _settings.ShowMusicActivity = false;

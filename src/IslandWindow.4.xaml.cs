@@ -391,7 +391,7 @@ public partial class IslandWindow
 
     /// <summary>Leaves the cursor at <paramref name="where"/> for <paramref name="seconds"/>, the
     /// way a pointer parked on the screen would, in 50 ms ticks of the check's clock.</summary>
-    private void CursorFor(Func<POINT> where, double seconds, bool buttonDown = false)
+    private void CursorFor(Func<POINT> where, double seconds = 0.05, bool hold = false)
     {
         // Takes at least one step. For example, 1 s gives 20 ticks of 50 ms and 0.02 s gives 1.
         int steps = Math.Max(1, (int)Math.Round(seconds / 0.05));
@@ -400,7 +400,7 @@ public partial class IslandWindow
             _clockSkew += TimeSpan.FromMilliseconds(50);
             var p = where();
             _simCursor = p;
-            TrackCursor(p, Now, buttonDown);
+            TrackCursor(p, Now, hold);
         }
     }
 

@@ -60,7 +60,7 @@ namespace WindowsNotch
             _vm.HoldOpen(false);
             Collapse();
             await CaptureFor(middle, 8);
-            SaveSheet(middle, path);
+            SaveSheet(middle, path, false);
             // The pill style is set and the track reapplied, so the sleep sheet starts from a
             // known awake pill.
             _settings.Style = IslandStyle.Pill;
@@ -71,10 +71,10 @@ namespace WindowsNotch
 
             // 3: awake, then asleep, then the hover dwell filling up step by
             // step, then waking from rest.
-            var before = new List<BitmapSource> { Capture(asleep: true) };
+            var before = new List<BitmapSource> { Capture(dark: true) };
             _asleep = true;
             UpdateMode();
-            await CaptureFor(before, 7, asleep: true);
+            await CaptureFor(before, 7, dark: true);
             int dwellSteps = 8;
             for (int step = 1; step <= dwellSteps; step++)
             {
@@ -85,12 +85,12 @@ namespace WindowsNotch
                 // frames span one full hover delay; at 2 seconds that is 250 ms per frame and 2
                 // seconds in all.
                 await Task.Delay((int)(_settings.HoverOpenSeconds * 1000 / dwellSteps));
-                before.Add(Capture(asleep: true));
+                before.Add(Capture(dark: true));
             }
             // The dwell is cleared before waking, so the wake frames show no leftover fill.
             SetDwell(0);
             AdvanceFromRest();
-            await CaptureFor(before, 9, asleep: true);
+            await CaptureFor(before, 9, dark: true);
             SaveSheet(before, Path.ChangeExtension(path, null) + "-sleep.png", true);
 
             // 4: lyrics being played (its own sheet, lyrics take the whole
@@ -126,9 +126,9 @@ namespace WindowsNotch
             {
                 // Forcing the tick refreshes the line every frame instead of waiting for the
                 // lyrics timer.
-                TickLyrics(force: true);
+                TickLyrics();
                 await Task.Delay(120);
-                lyrics.Add(Capture(asleep: true));
+                lyrics.Add(Capture(dark: true));
             }
             SaveSheet(lyrics, Path.ChangeExtension(path, null) + "-lyrics.png", true);
             ResetLyrics();

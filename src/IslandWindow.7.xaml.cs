@@ -27,6 +27,7 @@ namespace WindowsNotch
             // CreateDirectory does nothing if the folder already exists, so repeated runs reuse
             // the folder and overwrite files that have the same names.
             System.IO.Directory.CreateDirectory(folder);
+            _checkFolder = folder;                                                  // where Draw saves each shot
             // Stopping the cursor timer and freezing the glow keeps the pictures free of live
             // hover and animation changes while the shots are drawn.
             _cursorTimer.Stop();

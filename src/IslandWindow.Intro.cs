@@ -93,7 +93,7 @@ public partial class IslandWindow
             // Clearing the animation first lets the direct set of GlowLevel take effect.
             BeginAnimation(GlowLevelProperty, null);   // any leftover glow animation yields to the intro
             GlowLevel = _glowTarget;
-            var smooth = await WaitForSmoothFramesAsync(IntroWaitAtLeast, IntroWaitAtMost);
+            var smooth = await (_scene = new IntroScene(WaitForSmoothFramesAsync(IntroWaitAtLeast, IntroWaitAtMost))).DesktopReady;
             if (!ReferenceEquals(_intro, run)) return;   // something else took the timeline
             // The full animation only plays when frames came smoothly and motion isn't reduced;
             // otherwise the calm form plays.

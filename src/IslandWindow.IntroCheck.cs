@@ -41,7 +41,7 @@ public partial class IslandWindow
             // morning, afternoon, evening and night, in that order.
             var moments = string.Join(", ", new[] { 9, 13, 19, 2 }.Select(h => GreetingFor(IntroKind.Hello, new DateTime(2026, 1, 1, h, 0, 0)).Text));
             Expect("it says good morning, afternoon or evening (hello at night), with the time",
-                moments == "Good morning, Good afternoon, Good evening, Hello" && GreetingFor(IntroKind.Hello, DateTime.Now).showsTime, moments);
+                moments == "Good morning, Good afternoon, Good evening, Hello" && GreetingFor(IntroKind.Hello, DateTime.Now).TimeAware, moments);
 
             PrepareIntro(IntroKind.Hello);
             ExpectMode("as Islet starts, the intro waits", Mode.Intro);
@@ -408,7 +408,7 @@ public partial class IslandWindow
             {
                 _settings.SleepWhenIdle = asleep;
                 var (into, rests) = asleep ? ("the dot", Mode.Dot) : ("the clock capsule (resting off)", Mode.Idle);
-                var during = await PreviewIntroAsync(() => Greet(), mousePointer: true);
+                var during = await PreviewIntroAsync(() => Greet(), waitForIt: true);
                 Expect("…which fades out as it closes: nothing blinks out as the intro begins",
                     during < 0.05, $"the island was at {during:0.00} just before the intro took it");
                 Expect("…and the intro plays", _intro is { Kind: IntroKind.Hello, Started: true } && _mode == Mode.Intro, $"{_mode}");
@@ -428,7 +428,7 @@ public partial class IslandWindow
             // Drag may return null, and then the drag check is skipped entirely.
             if (enter != null)
             {
-                await PreviewIntroAsync(() => OnIslandDragEnter(IslandHost, enter), mousePointer: false);
+                await PreviewIntroAsync(() => OnIslandDragEnter(IslandHost, enter), waitForIt: false);
                 await Task.Delay(600);
                 Expect("a file dragged onto it while the preview waits: the shelf opens for it, with no intro under it",
                     _mode == Mode.Expanded && _dragOver && _intro is null && Root.Opacity > 0.9,
@@ -444,7 +444,7 @@ public partial class IslandWindow
             // A focus timer running: the timer's ring steps aside while the intro
             // plays, and takes the light back as it ends.
             _vm.Timer.ShowFrozen(TimeSpan.FromMinutes(25), TimeSpan.FromMinutes(15.5));
-            await PreviewIntroAsync(() => Greet(), mousePointer: true);
+            await PreviewIntroAsync(() => Greet(), waitForIt: true);
             await AdvanceIntroAsync(180);
             Expect("a preview while a focus timer runs: a point of light as always, and the timer's ring steps aside",
                 _intro is { Started: true } && CoreHost.Visibility == Visibility.Visible

@@ -140,6 +140,7 @@ public partial class IslandWindow
         BackdropImage.Fill = fill;
     }
 
+    /// <summary>Softens the picture off the UI thread, keeps it, and puts the background up again.</summary>
     private async Task AdjustAsync((BitmapSource, int, int) key, double blur, double saturation)
     {
         var adjusted = await Task.Run(() => IslandWallpapers.Adjust(key.Item1, blur, saturation));

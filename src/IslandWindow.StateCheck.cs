@@ -94,17 +94,17 @@ public partial class IslandWindow
         Expect("no intro plays by itself in the check", _intro == null && !_introHooked, null);
         await ExpectSettledAsync("clock capsule at launch");
 
-        CursorFor(OnIsland, 6, click: false);
+        CursorFor(OnIsland, 6, hold: false);
         ExpectMode("cursor resting on the capsule for 6 s keeps it awake", Mode.Idle);
         Expect("under the cursor it takes clicks", !_clickThrough);
 
         // Half a second short of the sleep delay it must still be awake, and the 1 s after it is
         // the first point past the delay: with a 5 s delay that is 4.5 s, then 5.5 s in total.
-        CursorFor(OffIsland, SleepDelay.TotalSeconds - 0.5, click: false);
+        CursorFor(OffIsland, SleepDelay.TotalSeconds - 0.5, hold: false);
         ExpectMode($"cursor away for {SleepDelay.TotalSeconds - 0.5:0.#} s: still awake", Mode.Idle);
         Expect("away from it, clicks pass through to the desktop", _clickThrough);
 
-        CursorFor(OffIsland, 1, click: false);
+        CursorFor(OffIsland, 1, hold: false);
         ExpectMode($"after {SleepDelay.TotalSeconds:0.#} s it rests", Mode.Dot);
         await ExpectSettledAsync("dot");
         await ExpectQuietAsync("dot at rest");
@@ -158,7 +158,7 @@ public partial class IslandWindow
         await SettleAsync();
         // The click away ends the panel by itself. The step after it only moves the cursor off
         // too, so the hover state matches a real cursor that has left.
-        CursorFor(OffIsland, click: true);              // Any click away ends it…
+        CursorFor(OffIsland, hold: true);               // Any click away ends it…
         CursorFor(OffIsland);                           // …and leaving afterwards matches it.
         ExpectMode("a click somewhere else closes it at once", Mode.Dot);
         await SettleAsync();

@@ -72,7 +72,7 @@ public partial class IslandWindow
         if (_intro is not { } run) return;
 
         // a run that finished under the cursor opens as a glance instead of going to sleep
-        bool shy = how == IntroEnd.Complete && _hovering && _settings.SleepWhenIdle;
+        bool shy = how == IntroEnd.Finished && _hovering && _settings.SleepWhenIdle;
 
         // This clears _intro before UpdateMode, so ResolveMode no longer returns Mode.Intro.
         ReleaseIntro();

@@ -54,7 +54,7 @@ public partial class IslandWindow
 
         // A click on the lyric is a click on the island: the music card, with
         // the line running along its bottom edge.
-        ClickIsland(expected: false);
+        ClickIsland();
         ExpectMode("click on the line: the music card", Mode.MusicCard);
         const string where = "…which sings along too, a little taller to fit the lines";
         bool withLine = _vm.CardLyricsVisible
@@ -92,7 +92,7 @@ public partial class IslandWindow
         _vm.ApplyMedia(song);
 
         // Off, the card has no lines and keeps its usual size.
-        ClickIsland(expected: false);
+        ClickIsland();
         Expect("lyrics off: the music card has no lines and its usual size",
             _mode == Mode.MusicCard && !_vm.CardLyricsVisible
                 && Math.Abs(_h.Target - 140) < 0.5,
@@ -244,7 +244,7 @@ public partial class IslandWindow
 
         StartTypingForCheck();
         // Typing is sticky: moving the mouse well away does not close it.
-        CursorFor(OffIsland, hover: 3.0, expected: false);
+        CursorFor(OffIsland, 3.0, hold: false);
         ExpectMode("typing: moving the mouse away doesn't close it", Mode.Expanded);
         // Switching tabs is done through the view model, the same way the page switcher would
         // change it.
@@ -268,8 +268,8 @@ public partial class IslandWindow
         StartTypingForCheck();
         // The first move takes the cursor off the island without a click; the second counts as the
         // click somewhere else.
-        CursorFor(OffIsland, hover: 0.05, expected: true);
-        CursorFor(OffIsland, hover: 0.05, expected: false); // the click
+        CursorFor(OffIsland, 0.05, hold: false);
+        CursorFor(OffIsland, 0.05, hold: true); // the click
         ExpectMode("a click somewhere else while typing: closes", Mode.Dot);
         Expect("…and stops typing", !_editingNotes && NoActivate);
         await SettleAsync();
@@ -286,7 +286,7 @@ public partial class IslandWindow
         UpdateMode();
         ExpectMode("a full-screen app in front: it hides", Mode.Hidden);
         await SettleAsync();
-        CursorFor(OnIsland, hover: 0.2, expected: false);
+        CursorFor(OnIsland, 0.2, hold: false);
         Expect("…and every click goes to the app", _clickThrough
             && !Root.IsHitTestVisible && Root.Opacity < 0.03, $"opacity {Root.Opacity:0.00}");
 
@@ -304,7 +304,7 @@ public partial class IslandWindow
         _bubbleTimer.Interval = TimeSpan.FromMilliseconds(150);
         // The cursor is kept off the island, because hovering would hold the bubble open past its
         // expiry.
-        CursorFor(OffIsland, hover: 0.05, expected: false); // don't hover the expiry
+        CursorFor(OffIsland, 0.05, hold: false); // don't hover the expiry
         await Task.Delay(400);
         ExpectMode("then it rests", Mode.Dot);
     }
@@ -354,7 +354,7 @@ public partial class IslandWindow
     /// </summary>
     private string PageGlowDiffers(Color[] glow)
     {
-        Color[] chips = _vm.Settings.LiveChips.Select(c => c.Color).ToArray();
+        Color[] chips = _vm.Settings.LiveChips.Select(c => (c.Swatch as SolidColorBrush)?.Color ?? Colors.Transparent).ToArray();
         Color[] swatch = (_vm.Settings.GlowSwatch as LinearGradientBrush)?.GradientStops
             .Select(s => s.Color).ToArray() ?? Array.Empty<Color>();
 

@@ -382,6 +382,7 @@ public sealed class IslandViewModel : ObservableObject
     public void ApplyMedia(MediaSnapshot? s)
     {
         _snapshot = s;
+        NowPlaying = new(s, string.Empty);
         HasMedia = s != null;
         IsPlaying = s?.IsPlaying ?? false;
         Title = s?.Title ?? "Nothing playing";
@@ -413,6 +414,18 @@ public sealed class IslandViewModel : ObservableObject
     }
 
     private MediaSnapshot? _snapshot;
+
+    /// <summary>The snapshot with <paramref name="lyric"/> as the line being sung (none when null).</summary>
+    public void ApplyMedia(MediaSnapshot? s, string? lyric)
+    {
+        ApplyMedia(s);
+        NowPlaying = new(s, lyric ?? string.Empty);
+    }
+
+    private NowPlayingState _nowPlaying = new(null, string.Empty);
+
+    /// <summary>What is playing and the line of it being sung, as the snapshot pictures pose it.</summary>
+    public NowPlayingState NowPlaying { get => _nowPlaying; set => Set(ref _nowPlaying, value); }
 
     public void TickProgress()
     {
@@ -640,3 +653,6 @@ public sealed class IslandViewModel : ObservableObject
         SettingsStore.Save(_settings);
     }
 }
+
+/// <summary>A track as the island shows it: its snapshot, and the line of it being sung (empty when none).</summary>
+public sealed record NowPlayingState(MediaSnapshot? Snapshot, string Lyric);
