@@ -128,7 +128,8 @@ public sealed class PictureFramer : FrameworkElement
 
     protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
     {
-        if (!CanMove) return;
+        // Held even while there is nothing to move, so the press ends with a lost capture like the
+        // other controls' do.
         CaptureMouse();
         MoveTo(e.GetPosition(this));
         e.Handled = true;
