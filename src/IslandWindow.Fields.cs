@@ -245,7 +245,7 @@ public partial class IslandWindow
     private const double IntroCalmAgainAt = 160;
     private const double IntroCalmFadeIn = 280;
     private const double IntroCalmFadeOut = 1900;
-    private const double IntroCalmEndAt = 2300;
+    private const double IntroCalmEndAt = 2280;
     private const int IntroPreviewAfter = 450;
     private const int IntroPreviewFade = 300;
     private const int IntroWaitAtLeast = 500;

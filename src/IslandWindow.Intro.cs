@@ -216,7 +216,7 @@ public partial class IslandWindow
         if (_intro is not null) return;   // something else took over in the meantime — let it have the window
 
         // Something that came up in the meantime wins: bring the island back instead.
-        if (_mode is not (Mode.Dot or Mode.Bubble or Mode.Hud or Mode.Lyrics or Mode.Notification
+        if (_mode is not (Mode.Dot or Mode.Idle or Mode.Bubble or Mode.Hud or Mode.Lyrics or Mode.Notification
                           or Mode.Intro) || _mid || _glance)
         {
             // A default mode stays hidden rather than fading back.
@@ -343,7 +343,7 @@ public partial class IslandWindow
         => new(
             Root:  again ? 1 : EaseOut(Seg(ms, 0, 140)),
             Body:  again ? 1 : Smooth(Seg(ms, 380, 620)),
-            Ring:  ms < IntroOpenAt ? (again ? 1 : EaseOut(Seg(ms, 0, IntroCalmAgainAt)))
+            Bloom: ms < IntroOpenAt ? (again ? 1 : EaseOut(Seg(ms, 0, IntroCalmAgainAt)))
                    : ms < IntroMeetAt ? Lerp(1, 0.4, Smooth(Seg(ms, IntroOpenAt, 640)))
                    : Lerp(0.4, 1, EaseOut(Seg(ms, IntroMeetAt, IntroSettleAt))),
             Floor: again ? 1 - Smooth(Seg(ms, IntroOpenAt, IntroTraceFrom)) : 0,
@@ -354,7 +354,7 @@ public partial class IslandWindow
             Spin:  ms is > IntroOpenAt and < TuckFlick
                    ? IntroTraceFrom * Math.Pow(Math.Sin(Math.PI * (ms - IntroOpenAt) / 1000), 2) : 0,
             Rim:   again ? 0 : 0.8 * (1 - Smooth(Seg(ms, IntroMeetAt, 1420))),
-            Bloom: Smooth(Seg(ms, IntroRingBackFrom, IntroEndAt)));
+            Ring:  Smooth(Seg(ms, IntroRingBackFrom, IntroEndAt)));
 
     /// <summary>
     /// The calm form: the island fades in and later out, with nothing else moving. A

@@ -57,6 +57,9 @@ public partial class IslandWindow
     /// <summary>What follows a change of mode besides the layers.</summary>
     private void OnModeChanged(Mode prev, Mode next)
     {
+        // What takes the window from an intro (the panel, a drop, hiding for full screen) ends it.
+        if (prev == Mode.Intro && _intro is not null) CancelIntro();
+
         // The colour a notification lent the glow lasts as long as its bubble or banner.
         if (_glowOverride is not null && next is not (Mode.Bubble or Mode.Notification))
         {

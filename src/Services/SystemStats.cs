@@ -51,8 +51,11 @@ public sealed class SystemStats : IDisposable
     {
         var now = new Dictionary<string, CounterSample>();
         var uses = new List<(string Instance, double Percent)>();
-        var instances = new PerformanceCounterCategory(GpuCategory).ReadCategory()[GpuCounter];
-        foreach (InstanceData data in instances.Values)
+        // A driver that publishes no GPU counters reads as an idle GPU, every tick, not as an error.
+        var instances = PerformanceCounterCategory.Exists(GpuCategory)
+            ? new PerformanceCounterCategory(GpuCategory).ReadCategory()[GpuCounter]
+            : null;
+        foreach (InstanceData data in instances?.Values ?? Array.Empty<InstanceData>())
         {
             now[data.InstanceName] = data.Sample;
             if (_lastGpu.TryGetValue(data.InstanceName, out var before))
