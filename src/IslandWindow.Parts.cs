@@ -529,7 +529,7 @@ public partial class IslandWindow
         if (_capturing || _offscreen) return;
 
         var window = Native.GetForegroundWindow();
-        GetWindowThreadProcessId(window, out uint processId);
+        Native.GetWindowThreadProcessId(window, out uint processId);
         var sampledGpu = false;
         var isGame = false;
         if (_settings.GamingOverlay && LooksLikeGame(window))

@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using WindowsNotch.Interop;
 
 namespace WindowsNotch.Services;
 
@@ -31,14 +32,6 @@ internal static class AppIcons
         public IntPtr bmBits;
     }
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct BITMAPINFOHEADER
-    {
-        public int biSize, biWidth, biHeight;
-        public short biPlanes, biBitCount;
-        public int biCompression, biSizeImage, biXPelsPerMeter, biYPelsPerMeter, biClrUsed, biClrImportant;
-    }
-
     const int SIIGBF_ICONONLY = 0x4;
     static readonly Guid IID_IShellItemImageFactory = new("bcc18b79-ba16-442f-80c4-8a59c30c463b");
 
@@ -51,16 +44,7 @@ internal static class AppIcons
 
     [DllImport("gdi32.dll")]
     private static extern int GetDIBits(IntPtr dc, IntPtr bitmap, uint start, uint lines, byte[] bits,
-        ref BITMAPINFOHEADER info, uint usage);
-
-    [DllImport("gdi32.dll")]
-    private static extern bool DeleteObject(IntPtr handle);
-
-    [DllImport("user32.dll")]
-    private static extern IntPtr GetDC(IntPtr window);
-
-    [DllImport("user32.dll")]
-    private static extern int ReleaseDC(IntPtr window, IntPtr dc);
+        ref Native.BITMAPINFOHEADER info, uint usage);
 
     /// <summary>
     /// The Start menu's icon for the app, or the exe's own when the id is a path; null when
@@ -93,7 +77,7 @@ internal static class AppIcons
         catch { return null; }
         finally
         {
-            if (bitmap != IntPtr.Zero) DeleteObject(bitmap);
+            if (bitmap != IntPtr.Zero) Native.DeleteObject(bitmap);
             if (item != null) Marshal.ReleaseComObject(item);
         }
     }
@@ -109,21 +93,21 @@ internal static class AppIcons
 
         int width = info.bmWidth, height = info.bmHeight;
         // A negative height asks for the rows top-down, the order BitmapSource wants.
-        var header = new BITMAPINFOHEADER
+        var header = new Native.BITMAPINFOHEADER
         {
-            biSize = Marshal.SizeOf<BITMAPINFOHEADER>(),
+            biSize = Marshal.SizeOf<Native.BITMAPINFOHEADER>(),
             biWidth = width,
             biHeight = -height,
             biPlanes = 1,
             biBitCount = 32,
         };
         var pixels = new byte[width * height * 4];
-        IntPtr dc = GetDC(IntPtr.Zero);
+        IntPtr dc = Native.GetDC(IntPtr.Zero);
         try
         {
             if (GetDIBits(dc, bitmap, 0, (uint)height, pixels, ref header, 0) == 0) return null;
         }
-        finally { ReleaseDC(IntPtr.Zero, dc); }
+        finally { Native.ReleaseDC(IntPtr.Zero, dc); }
 
         // The shell hands out premultiplied alpha, as AlphaBlend draws it.
         var source = BitmapSource.Create(width, height, 96, 96, PixelFormats.Pbgra32, null, pixels, width * 4);

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using System.Text;
 using System.Windows.Media;
 using System.Windows.Threading;
 using WindowsNotch.Infrastructure;
@@ -197,7 +196,7 @@ public sealed class AppMixer : ObservableObject, IDisposable
 
         // A session shared by several processes still reports one of them (AUDCLNT_S_NO_SINGLE_PROCESS).
         session.GetProcessId(out var pid);
-        var (path, appId) = DescribeProcess(pid);
+        var (path, appId) = Native.DescribeProcess(pid);
         // An app may name its session itself; "@…" names are resource references, not text.
         var display = session.GetDisplayName(out var name) == 0 && !string.IsNullOrWhiteSpace(name) && !name.StartsWith('@') ? name : null;
         var key = appId ?? path?.ToLowerInvariant() ?? $"pid:{pid}";
@@ -216,28 +215,6 @@ public sealed class AppMixer : ObservableObject, IDisposable
         catch (Exception)
         {
             return null;
-        }
-    }
-
-    /// <summary>A process's exe path and, for a packaged app, its app id.</summary>
-    private static (string? Path, string? AppId) DescribeProcess(uint pid)
-    {
-        var process = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
-        if (process == IntPtr.Zero) return (null, null);
-        try
-        {
-            var buffer = new StringBuilder(1024);
-            int size = buffer.Capacity;
-            string? path = QueryFullProcessImageName(process, 0, buffer, ref size) ? buffer.ToString() : null;
-
-            buffer.Clear();
-            uint length = (uint)buffer.Capacity;
-            string? appId = GetApplicationUserModelId(process, ref length, buffer) == 0 ? buffer.ToString() : null;
-            return (path, appId);
-        }
-        finally
-        {
-            CloseHandle(process);
         }
     }
 
@@ -261,23 +238,6 @@ public sealed class AppMixer : ObservableObject, IDisposable
             return new(key, name, ExeName, AppId, IsSystem, ExePath == null ? null : ShellIcons.Get(ExePath));
         }
     }
-
-    private const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern IntPtr OpenProcess(uint access, bool inheritHandle, uint processId);
-
-    [DllImport("kernel32.dll", EntryPoint = "QueryFullProcessImageNameW", CharSet = CharSet.Unicode)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool QueryFullProcessImageName(IntPtr process, uint flags, StringBuilder name, ref int size);
-
-    /// <summary>ERROR_SUCCESS (0) for a packaged app; APPMODEL_ERROR_NO_APPLICATION otherwise.</summary>
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-    private static extern int GetApplicationUserModelId(IntPtr process, ref uint length, StringBuilder appId);
-
-    [DllImport("kernel32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool CloseHandle(IntPtr handle);
 }
 
 /// <summary>

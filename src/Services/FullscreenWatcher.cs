@@ -31,13 +31,7 @@ public sealed class FullscreenWatcher : IDisposable
     private static extern bool UnhookWinEvent(nint hook);
 
     [DllImport("user32.dll")]
-    private static extern uint GetWindowThreadProcessId(nint hwnd, out uint processId);
-
-    [DllImport("user32.dll")]
     private static extern nint GetShellWindow();
-
-    [DllImport("user32.dll")]
-    private static extern nint MonitorFromWindow(nint hwnd, uint flags);
 
     [DllImport("shell32.dll")]
     private static extern int SHQueryUserNotificationState(out int state);
@@ -86,12 +80,12 @@ public sealed class FullscreenWatcher : IDisposable
     {
         if (front == 0 || front == _window()) return false;
         nint monitor = _monitor();
-        if (monitor == 0 || MonitorFromWindow(front, MONITOR_DEFAULTTONULL) != monitor) return false;
+        if (monitor == 0 || Native.MonitorFromWindow(front, MONITOR_DEFAULTTONULL) != monitor) return false;
         // The desktop fills the display too, and Task View covers it; whatever belongs to the
         // shell is never an app in the way.
-        GetWindowThreadProcessId(front, out uint process);
+        Native.GetWindowThreadProcessId(front, out uint process);
         nint shell = GetShellWindow();
-        if (shell != 0 && GetWindowThreadProcessId(shell, out uint shellProcess) != 0 && process == shellProcess) return false;
+        if (shell != 0 && Native.GetWindowThreadProcessId(shell, out uint shellProcess) != 0 && process == shellProcess) return false;
 
         int state = SHQueryUserNotificationState(out int s) == 0 ? s : 0;
         // Exclusive fullscreen owns the display whatever its window's rect says.
@@ -113,7 +107,7 @@ public sealed class FullscreenWatcher : IDisposable
         _moveHook = 0;
         _followed = front;
         if (front == 0) return;
-        uint thread = GetWindowThreadProcessId(front, out uint process);
+        uint thread = Native.GetWindowThreadProcessId(front, out uint process);
         if (thread != 0)
             _moveHook = SetWinEventHook(EVENT_OBJECT_LOCATIONCHANGE, EVENT_OBJECT_LOCATIONCHANGE, 0, _onEvent, process, thread, WINEVENT_OUTOFCONTEXT);
     }

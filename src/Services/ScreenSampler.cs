@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Threading;
+using WindowsNotch.Interop;
 
 namespace WindowsNotch.Services;
 
@@ -22,28 +23,6 @@ public sealed class ScreenSampler : IDisposable
     private const uint SRCCOPY = 0x00CC0020;
     private const uint DIB_RGB_COLORS = 0;
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct BITMAPINFOHEADER
-    {
-        public int biSize;
-        public int biWidth;
-        public int biHeight;
-        public short biPlanes;
-        public short biBitCount;
-        public int biCompression;
-        public int biSizeImage;
-        public int biXPelsPerMeter;
-        public int biYPelsPerMeter;
-        public int biClrUsed;
-        public int biClrImportant;
-    }
-
-    [DllImport("user32.dll")]
-    private static extern nint GetDC(nint hwnd);
-
-    [DllImport("user32.dll")]
-    private static extern int ReleaseDC(nint hwnd, nint hdc);
-
     [DllImport("gdi32.dll")]
     private static extern nint CreateCompatibleDC(nint hdc);
 
@@ -52,14 +31,10 @@ public sealed class ScreenSampler : IDisposable
     private static extern bool DeleteDC(nint hdc);
 
     [DllImport("gdi32.dll")]
-    private static extern nint CreateDIBSection(nint hdc, ref BITMAPINFOHEADER info, uint usage, out nint bits, nint section, uint offset);
+    private static extern nint CreateDIBSection(nint hdc, ref Native.BITMAPINFOHEADER info, uint usage, out nint bits, nint section, uint offset);
 
     [DllImport("gdi32.dll")]
     private static extern nint SelectObject(nint hdc, nint obj);
-
-    [DllImport("gdi32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool DeleteObject(nint obj);
 
     [DllImport("gdi32.dll")]
     private static extern int SetStretchBltMode(nint hdc, int mode);
@@ -128,13 +103,13 @@ public sealed class ScreenSampler : IDisposable
     private static double? Luminance(Rect area)
     {
         int width = Math.Min(MostWidth, (int)area.Width), height = Math.Min(MostHeight, (int)area.Height);
-        nint screen = GetDC(0);
+        nint screen = Native.GetDC(0);
         if (screen == 0) return null;
         nint memory = CreateCompatibleDC(screen);
         // Top-down 32-bit pixels, so the bytes read straight as BGRA rows.
-        var header = new BITMAPINFOHEADER
+        var header = new Native.BITMAPINFOHEADER
         {
-            biSize = Marshal.SizeOf<BITMAPINFOHEADER>(),
+            biSize = Marshal.SizeOf<Native.BITMAPINFOHEADER>(),
             biWidth = width,
             biHeight = -height,
             biPlanes = 1,
@@ -163,9 +138,9 @@ public sealed class ScreenSampler : IDisposable
         }
         finally
         {
-            if (bitmap != 0) DeleteObject(bitmap);
+            if (bitmap != 0) Native.DeleteObject(bitmap);
             if (memory != 0) DeleteDC(memory);
-            ReleaseDC(0, screen);
+            Native.ReleaseDC(0, screen);
         }
     }
 

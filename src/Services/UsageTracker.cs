@@ -131,7 +131,7 @@ public sealed partial class UsageTracker : IDisposable
     public static bool FillsScreen(nint hwnd)
     {
         if (hwnd == IntPtr.Zero || !Native.GetWindowRect(hwnd, out var r)) return false;
-        var screen = Native.GetMonitorInfo(MonitorFromWindow(hwnd, MONITOR_DEFAULTTONEAREST)).rcMonitor;
+        var screen = Native.GetMonitorInfo(Native.MonitorFromWindow(hwnd, MONITOR_DEFAULTTONEAREST)).rcMonitor;
         return screen.Width > 0
                && r.Left <= screen.Left && r.Top <= screen.Top && r.Right >= screen.Right && r.Bottom >= screen.Bottom;
     }
@@ -143,27 +143,19 @@ public sealed partial class UsageTracker : IDisposable
     public static UsedApp? AppIn(nint hwnd)
     {
         if (hwnd == IntPtr.Zero || IsShell(hwnd)) return null;
-        GetWindowThreadProcessId(hwnd, out var pid);
-        var path = ProcessPath(pid, out var appId);
+        Native.GetWindowThreadProcessId(hwnd, out var pid);
+        var (path, appId) = Native.DescribeProcess(pid);
         if (path is null) return null;
 
         // Store apps are drawn inside ApplicationFrameHost's frame; the app's own process owns a
         // child window of it.
         if (string.Equals(Path.GetFileNameWithoutExtension(path), "ApplicationFrameHost", StringComparison.OrdinalIgnoreCase))
         {
-            var framePid = pid;
-            uint childPid = 0;
-            EnumChildWindows(hwnd, (child, _) =>
-            {
-                GetWindowThreadProcessId(child, out var p);
-                if (p == framePid) return true;
-                childPid = p;
-                return false;
-            }, IntPtr.Zero);
-            if (childPid != 0 && ProcessPath(childPid, out var childAppId) is { } childPath)
+            if (Native.HostedProcessId(hwnd, pid) is { } childPid && childPid != 0
+                && Native.DescribeProcess(childPid) is { Path: { } childPath } child)
             {
                 path = childPath;
-                appId = childAppId;
+                appId = child.AppId;
             }
         }
 
@@ -178,30 +170,6 @@ public sealed partial class UsageTracker : IDisposable
         var cls = new StringBuilder(64);
         GetClassName(hwnd, cls, cls.Capacity);
         return cls.ToString() is "Progman" or "WorkerW" or "Shell_TrayWnd" or "Shell_SecondaryTrayWnd";
-    }
-
-    /// <summary>The exe's full path and, for a packaged app, its AppUserModelId.</summary>
-    private static string? ProcessPath(uint pid, out string? appId)
-    {
-        appId = null;
-        var process = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
-        if (process == IntPtr.Zero) return null;
-        try
-        {
-            var buffer = new StringBuilder(1024);
-            var size = (uint)buffer.Capacity;
-            if (!QueryFullProcessImageName(process, 0, buffer, ref size)) return null;
-
-            var id = new StringBuilder(APPLICATION_USER_MODEL_ID_MAX_LENGTH);
-            var idLength = (uint)id.Capacity;
-            if (GetApplicationUserModelId(process, ref idLength, id) == 0)
-                appId = id.ToString();
-            return buffer.ToString();
-        }
-        finally
-        {
-            CloseHandle(process);
-        }
     }
 
     /// <summary>A packaged app's display name, else the exe's description ("Google Chrome"), else its file name.</summary>
@@ -240,9 +208,7 @@ public sealed partial class UsageTracker : IDisposable
         Save();
     }
 
-    private const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
     private const uint MONITOR_DEFAULTTONEAREST = 2;
-    private const int APPLICATION_USER_MODEL_ID_MAX_LENGTH = 130;
 
     [StructLayout(LayoutKind.Sequential)]
     private struct LASTINPUTINFO
@@ -251,36 +217,10 @@ public sealed partial class UsageTracker : IDisposable
         public uint dwTime;
     }
 
-    private delegate bool EnumWindowsProc(nint hwnd, nint lParam);
-
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool GetLastInputInfo(ref LASTINPUTINFO info);
 
-    [DllImport("user32.dll")]
-    private static extern uint GetWindowThreadProcessId(nint hwnd, out uint processId);
-
-    [DllImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool EnumChildWindows(nint parent, EnumWindowsProc callback, nint lParam);
-
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern int GetClassName(nint hwnd, StringBuilder name, int capacity);
-
-    [DllImport("user32.dll")]
-    private static extern nint MonitorFromWindow(nint hwnd, uint flags);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern nint OpenProcess(uint access, bool inherit, uint processId);
-
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, EntryPoint = "QueryFullProcessImageNameW")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool QueryFullProcessImageName(nint process, uint flags, StringBuilder name, ref uint size);
-
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-    private static extern int GetApplicationUserModelId(nint process, ref uint length, StringBuilder appId);
-
-    [DllImport("kernel32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool CloseHandle(nint handle);
 }
