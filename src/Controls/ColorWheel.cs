@@ -1,7 +1,7 @@
 using System.Windows;
-using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using WindowsNotch.Services;
 
 namespace WindowsNotch.Controls;
 
@@ -9,7 +9,7 @@ namespace WindowsNotch.Controls;
 /// A colour disc: the angle is the hue, the distance from the centre the saturation, always at full
 /// brightness, which is what a glow can show.
 /// </summary>
-public sealed class ColorWheel : FrameworkElement
+public sealed class ColorWheel : DragElement
 {
     private const int DiscPixels = 160;
     private static BitmapSource? s_disc;
@@ -34,7 +34,7 @@ public sealed class ColorWheel : FrameworkElement
         var box = new Rect((ActualWidth - size) / 2, (ActualHeight - size) / 2, size, size);
         dc.DrawImage(s_disc ??= DrawDisc(), box);
 
-        var (hue, saturation) = HueAndSaturation(Color);
+        var (hue, saturation, _) = GlowPalette.ToHsv(Color);
         var angle = hue * Math.PI / 180;
         var at = new Point(box.X + size / 2 * (1 + saturation * Math.Cos(angle)),
                            box.Y + size / 2 * (1 - saturation * Math.Sin(angle)));
@@ -42,26 +42,8 @@ public sealed class ColorWheel : FrameworkElement
         dc.DrawEllipse(new SolidColorBrush(Color), s_ring, at, 6, 6);
     }
 
-    protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
-    {
-        CaptureMouse();
-        PickAt(e.GetPosition(this));
-        e.Handled = true;
-    }
-
-    protected override void OnMouseMove(MouseEventArgs e)
-    {
-        if (IsMouseCaptured) PickAt(e.GetPosition(this));
-    }
-
-    protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
-    {
-        if (IsMouseCaptured) ReleaseMouseCapture();
-        e.Handled = true;
-    }
-
     /// <summary>A point past the rim picks the rim's colour in that direction.</summary>
-    private void PickAt(Point p)
+    protected override void DragTo(Point p)
     {
         var radius = Math.Min(ActualWidth, ActualHeight) / 2;
         if (radius <= 0) return;
@@ -69,16 +51,6 @@ public sealed class ColorWheel : FrameworkElement
         var dy = (p.Y - ActualHeight / 2) / radius;
         var hue = Math.Atan2(-dy, dx) * 180 / Math.PI;
         SetCurrentValue(ColorProperty, FromHue(hue < 0 ? hue + 360 : hue, Math.Min(1, Math.Sqrt(dx * dx + dy * dy))));
-    }
-
-    private static (double Hue, double Saturation) HueAndSaturation(Color c)
-    {
-        double r = c.R / 255d, g = c.G / 255d, b = c.B / 255d;
-        double max = Math.Max(r, Math.Max(g, b)), min = Math.Min(r, Math.Min(g, b)), span = max - min;
-        if (max <= 0 || span <= 0) return (0, 0);
-        double hue = max == r ? (g - b) / span : max == g ? 2 + (b - r) / span : 4 + (r - g) / span;
-        hue *= 60;
-        return (hue < 0 ? hue + 360 : hue, span / max);
     }
 
     private static Color FromHue(double hue, double saturation)

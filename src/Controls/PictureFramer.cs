@@ -10,7 +10,7 @@ namespace WindowsNotch.Controls;
 /// the picture and the wheel zooms; there is only something to drag once the part is smaller than
 /// the picture.
 /// </summary>
-public sealed class PictureFramer : FrameworkElement
+public sealed class PictureFramer : DragElement
 {
     private static readonly Brush s_veil = Frozen(Color.FromArgb(0x99, 0, 0, 0));
     private static readonly Pen s_frame = FrozenPen(Colors.White, 1.5);
@@ -126,26 +126,7 @@ public sealed class PictureFramer : FrameworkElement
         dc.DrawRectangle(null, s_frame, part);
     }
 
-    protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
-    {
-        // Held even while there is nothing to move, so the press ends with a lost capture like the
-        // other controls' do.
-        CaptureMouse();
-        MoveTo(e.GetPosition(this));
-        e.Handled = true;
-    }
-
-    protected override void OnMouseMove(MouseEventArgs e)
-    {
-        if (IsMouseCaptured) MoveTo(e.GetPosition(this));
-    }
-
-    protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
-    {
-        if (!IsMouseCaptured) return;
-        ReleaseMouseCapture();
-        e.Handled = true;
-    }
+    protected override void DragTo(Point point) => MoveTo(point);
 
     protected override void OnMouseWheel(MouseWheelEventArgs e)
     {

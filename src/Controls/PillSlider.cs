@@ -8,7 +8,7 @@ namespace WindowsNotch.Controls;
 /// A slider drawn as one pill: the filled part is the value, its rounded end the thumb. It works
 /// over 0..1; the view models turn that into their own units.
 /// </summary>
-public sealed class PillSlider : FrameworkElement
+public sealed class PillSlider : DragElement
 {
     private static readonly Brush s_track = Frozen(Color.FromArgb(0x33, 0xFF, 0xFF, 0xFF));
     private static readonly Brush s_fill = Frozen(Color.FromArgb(0xE6, 0xFF, 0xFF, 0xFF));
@@ -47,24 +47,6 @@ public sealed class PillSlider : FrameworkElement
         dc.DrawRoundedRectangle(s_fill, null, new Rect(0, 0, filled, h), r, r);
     }
 
-    protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
-    {
-        CaptureMouse();
-        SetFrom(e.GetPosition(this));
-        e.Handled = true;
-    }
-
-    protected override void OnMouseMove(MouseEventArgs e)
-    {
-        if (IsMouseCaptured) SetFrom(e.GetPosition(this));
-    }
-
-    protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
-    {
-        if (IsMouseCaptured) ReleaseMouseCapture();
-        e.Handled = true;
-    }
-
     protected override void OnMouseWheel(MouseWheelEventArgs e)
     {
         // In proportion to the delta, so a touchpad's small nudges add up to what a notch of 120 does.
@@ -73,7 +55,7 @@ public sealed class PillSlider : FrameworkElement
     }
 
     /// <summary>The thumb's centre follows the pointer, so the ends are reached half a pill in.</summary>
-    private void SetFrom(Point p)
+    protected override void DragTo(Point p)
     {
         double h = ActualHeight, span = ActualWidth - h;
         if (span <= 0) return;

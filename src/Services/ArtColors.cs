@@ -36,13 +36,10 @@ public static class ArtColors
         {
             // Transparent parts of an icon are not part of its colour.
             if (pixels[i + 3] < 128) continue;
-            double b = pixels[i] / 255.0, g = pixels[i + 1] / 255.0, r = pixels[i + 2] / 255.0;
-            double max = Math.Max(r, Math.Max(g, b)), min = Math.Min(r, Math.Min(g, b)), delta = max - min;
-            if (delta <= 0) continue;
+            var (hue, saturation, max) = GlowPalette.ToHsv(Color.FromRgb(pixels[i + 2], pixels[i + 1], pixels[i]));
+            if (saturation <= 0) continue;
 
-            double hue = max == r ? (g - b) / delta : max == g ? 2 + (b - r) / delta : 4 + (r - g) / delta;
-            hue = (hue * 60 + 360) % 360;
-            var saturation = delta / max;
+            double b = pixels[i] / 255.0, g = pixels[i + 1] / 255.0, r = pixels[i + 2] / 255.0;
             // Saturation counts twice, so a small vivid patch outweighs a large muted area.
             var score = saturation * saturation * max;
             var bin = (int)(hue / 360 * HueBins) % HueBins;

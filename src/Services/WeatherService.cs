@@ -220,8 +220,7 @@ public sealed partial class WeatherService : IDisposable
     private static HttpClient CreateClient()
     {
         var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
-        var version = typeof(WeatherService).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
-        http.DefaultRequestHeaders.UserAgent.ParseAdd($"Islet/{version} (Windows desktop island)");
+        http.DefaultRequestHeaders.UserAgent.ParseAdd($"Islet/{AppInfo.Version} (Windows desktop island)");
         return http;
     }
 
