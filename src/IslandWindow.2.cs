@@ -115,14 +115,14 @@ public partial class IslandWindow : Window
     private bool PopUpsWait => _intro is not null || _tucked;
 
     // The one held pop-up is always the latest — an older one held up
-    // behind it would only go stale. Volume and a running timer's
-    // popups are dropped rather than held.
+    // behind it would only go stale. Volume, brightness, an app's volume
+    // and a running timer's popups are dropped rather than held.
     private bool HoldHud(HudKind kind, Action show)
     {
         if (!PopUpsWait) return false;
-        // The other kinds overwrite any held HUD, so only the latest waits. Volume and timer still
-        // return true and are dropped.
-        if (kind is not (HudKind.Volume or HudKind.Timer or HudKind.TimerBreak))
+        // The other kinds overwrite any held HUD, so only the latest waits. Volume, brightness, app
+        // volume and timer still return true and are dropped.
+        if (kind is not (HudKind.Volume or HudKind.Brightness or HudKind.AppVolume or HudKind.Timer or HudKind.TimerBreak))
             _heldHud = show;
         return true;
     }

@@ -36,6 +36,8 @@ namespace WindowsNotch
             if (_wallpaper != null) await _wallpaper.RefreshAsync(true);            // the real monitor: real samples
             await _vm.Controls.InitializeAsync();                                   // radios etc. read once
             var c = _vm.Controls;
+            // The machine's own volume and brightness, put back at the end: the shots turn both.
+            var (volume, brightness) = (c.Volume, c.Brightness);
             // Keeps the user's look values so that later steps can put them back (Item1 wallpaper,
             // Item2 dim, Item3 glow theme, Item4 custom colour, Item5 lyrics).
             var look = (_settings.Wallpaper, _settings.BackgroundDim, _settings.GlowTheme, _settings.CustomGlowColor, _settings.ShowLyrics);
@@ -341,6 +343,7 @@ namespace WindowsNotch
             await File.WriteAllTextAsync(System.IO.Path.Combine(folder, "cutoff.txt"),
                 cutOff.Length > 0 ? cutOff.ToString() : "Nothing is cut off." + Environment.NewLine);
             UninstallWindow.SavePreview(System.IO.Path.Combine(folder, "uninstall.png"));
+            (c.Volume, c.Brightness) = (volume, brightness);
         }
     }
 }

@@ -71,8 +71,11 @@ public partial class IslandWindow
         : name.Contains("focus-page") || name.Contains("lockin-setup") || name.Contains("lockin-active") ? IslandTab.Focus
         : null;
 
-    /// <summary>The panel opened for a shot: on the page it is on (the one the shot's name opened), or on Home.</summary>
-    private void Expand(bool keepPage) => Expand(keepPage ? (IslandTab?)null : IslandTab.Home);
+    /// <summary>
+    /// The island as the shot's name set it: the page the name opened, or the dot, the clock or
+    /// the music card when it names none; without <paramref name="keepPage"/>, the panel on Home.
+    /// </summary>
+    private void Expand(bool keepPage) { if (!keepPage) Expand(IslandTab.Home); }
 
     /// <summary>The notification a shot shows: the one given, or without one the song playing, its artwork for a logo.</summary>
     private static IslandNotification PickNotification(IslandNotification? notification, MediaSnapshot song) =>

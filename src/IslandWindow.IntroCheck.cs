@@ -408,7 +408,7 @@ public partial class IslandWindow
             {
                 _settings.SleepWhenIdle = asleep;
                 var (into, rests) = asleep ? ("the dot", Mode.Dot) : ("the clock capsule (resting off)", Mode.Idle);
-                var during = await PreviewIntroAsync(() => Greet(), waitForIt: true);
+                var during = await PreviewIntroAsync(() => { }, waitForIt: true);
                 Expect("…which fades out as it closes: nothing blinks out as the intro begins",
                     during < 0.05, $"the island was at {during:0.00} just before the intro took it");
                 Expect("…and the intro plays", _intro is { Kind: IntroKind.Hello, Started: true } && _mode == Mode.Intro, $"{_mode}");
@@ -444,15 +444,15 @@ public partial class IslandWindow
             // A focus timer running: the timer's ring steps aside while the intro
             // plays, and takes the light back as it ends.
             _vm.Timer.ShowFrozen(TimeSpan.FromMinutes(25), TimeSpan.FromMinutes(15.5));
-            await PreviewIntroAsync(() => Greet(), waitForIt: true);
+            await PreviewIntroAsync(() => { }, waitForIt: true);
             await AdvanceIntroAsync(180);
             Expect("a preview while a focus timer runs: a point of light as always, and the timer's ring steps aside",
                 _intro is { Started: true } && CoreHost.Visibility == Visibility.Visible
-                && CoreHost.Opacity > 0.5 && ShapePath.Opacity < 0.2 && RingHidesGlow,
+                && CoreHost.Opacity > 0.5 && ShapePath.Opacity < 0.2 && !RingHidesGlow,
                 $"light {CoreHost.Visibility} at {CoreHost.Opacity:0.00}, body {ShapePath.Opacity:0.00}, ring {RingHost.Visibility} at {RingHost.Opacity:0.00}");
             await AdvanceIntroAsync(860);
             Expect("…the light runs round the capsule with no ring outside it",
-                IntroHost.Visibility == Visibility.Visible && RingHidesGlow, $"trace {IntroHost.Visibility}, ring {RingHost.Visibility} at {RingHost.Opacity:0.00}");
+                IntroHost.Visibility == Visibility.Visible && !RingHidesGlow, $"trace {IntroHost.Visibility}, ring {RingHost.Visibility} at {RingHost.Opacity:0.00}");
             // 860 + 2370 = 3230 ms, which lands mid-way through the ring's cross-fade back, so
             // both shares read between 0.3 and 0.7.
             await AdvanceIntroAsync(2370);
