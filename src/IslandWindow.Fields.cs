@@ -218,7 +218,7 @@ public partial class IslandWindow
     // --- sizes -------------------------------------------------------------------------------
 
     /// <summary>How far the pill floats below the top edge.</summary>
-    private const double FloatOffset = 10;
+    private const double FloatOffset = 12;
     private const double HeldLight = 0.8;
     private const double DockX = 36;
     private const double TallCanvasHeight = 460;
