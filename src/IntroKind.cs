@@ -4,4 +4,4 @@ namespace WindowsNotch;
 public enum IntroKind { FirstRun, AfterInstall, Again, Hello, Notification, Track, Welcome = AfterInstall }
 
 /// <summary>How an intro ended: cut short, or played to its end.</summary>
-public enum IntroEnd { Skipped, Finished, Complete = Finished }
+public enum IntroEnd { Skipped, Finished }

@@ -49,7 +49,7 @@ public partial class IslandWindow
 
         pose();
         // A line the pose gives the song is the one being sung.
-        if (_vm.NowPlaying is { Snapshot: { } song, Lyric: { Length: > 0 } line }) UseLyrics(song, line);
+        if (_vm.Snapshot is { } song && _vm.NowPlaying.Lyric is { Length: > 0 } line) UseLyrics(song, line);
         UpdateMode();
         ApplyRing();
         ApplyGlowOpacity();

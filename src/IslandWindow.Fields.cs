@@ -36,8 +36,6 @@ public partial class IslandWindow
         Visualizer,
         Settings,
         Notes,
-        /// <summary>Another name for the dot the island rests as.</summary>
-        Rest = Dot,
     }
 
     // --- what it shows ---------------------------------------------------------------------

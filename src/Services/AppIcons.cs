@@ -92,15 +92,8 @@ internal static class AppIcons
             return null;
 
         int width = info.bmWidth, height = info.bmHeight;
-        // A negative height asks for the rows top-down, the order BitmapSource wants.
-        var header = new Native.BITMAPINFOHEADER
-        {
-            biSize = Marshal.SizeOf<Native.BITMAPINFOHEADER>(),
-            biWidth = width,
-            biHeight = -height,
-            biPlanes = 1,
-            biBitCount = 32,
-        };
+        // Top-down rows, the order BitmapSource wants.
+        var header = Native.BITMAPINFOHEADER.TopDown32(width, height);
         var pixels = new byte[width * height * 4];
         IntPtr dc = Native.GetDC(IntPtr.Zero);
         try

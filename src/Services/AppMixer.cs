@@ -90,11 +90,14 @@ public sealed class AppMixer : ObservableObject, IDisposable
     /// app's own, or an exe name with or without ".exe" ("Spotify.exe", and the bare "Chrome" or
     /// "MSEdge" that browsers report). The system sounds belong to no player.
     /// </summary>
-    public static bool Matches(MixerApp app, string appId)
+    public static bool Matches(MixerApp app, string appId) => !app.IsSystem && Matches(app.AppId, app.ExeName, appId);
+
+    /// <summary>Whether a media id names the app with this packaged id and exe name, as above; the usage tracker asks it too.</summary>
+    public static bool Matches(string? ownAppId, string exeName, string? appId)
     {
-        if (app.IsSystem || string.IsNullOrWhiteSpace(appId)) return false;
-        if (app.AppId != null && app.AppId.Equals(appId, StringComparison.OrdinalIgnoreCase)) return true;
-        return app.ExeName.Length > 0 && Bare(app.ExeName).Equals(Bare(appId), StringComparison.OrdinalIgnoreCase);
+        if (string.IsNullOrWhiteSpace(appId)) return false;
+        if (ownAppId != null && ownAppId.Equals(appId, StringComparison.OrdinalIgnoreCase)) return true;
+        return exeName.Length > 0 && Bare(exeName).Equals(Bare(appId), StringComparison.OrdinalIgnoreCase);
     }
 
     private static string Bare(string exe) =>
@@ -203,19 +206,24 @@ public sealed class AppMixer : ObservableObject, IDisposable
         return (key, new Found(display, path == null ? "" : Path.GetFileName(path), appId, false, path, pid));
     }
 
-    /// <summary>The exe's own description ("Google Chrome" for chrome.exe), when it has one.</summary>
-    private static string? Describe(string? path)
+    /// <summary>
+    /// The exe's own description ("Google Chrome" for chrome.exe), else its product name, when it
+    /// has one; null too for an exe that can't be opened.
+    /// </summary>
+    internal static string? Describe(string? path)
     {
         if (path == null) return null;
         try
         {
-            var description = FileVersionInfo.GetVersionInfo(path).FileDescription;
-            return string.IsNullOrWhiteSpace(description) ? null : description.Trim();
+            var info = FileVersionInfo.GetVersionInfo(path);
+            if (!string.IsNullOrWhiteSpace(info.FileDescription)) return info.FileDescription.Trim();
+            if (!string.IsNullOrWhiteSpace(info.ProductName)) return info.ProductName.Trim();
         }
         catch (Exception)
         {
-            return null;
+            // An exe that can't be opened has none.
         }
+        return null;
     }
 
     public void Dispose()

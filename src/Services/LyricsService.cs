@@ -62,8 +62,6 @@ public static class LyricsService
     /// <summary>"Artist – Title", the usual form of a music video's title.</summary>
     private static readonly Regex s_artistTitle = new(@"^(.+?)\s+[-–—]\s+(.+)$");
 
-    private static readonly string[] s_browsers = { "chrome", "edge", "firefox", "opera", "brave", "vivaldi" };
-
     /// <summary>Found lyrics and misses are kept on disk. The self-test mode and the state check turn this off.</summary>
     public static bool DiskCache { get; set; } = true;
 
@@ -262,8 +260,7 @@ public static class LyricsService
         if (s_artistTitle.Match(t) is { Success: true } split)
         {
             var first = split.Groups[1].Value.Trim();
-            var isBrowser = s_browsers.Any(b => player.Contains(b, StringComparison.OrdinalIgnoreCase));
-            if (a.Length == 0 || isBrowser || first.Equals(a, StringComparison.OrdinalIgnoreCase))
+            if (a.Length == 0 || DistractionGuard.NamesBrowser(player) || first.Equals(a, StringComparison.OrdinalIgnoreCase))
             {
                 a = first;
                 t = split.Groups[2].Value.Trim();

@@ -106,15 +106,7 @@ public sealed class ScreenSampler : IDisposable
         nint screen = Native.GetDC(0);
         if (screen == 0) return null;
         nint memory = CreateCompatibleDC(screen);
-        // Top-down 32-bit pixels, so the bytes read straight as BGRA rows.
-        var header = new Native.BITMAPINFOHEADER
-        {
-            biSize = Marshal.SizeOf<Native.BITMAPINFOHEADER>(),
-            biWidth = width,
-            biHeight = -height,
-            biPlanes = 1,
-            biBitCount = 32,
-        };
+        var header = Native.BITMAPINFOHEADER.TopDown32(width, height);
         nint bitmap = CreateDIBSection(screen, ref header, DIB_RGB_COLORS, out nint bits, 0, 0);
         try
         {

@@ -88,7 +88,7 @@ public sealed partial class UsageTracker : IDisposable
 
         var window = Native.GetForegroundWindow();
         if (AppIn(window) is not { } app) return;
-        var playing = IsPlaying(app, _playingAppId()) || FillsScreen(window);
+        var playing = AppMixer.Matches(app.AppId, app.Exe, _playingAppId()) || FillsScreen(window);
         if (!ShouldCount(IdleSeconds(), playing)) return;
 
         Add(DateTime.Today, app, seconds);
@@ -96,12 +96,6 @@ public sealed partial class UsageTracker : IDisposable
         Changed?.Invoke(this, EventArgs.Empty);
         if (DateTime.UtcNow - _savedAt >= SaveEvery) Save();
     }
-
-    /// <summary>The media id comes as an AppUserModelId or as an exe name, with or without ".exe".</summary>
-    private static bool IsPlaying(UsedApp app, string? playingAppId)
-        => !string.IsNullOrEmpty(playingAppId)
-           && (string.Equals(app.AppId, playingAppId, StringComparison.OrdinalIgnoreCase)
-               || string.Equals(app.Exe, Path.GetFileNameWithoutExtension(playingAppId), StringComparison.OrdinalIgnoreCase));
 
     private void Save()
     {
@@ -188,18 +182,8 @@ public sealed partial class UsageTracker : IDisposable
             }
         }
 
-        try
-        {
-            var info = FileVersionInfo.GetVersionInfo(path);
-            if (!string.IsNullOrWhiteSpace(info.FileDescription)) return info.FileDescription.Trim();
-            if (!string.IsNullOrWhiteSpace(info.ProductName)) return info.ProductName.Trim();
-        }
-        catch (Exception)
-        {
-            // An exe that can't be opened is named by its file name.
-        }
-
-        return Path.GetFileNameWithoutExtension(path);
+        // An exe that can't be opened is named by its file name.
+        return AppMixer.Describe(path) ?? Path.GetFileNameWithoutExtension(path);
     }
 
     public void Dispose()

@@ -15,9 +15,6 @@ public sealed partial class WeatherService : IDisposable
 {
     private static readonly TimeSpan RefreshEvery = TimeSpan.FromMinutes(30);
 
-    /// <summary>A city typed letter by letter is looked up once the typing stops.</summary>
-    private static readonly TimeSpan TypingPause = TimeSpan.FromSeconds(1);
-
     /// <summary>MET Norway turns away requests that don't say which app is asking.</summary>
     private static readonly HttpClient s_http = CreateClient();
 
@@ -60,7 +57,7 @@ public sealed partial class WeatherService : IDisposable
             Problem = null;
             if (!_enabled) return;
             Changed?.Invoke(this, EventArgs.Empty);
-            Refresh(afterTyping: true);
+            Refresh();
         }
     }
 
@@ -85,15 +82,9 @@ public sealed partial class WeatherService : IDisposable
         }
     }
 
-    private async void Refresh(bool afterTyping = false)
+    private async void Refresh()
     {
         var asked = ++_asked;
-        if (afterTyping)
-        {
-            await Task.Delay(TypingPause);
-            if (asked != _asked) return;
-        }
-
         var city = _city;
         WeatherNow? now = null;
         string? place = null;

@@ -382,7 +382,6 @@ public sealed class IslandViewModel : ObservableObject
     public void ApplyMedia(MediaSnapshot? s)
     {
         _snapshot = s;
-        NowPlaying = new(s, string.Empty);
         HasMedia = s != null;
         IsPlaying = s?.IsPlaying ?? false;
         Title = s?.Title ?? "Nothing playing";
@@ -419,12 +418,12 @@ public sealed class IslandViewModel : ObservableObject
     public void ApplyMedia(MediaSnapshot? s, string? lyric)
     {
         ApplyMedia(s);
-        NowPlaying = new(s, lyric ?? string.Empty);
+        NowPlaying = new(lyric ?? string.Empty);
     }
 
-    private NowPlayingState _nowPlaying = new(null, string.Empty);
+    private NowPlayingState _nowPlaying = new(string.Empty);
 
-    /// <summary>What is playing and the line of it being sung, as the snapshot pictures pose it.</summary>
+    /// <summary>The line of the song being sung, as the snapshot pictures pose it.</summary>
     public NowPlayingState NowPlaying { get => _nowPlaying; set => Set(ref _nowPlaying, value); }
 
     public void TickProgress()
@@ -654,5 +653,5 @@ public sealed class IslandViewModel : ObservableObject
     }
 }
 
-/// <summary>A track as the island shows it: its snapshot, and the line of it being sung (empty when none).</summary>
-public sealed record NowPlayingState(MediaSnapshot? Snapshot, string Lyric);
+/// <summary>The line of the song being sung, as the island shows it (empty when none).</summary>
+public sealed record NowPlayingState(string Lyric);
