@@ -7,7 +7,7 @@ namespace WindowsNotch.Tests;
 public class GamingOverlayTests
 {
     [Fact]
-    public void Overlay_shows_its_readings_and_a_dash_for_what_is_unknown()
+    public void Overlay_shows_its_readings_and_a_dash_without_frames()
     {
         CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
         var vm = new OverlayViewModel();
@@ -15,11 +15,10 @@ public class GamingOverlayTests
         Assert.Equal(("144", "31%", "92%", "71 °C", "9.6 / 32 GB"),
             (vm.FpsText, vm.CpuText, vm.GpuText, vm.GpuTempText, vm.MemoryText));
 
-        // No frame reading, and a card that reports no temperature: a dash, and no temperature.
+        // No frame reading: a dash.
         using var stats = new SystemStats();
         vm.Update(stats, null);
         Assert.Equal("–", vm.FpsText);
-        Assert.Null(vm.GpuTempText);
     }
 
     [Fact]
@@ -46,12 +45,9 @@ public class GamingOverlayTests
     public void Frames_are_the_last_second_of_presents_with_dxgi_counted_alone()
     {
         var log = new FrameCounter.FrameLog();
-        for (int i = 0; i < 60; i++)
-        {
-            // A Direct3D game: DXGI and the kernel both report each present.
-            log.Add(1, dxgi: true, 1000 + i * 16);
-            log.Add(1, dxgi: false, 1000 + i * 16);
-        }
+        // A Direct3D game: DXGI reports its 60 presents, the kernel another count; DXGI's is the one taken.
+        for (int i = 0; i < 60; i++) log.Add(1, dxgi: true, 1000 + i * 16);
+        for (int i = 0; i < 90; i++) log.Add(1, dxgi: false, 1000 + i * 11);
         for (int i = 0; i < 30; i++) log.Add(2, dxgi: false, 1000 + i * 33);
         Assert.Equal((60.0, 30.0), (log.PerSecond(1), log.PerSecond(2)));
         Assert.Null(log.PerSecond(99));

@@ -36,10 +36,12 @@ public class LyricsServiceTests
 
     [Theory]
     [InlineData("Bohemian Rhapsody - Remastered 2011", "Queen", "Spotify", "Bohemian Rhapsody", "Queen")]
-    [InlineData("Queen – Bohemian Rhapsody (Official Video Remastered)", "Queen Official", "Chrome", "Bohemian Rhapsody", "Queen")]
+    // A video's uploader isn't the artist: in a browser the title's first part is taken for it, elsewhere the title stays whole.
+    [InlineData("Queen – Bohemian Rhapsody (Official Video Remastered)", "Classic Rock Vault", "Edge", "Bohemian Rhapsody", "Queen")]
+    [InlineData("Queen – Bohemian Rhapsody", "Classic Rock Vault", "Spotify", "Queen – Bohemian Rhapsody", "Classic Rock Vault")]
     [InlineData("Blinding Lights (Official Audio)", "The Weeknd - Topic", "Edge", "Blinding Lights", "The Weeknd")]
     [InlineData("Levitating (feat. DaBaby)", "Dua Lipa", "Spotify", "Levitating", "Dua Lipa")]
-    public void Normalise_cleans_SelfTests_titles(string title, string artist, string player, string wantTitle, string wantArtist)
+    public void Normalise_cleans_titles_for_LRCLIB(string title, string artist, string player, string wantTitle, string wantArtist)
     {
         Assert.Equal((wantTitle, wantArtist), LyricsService.Normalise(title, artist, player));
     }

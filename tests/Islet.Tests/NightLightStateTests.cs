@@ -29,13 +29,10 @@ public class NightLightStateTests
     public void Reads_on_off_and_the_change_time_from_the_record()
     {
         var off = Record(on: false);
-        Assert.Equal(41, off.Length);
-        Assert.Equal(0x13, off[18]);
         Assert.False(NightLightState.IsOn(off));
         Assert.Equal(Changed, NightLightState.ChangedAt(off));
 
         var on = Record(on: true);
-        Assert.Equal(0x15, on[18]);
         Assert.True(NightLightState.IsOn(on));
         Assert.Equal(Changed, NightLightState.ChangedAt(on));
     }

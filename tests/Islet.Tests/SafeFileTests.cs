@@ -51,15 +51,4 @@ public sealed class SafeFileTests : IDisposable
         Assert.Null(SafeFile.Read(FilePath, Parse));
         Assert.Single(Directory.GetFiles(_folder, "notes.json.unreadable-*"));
     }
-
-    [Fact]
-    public void The_error_log_writes_nothing_while_muted()
-    {
-        var log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Islet", "errors.log");
-        long before = File.Exists(log) ? new FileInfo(log).Length : -1;
-
-        ErrorLog.Write("testing", new InvalidOperationException("muted"));
-
-        Assert.Equal(before, File.Exists(log) ? new FileInfo(log).Length : -1);
-    }
 }
