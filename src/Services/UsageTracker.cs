@@ -182,7 +182,7 @@ public sealed partial class UsageTracker : IDisposable
             }
         }
 
-        // An exe that can't be opened is named by its file name.
+        // An exe with neither, or one that can't be opened, is named by its file name.
         return AppMixer.Describe(path) ?? Path.GetFileNameWithoutExtension(path);
     }
 
