@@ -315,7 +315,7 @@ public partial class IslandWindow : Window
             // Work that wants you back — the popup, measured down.
             case Mode.Notification:
                 double nwidth = Math.Clamp(Math.Ceiling(NotificationLayer.MeasureContentWidth()),
-                    IntroCalmFadeIn, IntroTraceFrom);
+                    280, 520);
                 double nheight = 92;
                 r = pill ? 30 : 26;
                 h = nheight;

@@ -171,7 +171,7 @@ namespace WindowsNotch
                 await Draw(st + "-12-wallpaper-home", () => WallpaperMode(false, demo.Art));       // manual: the set chosen in the tab (aurora), illuminated
                 _settings.EditLook("aurora").Drift = true;                                         // the picture look's drift: one roaming light (night-25)
                 ApplyBackdrop();
-                await Draw(st + "-12h-picture-drift-music-card", () => WallpaperMode(false, demo.Art), true);
+                await Draw(st + "-12h-picture-drift-music-card", () => WallpaperMode(true, demo.Art), true);
                 // Clears every per-picture look, which includes the drift set just above.
                 _settings.PictureLooks.Clear();    // back to plain, for the live-wallpaper check below
                 ApplyBackdrop();
@@ -240,9 +240,8 @@ namespace WindowsNotch
                 foreach (var (name, line) in new[] { ("16-lyrics", "Neon lights are calling out my name"), ("16b-lyrics-short", "Oh-oh") })
                     await Draw(st + "-" + name, () => { ResetLyrics(); _vm.NowPlaying = _vm.NowPlaying with { Lyric = line }; }, dark: true);
                 await Draw(st + "-16c-lyrics-finding", () => ResetLyrics(true), true);   // the pill's eye while the first call is being made: a looping bar (night-21)
-                // Lyrics are turned off here, even though the next shot is named for lyrics being
-                // on.
-                ResetLyrics(); _settings.ShowLyrics = false;
+                // Lyrics stay on for the shot named for them.
+                ResetLyrics(); _settings.ShowLyrics = true;
                 await Draw(st + "-16d-music-card-lyrics-on", () => AlbumMode(string.Empty, true), dark: true);  // the panel brightens with the lyric; the eye underneath is gone (night-18)
                 // Restores the user's lyric setting. NotifyLyrics then lets the view pick up the
                 // change.

@@ -143,6 +143,7 @@ public sealed class AudioService : IDisposable
             Marshal.ReleaseComObject(_device);
             _device = null;
         }
+        _deviceId = string.Empty;
     }
 
     // ------------------------------------------------------------------

@@ -532,13 +532,14 @@ public static class IslandWallpapers
         if (picture is null) return null;
 
         Directory.CreateDirectory(SettingsStore.Folder);
-        // RemoveCustom also clears s_custom. It is set again below only if the copy can be found.
-        RemoveCustom();
-
         // The file keeps the source's extension, which is why RemoveCustom matches every
         // island-wallpaper.* file.
         string target = Path.Combine(SettingsStore.Folder, $"island-wallpaper{Path.GetExtension(sourcePath).ToLowerInvariant()}");
-        File.Copy(sourcePath, target, overwrite: true);
+        // The stored picture chosen again stays where it is.
+        bool stored = string.Equals(Path.GetFullPath(sourcePath), Path.GetFullPath(target), StringComparison.OrdinalIgnoreCase);
+        // RemoveCustom also clears s_custom. It is set again below only if the copy can be found.
+        if (!stored) RemoveCustom();
+        if (!stored) File.Copy(sourcePath, target, overwrite: true);
         (DateTime, long)? version = VersionOf(target);
         s_custom = version is null ? null : (target, version.Value, picture);
         return target;

@@ -582,9 +582,9 @@ public sealed class IslandViewModel : ObservableObject
 
     public void HoldOpen(bool hold)
     {
-        // The start time is taken only on the 0 to 1 transition, so nested holds do not extend the
-        // two-minute limit.
-        if (hold && _holdCount == 0) _holdSince = DateTime.UtcNow;
+        // The start time is taken only when no hold counts, so nested holds do not extend the
+        // two-minute limit, and one left over past it does not cut a new one short.
+        if (hold && !IsHeldOpen) _holdSince = DateTime.UtcNow;
         // The count never goes below zero, so an extra release does not cancel a later hold.
         _holdCount = Math.Max(0, _holdCount + (hold ? 1 : -1));
     }

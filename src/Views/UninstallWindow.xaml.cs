@@ -128,6 +128,7 @@ public partial class UninstallWindow : Window
         var window = new UninstallWindow(asInstalled: true);
         if (window.Content is not FrameworkElement content)
         {
+            window.Close();
             return;
         }
         // Uses the window's set Width and Height; the window is never shown, so layout is run by
@@ -140,11 +141,11 @@ public partial class UninstallWindow : Window
         // Rendered at 96 DPI, so pixels equal device-independent units.
         var bitmap = new RenderTargetBitmap((int)size.Width, (int)size.Height, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
         bitmap.Render(content);
+        // Closed once it is drawn, so a file that can't be written leaves no window behind.
+        window.Close();
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(bitmap));
         using var stream = File.Create(path);
         encoder.Save(stream);
-        // Closed only after the PNG is written; an early return leaves it open.
-        window.Close();
     }
 }
