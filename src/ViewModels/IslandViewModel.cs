@@ -583,8 +583,8 @@ public sealed class IslandViewModel : ObservableObject
     public void HoldOpen(bool hold)
     {
         // The start time is taken only when no hold counts, so nested holds do not extend the
-        // two-minute limit, and one left over past it does not cut a new one short.
-        if (hold && !IsHeldOpen) _holdSince = DateTime.UtcNow;
+        // two-minute limit; a hold left over past it is dropped, so a new one starts afresh.
+        if (hold && !IsHeldOpen) (_holdSince, _holdCount) = (DateTime.UtcNow, 0);
         // The count never goes below zero, so an extra release does not cancel a later hold.
         _holdCount = Math.Max(0, _holdCount + (hold ? 1 : -1));
     }
