@@ -537,9 +537,12 @@ public static class IslandWallpapers
         string target = Path.Combine(SettingsStore.Folder, $"island-wallpaper{Path.GetExtension(sourcePath).ToLowerInvariant()}");
         // The stored picture chosen again stays where it is.
         bool stored = string.Equals(Path.GetFullPath(sourcePath), Path.GetFullPath(target), StringComparison.OrdinalIgnoreCase);
-        // RemoveCustom also clears s_custom. It is set again below only if the copy can be found.
-        if (!stored) RemoveCustom();
-        if (!stored) File.Copy(sourcePath, target, overwrite: true);
+        if (!stored)
+        {
+            // RemoveCustom also clears s_custom. It is set again below only if the copy can be found.
+            RemoveCustom();
+            File.Copy(sourcePath, target, overwrite: true);
+        }
         (DateTime, long)? version = VersionOf(target);
         s_custom = version is null ? null : (target, version.Value, picture);
         return target;
