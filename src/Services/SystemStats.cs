@@ -1,6 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using System.Text.RegularExpressions.Generated;
+using System.Text.RegularExpressions;
 
 namespace WindowsNotch.Services;
 
@@ -8,7 +8,7 @@ namespace WindowsNotch.Services;
 /// CPU, graphics and memory readings for the gaming overlay. CPU and GPU use are rates, so each
 /// reading compares two samples: the first sample after creating this reads 0.
 /// </summary>
-public sealed class SystemStats : IDisposable
+public sealed partial class SystemStats : IDisposable
 {
     private const string GpuCategory = "GPU Engine";
     private const string GpuCounter = "Utilization Percentage";
@@ -60,7 +60,7 @@ public sealed class SystemStats : IDisposable
             now[data.InstanceName] = data.Sample;
             if (_lastGpu.TryGetValue(data.InstanceName, out var before))
                 uses.Add((data.InstanceName, CounterSample.Calculate(before, data.Sample)));
-            if (PidLuidRegex.Instance.Match(data.InstanceName) is { Success: true } match)
+            if (PidLuidRegex().Match(data.InstanceName) is { Success: true } match)
                 _adapters.Add(match.Groups[2].Value);
         }
         _lastGpu = now;
@@ -82,7 +82,7 @@ public sealed class SystemStats : IDisposable
         var byProcess = new Dictionary<uint, double>();
         foreach (var (instance, percent) in uses)
         {
-            var match = PidLuidRegex.Instance.Match(instance);
+            var match = PidLuidRegex().Match(instance);
             if (!match.Success) continue;
             var pid = uint.Parse(match.Groups[1].Value);
             // The engine is the adapter's LUID with what follows it: "_phys_0_eng_0_engtype_3D".
@@ -139,6 +139,9 @@ public sealed class SystemStats : IDisposable
     }
 
     public void Dispose() => _cpu?.Dispose();
+
+    [GeneratedRegex(@"pid_(\d+)_luid_(0x[0-9a-fA-F]+_0x[0-9a-fA-F]+)", RegexOptions.CultureInvariant)]
+    private static partial Regex PidLuidRegex();
 
     [StructLayout(LayoutKind.Sequential)]
     private struct MEMORYSTATUSEX
