@@ -305,7 +305,7 @@ public static class SettingsStore
         }
 
         // Saving here means the upgrades above run only once per file.
-        if (settings.Version < 3) { settings.Version = CurrentVersion; Save(settings); }
+        if (settings.Version < CurrentVersion) { settings.Version = CurrentVersion; Save(settings); }
 
         // A wallpaper under the old folder is moved with MoveOldData, so its path is rebased onto
         // the same relative spot in the new folder.
