@@ -147,7 +147,7 @@ internal static class SelfTest {
 
     report.AppendLine().AppendLine("== lock-in guard ==");
     var watch = new[] { "chess.com", "spotify" };
-    foreach (var (app, art) in new[] {
+    foreach (var (title, app) in new[] {
       // Guarded sites, every shape they can show up in.
       ("YouTube Music - Google Chrome", "chrome"),
       ("Lofi beats to study to - YouTube - Google Chrome", "chrome"),
@@ -166,7 +166,7 @@ internal static class SelfTest {
       // The second group covers titles that mention a guarded word but belong to editors, mail or
       // chat, plus a browser this list may not know, to show where Match reports a site and where
       // it returns "fine".
-      report.AppendLine($"\"{app}\" ({art}) → {DistractionGuard.Match(app, art, DistractionGuard.DefaultOn, watch) ?? "fine"}");
+      report.AppendLine($"\"{title}\" ({app}) → {DistractionGuard.Match(title, app, DistractionGuard.DefaultOn, watch) ?? "fine"}");
     }
 
     var timer = new FocusTimer();
@@ -258,27 +258,27 @@ internal static class SelfTest {
     report.AppendLine($"black and white: middle pixel ({red}, {green}, {blue}), grey: {(Math.Max(Math.Abs(red - green), Math.Max(Math.Abs(green - blue), Math.Abs(red - blue))) <= 2 ? "yes" : "no")}");
     // The picture is prepared on this thread, and only Soften runs on the worker. The worker has
     // no Dispatcher, so a hidden dependency on one would throw there.
-    var settle = IslandWallpapers.ForSoftening(photo);
+    var prepared = IslandWallpapers.ForSoftening(photo);
     // On a thread of its own, where no Dispatcher exists.
-    bool? offScreenThread = null;
+    bool? offScreenHadDispatcher = null;
     var offScreenError = "";
     long offScreenMs = 0;
     var worker = new Thread(() => {
       var inner = Stopwatch.StartNew();
       try {
-        IslandWallpapers.Soften(settle, 0.5, 0.5);
+        IslandWallpapers.Soften(prepared, 0.5, 0.5);
       } catch (Exception e) {
         offScreenError = $" ({e.GetType().Name}: {e.Message})";
       }
 
       offScreenMs = inner.ElapsedMilliseconds;
-      offScreenThread = Dispatcher.FromThread(Thread.CurrentThread) != null;
+      offScreenHadDispatcher = Dispatcher.FromThread(Thread.CurrentThread) != null;
     }) { IsBackground = true };
     worker.Start();
     // Join makes the fields written by the worker readable here. The check passes only if no
     // Dispatcher was created on that thread and nothing was thrown.
     worker.Join();
-    report.AppendLine($"blurred on a thread of its own in {offScreenMs} ms, which needed no Dispatcher: {(offScreenThread == false && offScreenError.Length == 0 ? "yes" : "no")}{offScreenError}");
+    report.AppendLine($"blurred on a thread of its own in {offScreenMs} ms, which needed no Dispatcher: {(offScreenHadDispatcher == false && offScreenError.Length == 0 ? "yes" : "no")}{offScreenError}");
   }
 
   private static string Box(Rect r) => $"({Num(r.X)}, {Num(r.Y)}, {Num(r.Width)}, {Num(r.Height)})";
@@ -394,7 +394,7 @@ private static void AppUsage(StringBuilder report) {
 ///     displays, what letting go after a fast pull is worth, and what pushing past a limit gives back.
 /// </summary>
 private static void MovingAside(StringBuilder report) {
-    string N(double cx) => cx.ToString("0.#", CultureInfo.InvariantCulture);
+    string N(double value) => value.ToString("0.#", CultureInfo.InvariantCulture);
 
     report.AppendLine().AppendLine("== moving the island aside (made-up displays) ==");
     foreach (var (label, work, full, topLeft, scale, panelHeight, (eyelid, brow, tray), expect) in new[] {
