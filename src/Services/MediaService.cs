@@ -141,7 +141,7 @@ public sealed class MediaService : IDisposable
                     image.StreamSource = buffer;
                     image.EndInit();
                     image.Freeze();
-                    return ((BitmapSource)image, ArtColors.Vibrant(image));
+                    return (image, ArtColors.Vibrant(image));
                 });
             }
         }

@@ -62,7 +62,7 @@ public sealed class ShelfItem : Infrastructure.ObservableObject
                 bmp.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
                 bmp.EndInit();
                 bmp.Freeze();
-                return (ImageSource)bmp;
+                return bmp;
             }
             catch { return null; }
         });
