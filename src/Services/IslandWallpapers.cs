@@ -424,8 +424,8 @@ public static class IslandWallpapers
     {
         // With a palette of one colour, that colour is used, since the index is held to the last
         // element.
-        Color first = glow[Math.Min(1, glow.Length - 1)];
-        return Color.FromRgb((byte)(5 + first.R * 0.05), (byte)(5 + first.G * 0.04), (byte)(8 + first.B * 0.07));
+        Color second = glow[Math.Min(1, glow.Length - 1)];
+        return Color.FromRgb((byte)(5 + second.R * 0.05), (byte)(5 + second.G * 0.04), (byte)(8 + second.B * 0.07));
     }
 
     public static RadialGradientBrush BlobBrush(Color color, double softness = 0.5, double brightness = 0.5)
