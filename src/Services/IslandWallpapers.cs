@@ -330,7 +330,7 @@ public static class IslandWallpapers
 
     public sealed record LivePalette(string Id, string Name, Color[] Colors);
 
-    public sealed record LiveBlob(int Hue, double X, double Y, double Radius, double SwayX, double SwayY, double PeriodX, double PeriodY, double Phase);
+    public sealed record LiveBlob(int ColorIndex, double X, double Y, double Radius, double SwayX, double SwayY, double PeriodX, double PeriodY, double Phase);
 
     /// <summary>
     /// The colours the live wallpaper moves between: three colours of each preset.
@@ -417,7 +417,7 @@ public static class IslandWallpapers
     }
 
     /// <summary>The colour a glow is drawn in: one of the palette's colours, taken round.</summary>
-    public static Color LiveColor(LiveBlob b, Color[] glow) => glow[b.Hue % glow.Length];
+    public static Color LiveColor(LiveBlob b, Color[] glow) => glow[b.ColorIndex % glow.Length];
 
     /// <summary>The deep, dark ground the glows lie on: a hint of the second colour, so the backdrop is not plain black.</summary>
     public static Color LiveBase(Color[] glow)
