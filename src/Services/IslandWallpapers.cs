@@ -259,9 +259,9 @@ public static class IslandWallpapers
             {
                 int x0 = 2 * x, x1 = Math.Min(2 * x + 1, w - 1);
                 int y0 = 2 * y, y1 = Math.Min(2 * y + 1, h - 1);
-                int i = ((y0 * w + x0) * 4), j = ((y0 * w + x1) * 4);
-                int k = ((y1 * w + x0) * 4), l = ((y1 * w + x1) * 4);
-                int n = ((y * w2 + x) * 4);
+                int i = (y0 * w + x0) * 4, j = (y0 * w + x1) * 4;
+                int k = (y1 * w + x0) * 4, l = (y1 * w + x1) * 4;
+                int n = (y * w2 + x) * 4;
                 for (int c = 0; c < 4; c++)
                     small[n + c] = (byte)((px[i + c] + px[j + c] + px[k + c] + px[l + c] + 2) >> 2);
             }
