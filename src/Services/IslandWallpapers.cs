@@ -259,9 +259,9 @@ public static class IslandWallpapers
             {
                 int x0 = 2 * x, x1 = Math.Min(2 * x + 1, w - 1);
                 int y0 = 2 * y, y1 = Math.Min(2 * y + 1, h - 1);
-                int i = ((y0 * w + x0) * 4), j = ((y0 * w + x1) * 4);
-                int k = ((y1 * w + x0) * 4), l = ((y1 * w + x1) * 4);
-                int n = ((y * w2 + x) * 4);
+                int i = (y0 * w + x0) * 4, j = (y0 * w + x1) * 4;
+                int k = (y1 * w + x0) * 4, l = (y1 * w + x1) * 4;
+                int n = (y * w2 + x) * 4;
                 for (int c = 0; c < 4; c++)
                     small[n + c] = (byte)((px[i + c] + px[j + c] + px[k + c] + px[l + c] + 2) >> 2);
             }
@@ -330,7 +330,7 @@ public static class IslandWallpapers
 
     public sealed record LivePalette(string Id, string Name, Color[] Colors);
 
-    public sealed record LiveBlob(int Hue, double X, double Y, double Radius, double SwayX, double SwayY, double PeriodX, double PeriodY, double Phase);
+    public sealed record LiveBlob(int ColorIndex, double X, double Y, double Radius, double SwayX, double SwayY, double PeriodX, double PeriodY, double Phase);
 
     /// <summary>
     /// The colours the live wallpaper moves between: three colours of each preset.
@@ -417,15 +417,15 @@ public static class IslandWallpapers
     }
 
     /// <summary>The colour a glow is drawn in: one of the palette's colours, taken round.</summary>
-    public static Color LiveColor(LiveBlob b, Color[] glow) => glow[b.Hue % glow.Length];
+    public static Color LiveColor(LiveBlob b, Color[] glow) => glow[b.ColorIndex % glow.Length];
 
     /// <summary>The deep, dark ground the glows lie on: a hint of the second colour, so the backdrop is not plain black.</summary>
     public static Color LiveBase(Color[] glow)
     {
         // With a palette of one colour, that colour is used, since the index is held to the last
         // element.
-        Color first = glow[Math.Min(1, glow.Length - 1)];
-        return Color.FromRgb((byte)(5 + first.R * 0.05), (byte)(5 + first.G * 0.04), (byte)(8 + first.B * 0.07));
+        Color second = glow[Math.Min(1, glow.Length - 1)];
+        return Color.FromRgb((byte)(5 + second.R * 0.05), (byte)(5 + second.G * 0.04), (byte)(8 + second.B * 0.07));
     }
 
     public static RadialGradientBrush BlobBrush(Color color, double softness = 0.5, double brightness = 0.5)
