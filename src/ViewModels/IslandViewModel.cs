@@ -263,7 +263,7 @@ public sealed class IslandViewModel : ObservableObject
         if (existing != null) Notifications.Remove(existing);
     }
 
-    public void SeedNotifications(System.Collections.Generic.IEnumerable<IslandNotification> existing)
+    public void SeedNotifications(IEnumerable<IslandNotification> existing)
     {
         foreach (var n in existing.Take(40)) Notifications.Add(n);
     }

@@ -34,7 +34,7 @@ public sealed partial class NotesViewModel : ObservableObject
     private bool _dirty;
     private int _saveFailures;
 
-    public System.Collections.ObjectModel.ObservableCollection<Note> Notes { get; } = new();
+    public ObservableCollection<Note> Notes { get; } = new();
 
     public event EventHandler? EditorFocusRequested;
 

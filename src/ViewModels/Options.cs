@@ -36,9 +36,9 @@ public sealed class WallpaperOption : ObservableObject
     public const string AddId = "add";
 
     private bool _isSelected;
-    private System.Windows.Media.ImageSource? _thumb;
+    private ImageSource? _thumb;
 
-    public WallpaperOption(string id, string name, System.Windows.Media.ImageSource? thumb)
+    public WallpaperOption(string id, string name, ImageSource? thumb)
     {
         Id = id;
         Name = name;
@@ -53,7 +53,7 @@ public sealed class WallpaperOption : ObservableObject
     /// </summary>
     public bool HasThumb => Thumb is not null;
 
-    public System.Windows.Media.ImageSource? Thumb
+    public ImageSource? Thumb
     {
         get => _thumb;
         set
