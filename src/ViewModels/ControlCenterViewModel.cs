@@ -277,11 +277,8 @@ public sealed class ControlCenterViewModel : ObservableObject, IDisposable
                 var devices = await DeviceInformation.FindAllAsync(selector);
                 // Empty or whitespace names are dropped and duplicates merged before counting, so
                 // two entries with the same name count as one device.
-                var names = System.Linq.Enumerable.ToList(
-                    System.Linq.Enumerable.Distinct(
-                        System.Linq.Enumerable.Where(
-                            System.Linq.Enumerable.Select(devices, d => d.Name),
-                            n => !string.IsNullOrWhiteSpace(n))));
+                var names = devices.Select(d => d.Name)
+                    .Where(n => !string.IsNullOrWhiteSpace(n)).Distinct().ToList();
                 // Connected devices with no usable name leave the count at zero, so the tile falls
                 // back to plain "On".
                 BluetoothDetail = names.Count switch
