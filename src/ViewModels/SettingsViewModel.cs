@@ -291,13 +291,12 @@ public sealed class SettingsViewModel : ObservableObject
         get
         {
             var value = Math.Clamp(_s.ComeBackSeconds, 3, 60);
-            var at = _comeBackAt;
             // Worked example: the slider maps position p to 3 + 57·p² seconds, rounded, so p = 0.5
             // gives 17.25, stored as 17 s. The kept position is returned only while it still
             // rounds to the stored seconds. Otherwise the position comes from the square root, so
             // 17 s reads back as sqrt(14/57) ≈ 0.496. This stops the thumb jumping away from where
             // the user let go.
-            return at is { } keep && ComeBackSecondsAt(keep) == value ? keep : Math.Sqrt((value - 3) / 57);
+            return _comeBackAt is { } keep && ComeBackSecondsAt(keep) == value ? keep : Math.Sqrt((value - 3) / 57);
         }
         set
         {
