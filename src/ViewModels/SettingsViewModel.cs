@@ -27,7 +27,7 @@ public sealed class SettingsViewModel : ObservableObject
     private string _section = "Glow";
     private ICommand? _previewIntro, _setCorner, _allowFps, _resetGlow, _showSection, _matchGlow;
     private ICommand? _setLiveMotion, _resetLive, _centrePicture, _resetPicture, _selectLiveChip, _useLivePalette;
-    private bool _fpsAsked;
+    private bool _fpsGranted;
     private BitmapSource? _yoursListed;   // the picture behind "Your picture", when there is one
 
     public SettingsViewModel(AppSettings settings, IslandViewModel island)
@@ -199,11 +199,11 @@ public sealed class SettingsViewModel : ObservableObject
     /// says that it was just granted and is not yet in effect.</summary>
     public string FpsStatusText => FrameCounter.HasPermission()
         ? "Frames per second: ready."
-        : _fpsAsked
+        : _fpsGranted
             ? "Allowed. Sign out of Windows and back in, and frames per second will show."
             : "Frames per second needs a one-time Windows permission (the same one Xbox Game Bar asks for).";
 
-    public bool CanAllowFps => !_fpsAsked && !FrameCounter.HasPermission();
+    public bool CanAllowFps => !_fpsGranted && !FrameCounter.HasPermission();
 
     public ICommand AllowFpsCommand => _allowFps ??= new RelayCommand(async () =>
     {
@@ -211,7 +211,7 @@ public sealed class SettingsViewModel : ObservableObject
         _island.HoldOpen(true);
         // The flag records whether the request was granted. Granted permission only takes effect
         // after signing in again, which is why the status text distinguishes the two.
-        try { _fpsAsked = await FrameCounter.AskPermissionAsync(); }
+        try { _fpsGranted = await FrameCounter.AskPermissionAsync(); }
         finally { _island.HoldOpen(false); }
         OnPropertyChanged(nameof(FpsStatusText));
         OnPropertyChanged(nameof(CanAllowFps));
