@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using WindowsNotch.Services;
-using Vu = WindowsNotch.Services.Installation;
 
 namespace WindowsNotch.Views;
 
@@ -25,7 +24,7 @@ public partial class UninstallWindow : Window
     {
         InitializeComponent();
         // A copy that isn't installed has nothing to uninstall.
-        if (!asInstalled && Vu.InstallRoot is null)
+        if (!asInstalled && Installation.InstallRoot is null)
         {
             ShowNotInstalled();
         }
@@ -69,7 +68,7 @@ public partial class UninstallWindow : Window
         await Task.Run(() =>
         {
             // Waits up to 6 seconds; runs off the UI thread so the window keeps drawing progress.
-            Vu.QuitRunningIslet(TimeSpan.FromSeconds(6));
+            Installation.QuitRunningIslet(TimeSpan.FromSeconds(6));
             if (deleteData)
             {
                 // Deleted only after running copies quit, so none writes the folder back.
@@ -81,7 +80,7 @@ public partial class UninstallWindow : Window
         {
             // On failure the window stays open with only Close, and the user data may already be
             // gone.
-            Vu.StartSilentUninstall();
+            Installation.StartSilentUninstall();
         }
         catch (Exception ex)
         {
