@@ -318,7 +318,7 @@ public partial class IslandWindow
             // Again calm heads for the island's current targets instead of an intro shape.
             case -2: return ((_w.Target, _h.Target, _r.Target, _y.Target, _t.Target), (0.3, 1));   // the real island
             case -1: return ((4, 4, 2, 10, 1), (0.3, 1));               // hidden and raised
-            case 0:  return ((14, 14, 7, 5, 1), (0.32, HeldLight));     // a circle forming off the top edge
+            case 0:  return ((14, 14, 7, 5, 1), (0.32, 0.8));     // a circle forming off the top edge
             case 1:  return ((run.Width, 36, 18, FloatOffset, 1), (0.52, 0.72));
             case 2:  return ((run.Width + 10, 39, 19.5, FloatOffset, 1), (0.22, 0.5));
             default: return ((run.Width, 36, 18, FloatOffset, 1), (0.42, 0.78));   // settled
@@ -343,7 +343,7 @@ public partial class IslandWindow
         => new(
             Root:  again ? 1 : EaseOut(Seg(ms, 0, 140)),
             Body:  again ? 1 : Smooth(Seg(ms, 380, 620)),
-            Bloom: ms < IntroOpenAt ? (again ? 1 : EaseOut(Seg(ms, 0, IntroCalmAgainAt)))
+            Bloom: ms < IntroOpenAt ? (again ? 1 : EaseOut(Seg(ms, 0, 160)))
                    : ms < IntroMeetAt ? Lerp(1, 0.4, Smooth(Seg(ms, IntroOpenAt, 640)))
                    : Lerp(0.4, 1, EaseOut(Seg(ms, IntroMeetAt, IntroSettleAt))),
             Floor: again ? 1 - Smooth(Seg(ms, IntroOpenAt, IntroTraceFrom)) : 0,
@@ -351,8 +351,8 @@ public partial class IslandWindow
                    + 0.25 * Math.Sin(Math.PI * Seg(ms, IntroMeetAt, 1600)),
             Trace: EaseInOut(Seg(ms, IntroTraceFrom, IntroMeetAt)),
             Settle: Smooth(Seg(ms, IntroEaseFrom, IntroEaseTo)),
-            Spin:  ms is > IntroOpenAt and < TuckFlick
-                   ? IntroTraceFrom * Math.Pow(Math.Sin(Math.PI * (ms - IntroOpenAt) / 1000), 2) : 0,
+            Spin:  ms is > IntroOpenAt and < 1400
+                   ? 520 * Math.Pow(Math.Sin(Math.PI * (ms - IntroOpenAt) / 1000), 2) : 0,
             Rim:   again ? 0 : 0.8 * (1 - Smooth(Seg(ms, IntroMeetAt, 1420))),
             Ring:  Smooth(Seg(ms, IntroRingBackFrom, IntroEndAt)));
 

@@ -131,7 +131,7 @@ public partial class IslandWindow : Window
         }
         // Only WM_HOTKEY with this window's own registered id toggles the overlay; other hotkey
         // ids fall through unhandled.
-        if (msg == 786 && wParam.ToInt32() == 20039)
+        if (msg == 786 && wParam.ToInt32() == HotkeyId)
         {
             OnOverlayHotkey();
         }

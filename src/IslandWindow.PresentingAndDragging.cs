@@ -388,7 +388,7 @@ public partial class IslandWindow : Window
             // Idle — one line, measured so short titles aren't boxed
             // into a fixed width.
             default:
-                double idleWidth = Math.Clamp(Math.Ceiling(IdleLayer.MeasureContentWidth()) + DockX, 140, 380);
+                double idleWidth = Math.Clamp(Math.Ceiling(IdleLayer.MeasureContentWidth()) + 36, 140, 380);
                 h = pill ? 36 : 32;
                 r = pill ? 18 : 13;
                 w = idleWidth;
@@ -427,7 +427,7 @@ public partial class IslandWindow : Window
             {
                 Mode.Hidden   => (0.3, 1.0),
                 Mode.Dot      => (0.42, 0.86),
-                Mode.Bubble   => (0.38, HeldLight),
+                Mode.Bubble   => (0.38, 0.8),
                 Mode.Lyrics   => (0.5, 0.84),
                 _ when growing => (0.4, 0.74),
                 _             => (0.34, 0.9),

@@ -84,7 +84,7 @@ public partial class IslandWindow
             BackdropImage.Fill is not null && BackdropHost.Visibility == Visibility.Visible
             && _mode != Mode.Idle);
 
-        double slotH = Math.Min(h, DockX);
+        double slotH = Math.Min(h, 36);
         MusicLayer.Height = slotH;
         HudLayer.Height = slotH;
         IdleLayer.Height = slotH;
@@ -129,7 +129,7 @@ public partial class IslandWindow
             // within 0 to 1.
             double plateau = 0.20 + 0.94 * Math.Clamp(_settings.GlowIntensity, 0, 1);
 
-            HaloBlur.Radius = (FloatOffset + FloatOffset * sz + 14 * sf) * reach;
+            HaloBlur.Radius = (12 + 12 * sz + 14 * sf) * reach;
             HaloPath.StrokeThickness = (2 + 4 * sz + 6 * sf) * reach;
             MidBlur.Radius = (4 + 4 * sz + 4 * sf) * Math.Sqrt(reach);
             MidPath.StrokeThickness = (2 + 2 * sz + 2 * sf) * Math.Sqrt(reach);
@@ -335,7 +335,7 @@ public partial class IslandWindow
         DpiScale dpi = VisualTreeHelper.GetDpi(this);
         // The crop is never wider or taller than the capture, and it is centred horizontally and
         // taken from the top.
-        int width = Math.Min(full.PixelWidth, (int)Math.Round(IntroTraceFrom * dpi.DpiScaleX));
+        int width = Math.Min(full.PixelWidth, (int)Math.Round(520 * dpi.DpiScaleX));
         int height = Math.Min(full.PixelHeight, (int)Math.Round(110 * dpi.DpiScaleY));
         var crop = new CroppedBitmap(full, new Int32Rect((full.PixelWidth - width) / 2, 0, width, height));
         crop.Freeze();

@@ -34,10 +34,10 @@ public partial class IslandWindow
         IntroLayer.IsHitTestVisible = false;
         IntroLayer.Visibility = Visibility.Visible;
 
-        // Width is the measured text plus 44 of padding, kept between 168 and IntroOpenAt. A text
+        // Width is the measured text plus 44 of padding, kept between 168 and 400. A text
         // 150.2 wide gives ceil 151 + 44 = 195, and a text 100 wide is raised to 168.
         run.Width = Math.Clamp(Math.Ceiling(IntroLayer.MeasureContentWidth()) + 44,
-            168, IntroOpenAt);
+            168, 400);
     }
 
     private void ShowGreetingNow()
@@ -364,9 +364,9 @@ public partial class IslandWindow
         if (Live.Motion != "still")
             _liveClock += dt * IslandWallpapers.LiveSpeedFactor(Live.Speed);
 
-        // A glide lasts HeldLight in the same units as dt, and it is capped at 1 so eased never
+        // A glide lasts 0.8 s, and it is capped at 1 so eased never
         // overshoots.
-        _liveGlide = Math.Min(1, _liveGlide + dt / HeldLight);
+        _liveGlide = Math.Min(1, _liveGlide + dt / 0.8);
 
         double musicBass = 0;
         if (Live.WithMusic && _vm.IsPlaying && _listener.HasSignal)
@@ -474,9 +474,9 @@ public partial class IslandWindow
             {
                 var restore = Services.QuickSettings.SetAsync("DoNotDisturbButton", false,
                     Services.WindowsFlyout.NotificationCenter);
-                // Closing waits at most IntroWaitAtMost. A null result means the toggle was not
+                // Closing waits at most 3 s. A null result means the toggle was not
                 // found, so ownership stays saved for the next launch.
-                if (restore.Wait(IntroWaitAtMost) && restore.Result.HasValue)
+                if (restore.Wait(3000) && restore.Result.HasValue)
                     DndOwned = false;
             }
         };

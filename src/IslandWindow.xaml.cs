@@ -204,7 +204,7 @@ public partial class IslandWindow : Window
         double flow = 90 * Math.Clamp(_settings.FlowSpeed, 0, 1);
         // The rim turns at `flow` degrees a second, 90 at FlowSpeed 1. A swirl adds extra speed
         // that falls away with the square of _swirl.
-        _rimRotate.Angle = (_rimRotate.Angle + dt * (flow + IntroTraceFrom * _swirl * _swirl)) % 360;
+        _rimRotate.Angle = (_rimRotate.Angle + dt * (flow + 520 * _swirl * _swirl)) % 360;
         // A full swirl of 1 fades to nothing over 1.1 s.
         _swirl = Math.Max(0, _swirl - dt / 1.1);
 
@@ -225,7 +225,7 @@ public partial class IslandWindow : Window
             }
             else
             {
-                level = Math.Pow(Math.Clamp(AudioService.Current?.PeakLevel ?? 0f, 0f, 1f), HeldLight);
+                level = Math.Pow(Math.Clamp(AudioService.Current?.PeakLevel ?? 0f, 0f, 1f), 0.8);
             }
             // Eases towards the level fast when rising (rate 16) and slowly when falling (rate 5),
             // so hits land sharply and tails decay gently.
@@ -389,7 +389,7 @@ public partial class IslandWindow : Window
         var at = new Vector(_ox.Value, _oy.Value);
         // A firm flick upwards, a pull past the top edge, or a pinned island let
         // go near home tucks it away.
-        if ((velocity.Y <= -1400 && -velocity.Y > 1.5 * Math.Abs(velocity.X))
+        if ((velocity.Y <= -TuckFlick && -velocity.Y > 1.5 * Math.Abs(velocity.X))
             || press.PulledPastTop >= 24
             || (press.PinnedSince.HasValue && NearHome(at)))
         {
@@ -634,7 +634,7 @@ public partial class IslandWindow : Window
         // A tucked island has no size, so the minimum width and a height of 36 set the home area.
         double width = _tucked ? 0 : _w.Target;
         double height = _tucked ? 0 : _h.Target;
-        double half = (Math.Max(width, IntroCalmAgainAt) / 2 + 24) * scale;
+        double half = (Math.Max(width, 160) / 2 + 24) * scale;
         double left = _home.Item1 + Width * scale / 2;            // the window's centre is the island's
         double bottom = _home.Item2 + (FloatOffset + Math.Max(height, 36) + 24) * scale;
         return Math.Abs(p.X - left) <= half
