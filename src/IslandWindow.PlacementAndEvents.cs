@@ -64,21 +64,16 @@ public partial class IslandWindow : Window
 
     private void ApplyGlowTheme()
     {
-        (Color color, double num) palette = ((_settings.GlowTheme == GlowTheme.Wallpaper) ? ((_wallpaper != null) ? (_wallpaper.GlowColor, Math.Max(0.7, _wallpaper.GlowStrength)) : (GlowPalette.BaseFor(_settings.GlowTheme), 1.0)) : ((_settings.GlowTheme != GlowTheme.Custom) ? (GlowPalette.BaseFor(_settings.GlowTheme), 1.0) : (GlowPalette.ParseHex(_settings.CustomGlowColor, GlowPalette.BaseFor(GlowTheme.Violet)), 1.0)));
-        Color color2 = palette.color;
-        double num2 = palette.num;
-        Color? clearColor = _glowOverride;
+        var (color, strength) = ((_settings.GlowTheme == GlowTheme.Wallpaper) ? ((_wallpaper != null) ? (_wallpaper.GlowColor, Math.Max(0.7, _wallpaper.GlowStrength)) : (GlowPalette.BaseFor(_settings.GlowTheme), 1.0)) : ((_settings.GlowTheme != GlowTheme.Custom) ? (GlowPalette.BaseFor(_settings.GlowTheme), 1.0) : (GlowPalette.ParseHex(_settings.CustomGlowColor, GlowPalette.BaseFor(GlowTheme.Violet)), 1.0)));
         // An explicit override wins over album art; either source forces full strength over the
         // theme.
-        _glowSource = clearColor ?? AlbumGlowColor();
-        Color? clearColor2 = _glowSource;
-        if (clearColor2.HasValue)
+        _glowSource = _glowOverride ?? AlbumGlowColor();
+        if (_glowSource is { } song)
         {
-            Color song = clearColor2.GetValueOrDefault();
-            num2 = 1.0;
-            color2 = song;
+            strength = 1.0;
+            color = song;
         }
-        SetGlow(color2, num2);
+        SetGlow(color, strength);
     }
 
     private string PerfStep()
@@ -86,9 +81,9 @@ public partial class IslandWindow : Window
         TimeSpan totalProcessorTime = Process.GetCurrentProcess().TotalProcessorTime;
         // CPU time used since the last sample, as a percentage of one core over one second; this
         // assumes a one-second call interval, so 0.25 s of CPU time reads as 25.0%.
-        double num = (totalProcessorTime - _lastCpu).TotalSeconds * 100.0;
+        double percent = (totalProcessorTime - _lastCpu).TotalSeconds * 100.0;
         _lastCpu = totalProcessorTime;
-        return $"cpu={num:0.0}%";
+        return $"cpu={percent:0.0}%";
     }
 
     private void WriteDiagnostics()
@@ -99,7 +94,7 @@ public partial class IslandWindow : Window
         // Logging failures are ignored so diagnostics can never break the overlay.
         try
         {
-            global::System.IO.File.AppendAllText(global::System.IO.Path.Combine(SettingsStore.Folder, "diag.log"), text + Environment.NewLine);
+            File.AppendAllText(Path.Combine(SettingsStore.Folder, "diag.log"), text + Environment.NewLine);
         }
         catch
         {
@@ -144,45 +139,43 @@ public partial class IslandWindow : Window
         {
             return;
         }
-        global::System.Windows.Forms.Screen[] allScreens = global::System.Windows.Forms.Screen.AllScreens;
+        System.Windows.Forms.Screen[] allScreens = System.Windows.Forms.Screen.AllScreens;
         // This falls back to the primary screen, then the first screen, when the saved display is
         // gone.
-        global::System.Drawing.Rectangle bounds = ((allScreens.FirstOrDefault((global::System.Windows.Forms.Screen s) => s.DeviceName == _settings.DisplayDeviceName) ?? global::System.Windows.Forms.Screen.PrimaryScreen) ?? allScreens[0]).Bounds;
+        System.Drawing.Rectangle bounds = ((allScreens.FirstOrDefault(s => s.DeviceName == _settings.DisplayDeviceName) ?? System.Windows.Forms.Screen.PrimaryScreen) ?? allScreens[0]).Bounds;
         // Flag 2 is MONITOR_DEFAULTTONEAREST, so a monitor handle is always returned.
         _monitor = Native.MonitorFromPoint(new Native.POINT(bounds.Left + bounds.Width / 2, bounds.Top + bounds.Height / 2), 2u);
         double monitorScale = Native.GetMonitorScale(_monitor);
-        int num = (int)Math.Round((double)base.Width * monitorScale);
-        (int, int) tuple = (bounds.Left + (bounds.Width - num) / 2, bounds.Top);
+        int width = (int)Math.Round(Width * monitorScale);
+        (int left, int top) home = (bounds.Left + (bounds.Width - width) / 2, bounds.Top);
         // The offscreen shift records how far the home point was moved to -20000,-20000, so code
         // working in home coordinates can undo it.
-        _offscreenShift = (_offscreen ? new global::System.Windows.Vector(-20000 - tuple.Item1, -20000 - tuple.Item2) : default(global::System.Windows.Vector));
+        _offscreenShift = _offscreen ? new Vector(-20000 - home.left, -20000 - home.top) : default;
         if (_offscreen)
         {
-            tuple = (-20000, -20000);
+            home = (-20000, -20000);
         }
-        (Rect displayBounds, Rect displayWork) tuple3 = DisplayRects();
-        var (displayBounds, displayWork) = tuple3;
-        bool flag = _away || _tucked || _lifted || _press != null;
+        var (displayBounds, displayWork) = DisplayRects();
+        bool heldOrAway = _away || _tucked || _lifted || _press != null;
         // Any change to home position, display bounds or DPI scale invalidates drag offsets, so
         // the pill snaps home before the new home is stored.
-        bool flag2 = tuple.Item1 != _home.left || tuple.Item2 != _home.top || displayBounds != _displayBounds || Math.Abs(monitorScale - _homeScale) > 0.001;
-        if (flag2)
+        bool homeChanged = home.left != _home.left || home.top != _home.top || displayBounds != _displayBounds || Math.Abs(monitorScale - _homeScale) > 0.001;
+        if (homeChanged)
         {
             SnapHome();
         }
-        (_home, _homeScale, _displayBounds, _displayWork) = (tuple, monitorScale, displayBounds, displayWork);
+        (_home, _homeScale, _displayBounds, _displayWork) = (home, monitorScale, displayBounds, displayWork);
         // Offsets are in DIPs and are scaled to device pixels; for example an offset of 40 at
         // scale 1.5 moves the window 60 pixels.
-        int item = tuple.Item1 + (int)Math.Round(_ox.Value * monitorScale);
-        int item2 = tuple.Item2 + (int)Math.Round(_oy.Value * monitorScale);
-        int x = item;
-        _placed = (x, item2);
+        int x = home.left + (int)Math.Round(_ox.Value * monitorScale);
+        int y = home.top + (int)Math.Round(_oy.Value * monitorScale);
+        _placed = (x, y);
         // Flags 17 are SWP_NOSIZE | SWP_NOACTIVATE: this moves the window and keeps it topmost
         // without changing its size or focus.
-        Native.SetWindowPos(_hwnd, Native.HWND_TOPMOST, x, item2, 0, 0, 17u);
+        Native.SetWindowPos(_hwnd, Native.HWND_TOPMOST, x, y, 0, 0, 17u);
         // Mode is re-evaluated only if a snap actually cleared an away, tucked, lifted or pressed
         // state.
-        if (flag2 && flag)
+        if (homeChanged && heldOrAway)
         {
             UpdateMode();
         }
@@ -199,7 +192,7 @@ public partial class IslandWindow : Window
 
     private void OnDisplaySettingsChanged(object sender, EventArgs e)
     {
-        base.Dispatcher.BeginInvoke((Delegate)(Action)delegate
+        Dispatcher.BeginInvoke(() =>
         {
             PlaceOnDisplay();
             _wallpaper?.RefreshAsync(force: true);
@@ -209,7 +202,7 @@ public partial class IslandWindow : Window
 
     private void KeepOnTop()
     {
-        if (!(_hwnd == IntPtr.Zero))
+        if (_hwnd != IntPtr.Zero)
         {
             // Flags 19 add SWP_NOMOVE, so this only re-asserts the topmost z-order.
             Native.SetWindowPos(_hwnd, Native.HWND_TOPMOST, 0, 0, 0, 0, 19u);
@@ -253,9 +246,8 @@ public partial class IslandWindow : Window
 
     private void RefreshFullscreenState()
     {
-        FullscreenWatcher fullscreen;
         // The overlay hides only if the setting is on and a watcher exists and reports fullscreen.
-        _hiddenForFullscreen = _settings.HideInFullscreen && (fullscreen = _fullscreen) != null && fullscreen.IsFullscreen;
+        _hiddenForFullscreen = _settings.HideInFullscreen && _fullscreen is { IsFullscreen: true };
         if (FullscreenInFront)
         {
             DropIntro();
@@ -287,23 +279,19 @@ public partial class IslandWindow : Window
         RefreshGlowSource();
         // The bubble waits until the same track arrives with art, since snapshots can come before
         // the art loads; a newer track replaces the pending key.
-        if (!(_pendingSongBubble != null) || snapshot == null || snapshot.Art == null || !(snapshot.TrackKey == _pendingSongBubble))
+        if (_pendingSongBubble == null || snapshot == null || snapshot.Art == null || snapshot.TrackKey != _pendingSongBubble)
         {
             return;
         }
         _pendingSongBubble = null;
-        bool flag = _settings.AnnounceSongs && !_vm.Timer.IsLockInActive;
-        if (flag)
+        bool announce = _settings.AnnounceSongs && !_vm.Timer.IsLockInActive;
+        if (announce)
         {
-            Mode mode = _mode;
-            // Mode values 1 and 2, or the intro, count as a visible pill; the unsigned subtraction
-            // folds both range checks into one compare, and mode 0 wraps to a large value and
-            // fails.
-            bool flag2 = (uint)(mode - 1) <= 1u || mode == Mode.Intro;
-            bool tucked = _tucked;
-            flag = flag2 || tucked;
+            // The dot and the idle pill, or the intro, count as a visible pill; a tucked island
+            // holds the bubble until it is back.
+            announce = _mode is Mode.Dot or Mode.Idle or Mode.Intro || _tucked;
         }
-        if (flag)
+        if (announce)
         {
             ShowSongBubble(snapshot.Art);
         }
@@ -347,12 +335,12 @@ public partial class IslandWindow : Window
     {
         // The progress timer runs only while expanded and playing a track with a timeline, which
         // avoids ticking while collapsed.
-        bool flag = _expanded && _vm.IsPlaying && _vm.HasTimeline;
-        if (flag && !_progressTimer.IsEnabled)
+        bool wanted = _expanded && _vm.IsPlaying && _vm.HasTimeline;
+        if (wanted && !_progressTimer.IsEnabled)
         {
             _progressTimer.Start();
         }
-        else if (!flag && _progressTimer.IsEnabled)
+        else if (!wanted && _progressTimer.IsEnabled)
         {
             _progressTimer.Stop();
         }
