@@ -276,60 +276,51 @@ public partial class IslandWindow : Window
 
             // Measured to the width its content needs.
             case Mode.Music:
-                double mwidth = Math.Clamp(Math.Ceiling(MusicLayer.MeasureContentWidth()), 260, 430);
-                double mheight = 36;
+                w = Math.Clamp(Math.Ceiling(MusicLayer.MeasureContentWidth()), 260, 430);
                 r = pill ? 18 : 15;
-                h = mheight;
-                w = mwidth;
+                h = 36;
                 break;
 
             // The music card, taller when it shows lyrics.
             case Mode.MusicCard:
                 _vm.CardLyricsVisible = CardSings;
-                var tall = TallCanvasHeight;
-                var cardys = CardSings ? CardWithLyricsHeight : 140;
                 r = pill ? 30 : 28;
-                h = cardys;
-                w = tall;
+                h = CardSings ? CardWithLyricsHeight : 140;
+                w = 460;
                 MusicCardLayer.Height = h;
                 break;
 
             // Just the lyrics line.
             case Mode.Lyrics:
-                double lwidth = Math.Clamp(Math.Ceiling(LyricsLayer.MeasureContentWidth()), 110, 640);
-                double lheight = 38;
+                w = Math.Clamp(Math.Ceiling(LyricsLayer.MeasureContentWidth()), 110, 640);
                 r = pill ? 19 : 15;
-                h = lheight;
-                w = lwidth;
+                h = 38;
                 break;
 
             // Volume and the timer: a thin bar at the island's height.
             case Mode.Hud:
-                double hwidth = Math.Clamp(
+                w = Math.Clamp(
                     Math.Ceiling(HudLayer.MeasureContentWidth(_vm.Hud)) + 36, 150, 440);
                 r = pill ? 18 : 13;
                 h = pill ? 36 : 32;
-                w = hwidth;
                 break;
 
             // Work that wants you back — the popup, measured down.
             case Mode.Notification:
-                double nwidth = Math.Clamp(Math.Ceiling(NotificationLayer.MeasureContentWidth()),
+                w = Math.Clamp(Math.Ceiling(NotificationLayer.MeasureContentWidth()),
                     280, 520);
-                double nheight = 92;
                 r = pill ? 30 : 26;
-                h = nheight;
-                w = nwidth;
+                h = 92;
                 break;
 
             // The intro's frames set the shape.
             case Mode.Intro when _intro is { } run:
                 var introShape = IntroShape(run);
-                w = introShape.Item1.Item1;
-                h = introShape.Item1.Item2;
-                r = introShape.Item1.Item3;
-                y = introShape.Item1.Item4;
-                shadow = introShape.Item1.Item5;
+                w = introShape.Target.W;
+                h = introShape.Target.H;
+                r = introShape.Target.R;
+                y = introShape.Target.Y;
+                shadow = introShape.Target.T;
                 break;
 
             // The panel sized for its tab.
@@ -388,10 +379,9 @@ public partial class IslandWindow : Window
             // Idle — one line, measured so short titles aren't boxed
             // into a fixed width.
             default:
-                double idleWidth = Math.Clamp(Math.Ceiling(IdleLayer.MeasureContentWidth()) + 36, 140, 380);
+                w = Math.Clamp(Math.Ceiling(IdleLayer.MeasureContentWidth()) + 36, 140, 380);
                 h = pill ? 36 : 32;
                 r = pill ? 18 : 13;
-                w = idleWidth;
                 break;
         }
 
@@ -717,7 +707,7 @@ public partial class IslandWindow : Window
     {
         press.Lifted = true;
 
-        _displayWork = DisplayRects().Item2;
+        _displayWork = DisplayRects().Work;
         // _awayAt is reset only when first leaving home. A second carry of an island already away
         // keeps its old spot.
         if (!_away) { _away = true; _awayAt = default; }

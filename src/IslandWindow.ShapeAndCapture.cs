@@ -144,13 +144,12 @@ public partial class IslandWindow
             _rimBase = Math.Clamp((0.75 + 0.25 * _glowStrength) * Math.Min(1, 0.4 + plateau), 0, 1);
             ApplyGlowOpacity();
         }
-        double wRec = w, hRec = h, rRec = rb, earRec = ear;
         // TopEdge and the ring read these recorded values, so they must be stored before ApplyRing
         // runs.
-        _shapeW = wRec;
-        _shapeH = hRec;
-        _shapeR = rRec;
-        _shapeEar = earRec;
+        _shapeW = w;
+        _shapeH = h;
+        _shapeR = rb;
+        _shapeEar = ear;
         ApplyRing();
         ApplyIntroTrace();
         // The glow animation and the audio pulse are refreshed only when pick is true.
@@ -471,10 +470,9 @@ public partial class IslandWindow
         StopFrameLoop();
         ApplyShape();
         FrameworkElement active = LayerFor(_mode);
-        foreach (FrameworkElement layer in (FrameworkElement[])
+        foreach (FrameworkElement e in (FrameworkElement[])
             [IdleLayer, BubbleLayer, MusicLayer, LyricsLayer, MusicCardLayer, HudLayer, NotificationLayer, ExpandedLayer, IntroLayer])
         {
-            UIElement e = layer;
             // Each animation is cleared before its local value is set, or the running animation
             // would keep overriding that value.
             e.BeginAnimation(OpacityProperty, null);

@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using WindowsNotch.Interop;
 using WindowsNotch.Services;
-using U = System.Windows.UIElement;
 
 namespace WindowsNotch;
 
@@ -186,13 +185,12 @@ public partial class IslandWindow
         ApplyShape();
 
         // every layer is reset, so none left over from an earlier review stays on top
-        foreach (var l in new FrameworkElement[]
+        foreach (var layer in new FrameworkElement[]
         {
             IdleLayer, BubbleLayer, MusicLayer, LyricsLayer, MusicCardLayer,
             HudLayer, NotificationLayer, ExpandedLayer, IntroLayer
         })
         {
-            U layer = l;
             bool show = layer == IntroLayer;
 
             layer.BeginAnimation(OpacityProperty, null);
@@ -308,14 +306,13 @@ public partial class IslandWindow
     private void PlaceLiveBlobs()
     {
         double w = LiveBackdrop.Width, h = LiveBackdrop.Height;
-        double w0 = w;
         // how far the glide from the captured pose has come: see StartMotionGlide
         double eased = _liveGlide >= 1 ? 1 : _liveGlide * _liveGlide * (3 - 2 * _liveGlide);
         // The smoothstep easing maps a glide of 0.25 to 0.156 and 0.5 to 0.5, and never passes 1.
         for (int i = 0; i < _liveBlobs.Count; i++)
         {
             var (el, scale, move, blob, n) = _liveBlobs[i];
-            var (x, y, radius, o) = IslandWallpapers.LiveMotion(blob, n, Live.Motion, _liveClock, w0, h);
+            var (x, y, radius, o) = IslandWallpapers.LiveMotion(blob, n, Live.Motion, _liveClock, w, h);
 
             if (eased < 1 && i < _liveFrom.Length)
             {
