@@ -226,7 +226,7 @@ public partial class IslandWindow
     /// <summary>The share of the light at which the timer's ring takes it from the glow.</summary>
     private const double RingTakesOver = 0.6;
     /// <summary>A frame quicker than this many milliseconds counts as smooth.</summary>
-    private const double SettleAt = 20;
+    private const double SmoothFrameMs = 20;
 
     // --- the intro's timeline, in milliseconds -------------------------------------------------
 

@@ -116,17 +116,17 @@ public partial class IslandWindow : Window
             return;
         }
 
-        var lifted = _mode is Mode.Dot or Mode.Bubble or Mode.Lyrics;
+        var resting = _mode is Mode.Dot or Mode.Bubble or Mode.Lyrics;
 
         // When the island can be dragged aside, the decision waits for mouse-up: a lift puts it
         // down, a short click advances.
         if (CanDragAside)
         {
-            if (lifted) { _dwellSince = null; SetDwell(0); }
+            if (resting) { _dwellSince = null; SetDwell(0); }
             BeginPress(CursorPoint(), Now);
             e.Handled = true;
         }
-        else if (lifted)
+        else if (resting)
         {
             // Without drag aside the island advances on the press, and the release that follows is
             // swallowed.

@@ -132,10 +132,10 @@ public partial class IslandWindow
             if (waited.ElapsedMilliseconds < atLeastMs) return;   // let the window settle first
             quickest = Math.Min(quickest, dt);
             // One slow frame resets the streak.
-            inARow = dt < SettleAt ? inARow + 1 : 0;
+            inARow = dt < SmoothFrameMs ? inARow + 1 : 0;
             // Smooth is a streak of IntroSmoothFrames fast frames, or any single frame at half
-            // SettleAt or less.
-            if (inARow >= IntroSmoothFrames || quickest <= SettleAt / 2) smooth.TrySetResult(true);
+            // SmoothFrameMs or less.
+            if (inARow >= IntroSmoothFrames || quickest <= SmoothFrameMs / 2) smooth.TrySetResult(true);
         }
         CompositionTarget.Rendering += OnRendering;
         // The handler is removed whether the wait succeeds, times out or throws.
@@ -311,7 +311,7 @@ public partial class IslandWindow
     /// <summary>
     /// The shape the body is heading for and how its springs move, by the run's key.
     /// </summary>
-    private ((double W, double H, double R, double Y, double T) Target, (double Fade, double Spring)) IntroShape(IntroRun run)
+    private ((double W, double H, double R, double Y, double T) Target, (double Sec, double Bounce)) IntroShape(IntroRun run)
     {
         switch (run.Key)
         {

@@ -24,7 +24,7 @@ public partial class IslandWindow : Window
         public POINT Last { get; set; } = start;
         public DateTime? PinnedSince { get; set; }
         public double PulledPastTop { get; set; }
-        public List<(DateTime At, Point Dip)> Samples { get; } = [];
+        public List<(DateTime At, Point Position)> Samples { get; } = [];
     }
 
     readonly partial record struct IntroLook : IEquatable<IntroLook>
