@@ -209,7 +209,7 @@ public partial class IslandWindow
         // two don't overlap.
         Collapse();
         Root.BeginAnimation(UIElement.OpacityProperty,
-            new DoubleAnimation(0, TimeSpan.FromMilliseconds(300))
+            new DoubleAnimation(0, TimeSpan.FromMilliseconds(IntroPreviewFade))
                 { EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseIn } });
         // The fade lasts 300 ms; the wait lets it finish before the intro starts.
         await Task.Delay(IntroPreviewAfter);
