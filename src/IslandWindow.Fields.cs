@@ -226,7 +226,7 @@ public partial class IslandWindow
     /// <summary>The share of the light at which the timer's ring takes it from the glow.</summary>
     private const double RingTakesOver = 0.6;
     /// <summary>A frame quicker than this many milliseconds counts as smooth.</summary>
-    private const double SettleAt = 20;
+    private const double SmoothFrameMs = 20;
 
     // --- the intro's timeline, in milliseconds -------------------------------------------------
 
@@ -236,6 +236,7 @@ public partial class IslandWindow
     private const double IntroMeetAt = 1200;
     private const double IntroSettleAt = 1300;
     private const double IntroEaseFrom = 1350;
+    /// <summary>Not a time: the speed, in DIPs a second, of an upward flick that tucks the island away.</summary>
     private const double TuckFlick = 1400;
     private const double IntroRingBackFrom = 2000;
     private const double IntroEaseTo = 2200;

@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using WindowsNotch.Interop;
 using WindowsNotch.Services;
-using U = System.Windows.UIElement;
 
 namespace WindowsNotch;
 
@@ -34,10 +33,10 @@ public partial class IslandWindow
         IntroLayer.IsHitTestVisible = false;
         IntroLayer.Visibility = Visibility.Visible;
 
-        // Width is the measured text plus 44 of padding, kept between 168 and IntroOpenAt. A text
+        // Width is the measured text plus 44 of padding, kept between 168 and 400. A text
         // 150.2 wide gives ceil 151 + 44 = 195, and a text 100 wide is raised to 168.
         run.Width = Math.Clamp(Math.Ceiling(IntroLayer.MeasureContentWidth()) + 44,
-            168, IntroOpenAt);
+            168, 400);
     }
 
     private void ShowGreetingNow()
@@ -186,13 +185,12 @@ public partial class IslandWindow
         ApplyShape();
 
         // every layer is reset, so none left over from an earlier review stays on top
-        foreach (var l in new FrameworkElement[]
+        foreach (var layer in new FrameworkElement[]
         {
             IdleLayer, BubbleLayer, MusicLayer, LyricsLayer, MusicCardLayer,
             HudLayer, NotificationLayer, ExpandedLayer, IntroLayer
         })
         {
-            U layer = l;
             bool show = layer == IntroLayer;
 
             layer.BeginAnimation(OpacityProperty, null);
@@ -308,14 +306,13 @@ public partial class IslandWindow
     private void PlaceLiveBlobs()
     {
         double w = LiveBackdrop.Width, h = LiveBackdrop.Height;
-        double w0 = w;
         // how far the glide from the captured pose has come: see StartMotionGlide
         double eased = _liveGlide >= 1 ? 1 : _liveGlide * _liveGlide * (3 - 2 * _liveGlide);
         // The smoothstep easing maps a glide of 0.25 to 0.156 and 0.5 to 0.5, and never passes 1.
         for (int i = 0; i < _liveBlobs.Count; i++)
         {
             var (el, scale, move, blob, n) = _liveBlobs[i];
-            var (x, y, radius, o) = IslandWallpapers.LiveMotion(blob, n, Live.Motion, _liveClock, w0, h);
+            var (x, y, radius, o) = IslandWallpapers.LiveMotion(blob, n, Live.Motion, _liveClock, w, h);
 
             if (eased < 1 && i < _liveFrom.Length)
             {
@@ -364,9 +361,9 @@ public partial class IslandWindow
         if (Live.Motion != "still")
             _liveClock += dt * IslandWallpapers.LiveSpeedFactor(Live.Speed);
 
-        // A glide lasts HeldLight in the same units as dt, and it is capped at 1 so eased never
+        // A glide lasts 0.8 s, and it is capped at 1 so eased never
         // overshoots.
-        _liveGlide = Math.Min(1, _liveGlide + dt / HeldLight);
+        _liveGlide = Math.Min(1, _liveGlide + dt / 0.8);
 
         double musicBass = 0;
         if (Live.WithMusic && _vm.IsPlaying && _listener.HasSignal)
@@ -474,9 +471,9 @@ public partial class IslandWindow
             {
                 var restore = Services.QuickSettings.SetAsync("DoNotDisturbButton", false,
                     Services.WindowsFlyout.NotificationCenter);
-                // Closing waits at most IntroWaitAtMost. A null result means the toggle was not
+                // Closing waits at most 3 s. A null result means the toggle was not
                 // found, so ownership stays saved for the next launch.
-                if (restore.Wait(IntroWaitAtMost) && restore.Result.HasValue)
+                if (restore.Wait(3000) && restore.Result.HasValue)
                     DndOwned = false;
             }
         };
