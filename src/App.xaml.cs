@@ -170,8 +170,8 @@ public partial class App : System.Windows.Application
         {
             if (stateCheckFolder is not null) _window.PrepareStateCheck();
             _window.Show();
-            if (snapshot is not null) await _window.RunDemoShot(Path.GetFullPath(snapshot));
-            if (filmstripPath is not null) await _window.ShootAdvertAsync(Path.GetFullPath(filmstripPath));
+            if (snapshot is not null) await _window.RunSnapshotAsync(Path.GetFullPath(snapshot));
+            if (filmstripPath is not null) await _window.ShootFilmstripAsync(Path.GetFullPath(filmstripPath));
             // Snapshot, filmstrip and state check run in that order. The exit code is 1 only when
             // a state check ran and returned nonzero.
             Shutdown(stateCheckFolder is not null && await _window.RunStateCheckAsync(Path.GetFullPath(stateCheckFolder)) != 0 ? 1 : 0);

@@ -33,7 +33,7 @@ namespace WindowsNotch
         /// home, flicked up and brought back. The sheets are named after
         /// <paramref name="path"/>.
         /// </summary>
-        public async Task ShootAdvertAsync(string path)
+        public async Task ShootFilmstripAsync(string path)
         {
             // The cursor timer is stopped so pointer movement cannot change the island's state
             // while frames are being captured.

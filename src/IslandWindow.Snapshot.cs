@@ -22,7 +22,7 @@ namespace WindowsNotch
         /// the order of steps matters. Settings changed along the way are restored from the
         /// captured look where the code resets them.
         /// </summary>
-        public async Task RunDemoShot(string folder)
+        public async Task RunSnapshotAsync(string folder)
         {
             // CreateDirectory does nothing if the folder already exists, so repeated runs reuse
             // the folder and overwrite files that have the same names.
