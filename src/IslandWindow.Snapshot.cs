@@ -131,7 +131,7 @@ namespace WindowsNotch
                 if (realIcon != null) await Draw(st + "-3b-bubble-real-icon", () => PoseIntro(IntroKind.Notification, banner, DateTime.Now), dark: true);
                 await Draw(st + "-5-volume", () => PlayVolume(20));
                 await Draw(st + "-7-controls", () => Controls(demo));
-                // The real picks and the old placeholder: enough music bars to fill the mixer (night-22)
+                // The real picks and the old placeholder: enough music bars to fill the mixer
                 _vm.Controls.Mixer.ShowDemo(new (string, ImageSource?, double, double, bool, bool)[] {
                     ("Music", (ImageSource?)demo.Art, 0.72, 0.64, true, false),
                     ("Web browser", (ImageSource?)DemoArt.CreateIcon(2), 0.45, 0.30, true, false),
@@ -139,8 +139,8 @@ namespace WindowsNotch
                     ("System sounds", null, 0.80, 0, false, true) });
                 // The mixer has to be open with demo apps when the HUD app is picked from Apps[0].
                 // Apps must have at least one entry, which the four-entry demo list provides.
-                await Draw(st + "-7b-mixer", () => _vm.Controls.IsMixerOpen = true);      // the pill's rock: the mixer instead (night-29)
-                _vm.HudApp = _vm.Controls.Mixer.Apps[0];                                   // the pill HUD reaches one child down: music (night-31)
+                await Draw(st + "-7b-mixer", () => _vm.Controls.IsMixerOpen = true);      // the pill's rock: the mixer instead
+                _vm.HudApp = _vm.Controls.Mixer.Apps[0];                                   // the pill HUD reaches one child down: music
                 await Draw(st + "-22-app-volume", () => ShowAppHud(25), dark: true);
                 // The mixer is closed and the demo ended before the live shot, so that shot shows
                 // the real mixer list instead of the demo entries.
@@ -167,9 +167,9 @@ namespace WindowsNotch
                 _vm.Settings.Section = "Glow";
                 _settings.Wallpaper = "aurora";                                    // the background picture check: monitor aurora with a music-bar set
                 ApplyBackdrop();
-                await Draw(st + "-11-wallpaper-music", () => AlbumMode(string.Empty, true), dark: true);   // also the automatic mode: the playing song's own bars (night-24)
+                await Draw(st + "-11-wallpaper-music", () => AlbumMode(string.Empty, true), dark: true);   // also the automatic mode: the playing song's own bars
                 await Draw(st + "-12-wallpaper-home", () => WallpaperMode(false, demo.Art));       // manual: the set chosen in the tab (aurora), illuminated
-                _settings.EditLook("aurora").Drift = true;                                         // the picture look's drift: one roaming light (night-25)
+                _settings.EditLook("aurora").Drift = true;                                         // the picture look's drift: one roaming light
                 ApplyBackdrop();
                 await Draw(st + "-12h-picture-drift-music-card", () => WallpaperMode(true, demo.Art), true);
                 // Clears every per-picture look, which includes the drift set just above.
@@ -180,8 +180,8 @@ namespace WindowsNotch
                 await Draw(st + "-12b-live-home", () => WallpaperMode(false, demo.Art));
                 await Draw(st + "-12c-live-music-card", () => WallpaperMode(true, demo.Art), true);
                 _settings.Wallpaper = "graphite";
-                // Background on (night-14): the colour fill and the panel over it, so the two stop
-                // reading as the same dark (night-15) — placing the elements ourselves.
+                // Background on: the colour fill and the panel over it, so the two stop
+                // reading as the same dark — placing the elements ourselves.
                 _settings.BackgroundDim = 0;
                 ApplyBackdrop();
                 await Draw(st + "-14-hud-on-background", () => AlbumMode("", true), true);
@@ -200,22 +200,22 @@ namespace WindowsNotch
                 await Draw(st + "-10d-settings-background-live-custom", () => Expand(true));
 
                 // A fresh LiveLook drops the custom sunset palette before the picture-look shots.
-                _settings.Live = new WindowsNotch.Services.LiveLook();                     // plain from here: the next Draw needs it that way (night-32)
+                _settings.Live = new WindowsNotch.Services.LiveLook();                     // plain from here: the next Draw needs it that way
                 _settings.Wallpaper = "aurora";
-                var auroraLook = _settings.EditLook("aurora");                             // the picture look: blur and colour (night-23)
+                var auroraLook = _settings.EditLook("aurora");                             // the picture look: blur and colour
                 (auroraLook.Blur, auroraLook.Saturation, auroraLook.Tint, auroraLook.Zoom, auroraLook.FocusX, auroraLook.FocusY) = (0.35, 0.35, 0.25, 0.30, 0.25, 0.40);
                 ApplyBackdrop();
                 _vm.Settings.RefreshBackground();
                 await Draw(st + "-12f-picture-look-home", () => WallpaperMode(false, demo.Art));
                 await Draw(st + "-10b-settings-background-picture", () => Expand(true));
-                var demoPath = System.IO.Path.Combine(folder, "demo-picture.png");        // a picture of one's own (night-17)
+                var demoPath = System.IO.Path.Combine(folder, "demo-picture.png");        // a picture of one's own
                 // The demo picture is written into the output folder, so the custom-wallpaper shot
                 // has a file to load.
                 SavePng(DemoArt.Create(), demoPath);
                 _settings.CustomWallpaperPath = demoPath;
                 _settings.Wallpaper = "custom";
                 var customLook = _settings.EditLook("custom");
-                (customLook.Zoom, customLook.FocusY) = (0.45, 0.45);                        // the preview's own default (night-26)
+                (customLook.Zoom, customLook.FocusY) = (0.45, 0.45);                        // the preview's own default
                 ApplyBackdrop();
                 _vm.Settings.RefreshWallpaperChoices();
                 await Draw(st + "-12g-your-picture-music-card", () => WallpaperMode(true, demo.Art), true);
@@ -239,10 +239,10 @@ namespace WindowsNotch
                 _settings.ShowLyrics = true;                                       // the match wobbles around this seam; the checks always want it on
                 foreach (var (name, line) in new[] { ("16-lyrics", "Neon lights are calling out my name"), ("16b-lyrics-short", "Oh-oh") })
                     await Draw(st + "-" + name, () => { ResetLyrics(); _vm.NowPlaying = _vm.NowPlaying with { Lyric = line }; }, dark: true);
-                await Draw(st + "-16c-lyrics-finding", () => ResetLyrics(true), true);   // the pill's eye while the first call is being made: a looping bar (night-21)
+                await Draw(st + "-16c-lyrics-finding", () => ResetLyrics(true), true);   // the pill's eye while the first call is being made: a looping bar
                 // Lyrics stay on for the shot named for them.
                 ResetLyrics(); _settings.ShowLyrics = true;
-                await Draw(st + "-16d-music-card-lyrics-on", () => AlbumMode(string.Empty, true), dark: true);  // the panel brightens with the lyric; the eye underneath is gone (night-18)
+                await Draw(st + "-16d-music-card-lyrics-on", () => AlbumMode(string.Empty, true), dark: true);  // the panel brightens with the lyric; the eye underneath is gone
                 // Restores the user's lyric setting. NotifyLyrics then lets the view pick up the
                 // change.
                 ResetLyrics(); _settings.ShowLyrics = look.Item5;
@@ -253,7 +253,7 @@ namespace WindowsNotch
                 // song.
                 _vm.ApplyMedia(null);
                 ApplyGlowTheme();
-                // "Focus stays in the image asset": one shot of the whole walk, timer(s) live, the pill's eye and the expanded page (night-13 → 17a)
+                // One shot of the whole walk, timer(s) live, the pill's eye and the expanded page
                 _vm.Timer.ShowFrozen(TimeSpan.FromMinutes(25), TimeSpan.FromMinutes(15.5), false, false);
                 await Draw(st + "-18-timer-dot", () => Expand(true), true);
                 await Draw(st + "-18b-timer-dot-light", () => Expand(true));
@@ -261,7 +261,7 @@ namespace WindowsNotch
                 await Draw(st + "-18d-timer-music-bubble", () => Expand(true), true);
                 await Draw(st + "-19-focus-page", () => HudMode(HudKind.Focus, _vm.Timer));
                 // The same times, now with the paused flag set, for the paused-page shot.
-                _vm.Timer.ShowFrozen(TimeSpan.FromMinutes(25), TimeSpan.FromMinutes(15.5), true, false);   // paused, for the paused pip (19a)
+                _vm.Timer.ShowFrozen(TimeSpan.FromMinutes(25), TimeSpan.FromMinutes(15.5), true, false);   // paused, for the paused pip
                 await Draw(st + "-19c-focus-page-paused", () => HudMode(HudKind.Focus, _vm.Timer));
                 // Stopping the timer leaves the focus page in its idle state for the next shot.
                 _vm.Timer.Stop();
@@ -270,13 +270,13 @@ namespace WindowsNotch
                 // signal.
                 await Draw(st + "-20-timer-done", () => AttentionMode(), true);            // the timer's own signal: first; the colour below wants none
                 await Draw(st + "-21-brightness", () => PlayBrightness(61));
-                // The "Focus stays in the image asset" night's Lock In checks (night-23). Lock In is glow, mode two:
+                // The Lock In shots. Lock In is glow, mode two:
                 // setup on top (the card with its Start button), and then the run's dot and clock on the ordinary HUD.
                 _vm.LockIn.ShowDemoStats();
                 _vm.LockIn.ShowLockIn = true;
                 await Draw(st + "-25-lockin-setup", () => Expand(true));
                 _vm.Timer.ShowFrozen(TimeSpan.FromMinutes(25), TimeSpan.FromMinutes(15.5), false, false);
-                await Draw(st + "-25f-lockin-setup-timer-running", () => Expand(true));    // the running clock under the open card (night-30)
+                await Draw(st + "-25f-lockin-setup-timer-running", () => Expand(true));    // the running clock under the open card
                 // The timer is stopped before the longer run is frozen, with the last flag set for
                 // the Lock In shots.
                 _vm.Timer.Stop(); _vm.Timer.ShowFrozen(TimeSpan.FromMinutes(50), TimeSpan.FromMinutes(31.2), false, true);
@@ -297,7 +297,7 @@ namespace WindowsNotch
                 // Calling ShowDemo with no notes gives the empty-page state.
                 _vm.Notes.ShowDemo();
                 await Draw(st + "-24b-notes-empty", () => Expand(true));
-                // Your usage: the week's bars and the whiskers — the same movements the night-20 view drew, at rest (night-33)
+                // Your usage: the week's bars and the whiskers, at rest
                 _vm.Usage.ShowDemo(new (string, ImageSource?, double)[] {
                     ("Web browser", DemoArt.CreateLetterIcon("W", Color.FromRgb(64, 156, 255), Color.FromRgb(10, 96, 230)), 98),
                     ("Code editor", DemoArt.CreateLetterIcon("C", Color.FromRgb(150, 110, 255), Color.FromRgb(94, 60, 220)), 74),
@@ -306,14 +306,14 @@ namespace WindowsNotch
                     ("Mail", DemoArt.CreateLetterIcon("@", Color.FromRgb(255, 176, 64), Color.FromRgb(240, 130, 20)), FloatOffset),
                     ("Photos", DemoArt.CreateLetterIcon("P", Color.FromRgb(255, 214, 80), Color.FromRgb(250, 160, 40)), 6),
                     ("Files", null, 3) },
-                    new[] { 3.1, 4.6, 2.2, 5.0, 3.8, 1.9, 4.35 });   // this week's whiskers (night-41)
+                    new[] { 3.1, 4.6, 2.2, 5.0, 3.8, 1.9, 4.35 });   // this week's whiskers
                 await Draw(st + "-26-usage", () => Expand(true));
                 // Ends the usage demo and turns tracking off to capture the off state. Tracking is
                 // turned back on afterwards.
                 _vm.Usage.EndDemo(); _settings.TrackAppUsage = false; _vm.Usage.NotifyOnOff();
                 await Draw(st + "-26b-usage-off", () => Expand(true));
                 _settings.TrackAppUsage = true; _vm.Usage.NotifyOnOff();
-                // The welcome's sub-frames: the pill walking up under the moving glow (glow-night 28), every phase and a lifted greeting.
+                // The welcome's sub-frames: the pill walking up under the moving glow, every phase and a lifted greeting.
                 var t = new DateTime(2026, 11, 11, 9, 41, 0);
                 foreach (var (name, y, kind, close) in new[] { ("28a-intro-spark", 180.0, IntroKind.Hello, true),
                                                                ("28b-intro-light-running", 860.0, IntroKind.Hello, true),
