@@ -121,11 +121,10 @@ namespace WindowsNotch
                 // Everything below this point is captured for the pill only.
                 if (style == IslandStyle.Notch) continue;
                 await Draw(st + "-30b-dragged-dot", () => DragClock(false), dark: true);       // the pill drags to the dot, which must be the black pill
-                // Setting _yFloor moves the pose to the end of the drag (DragMinutes in
-                // milliseconds). Both fields are reset after the two tucked shots so that later
-                // poses are not tucked.
-                await Draw(st + "-30c-tucked-away", () => { _tucked = true; _yFloor = DragMinutes * 60000; }, dark: false);
-                await Draw(st + "-30d-tucked-away-dark", () => { _tucked = true; _yFloor = DragMinutes * 60000; }, dark: true);
+                // Setting _yFloor holds the pose at TuckedShotFloor. Both fields are reset after
+                // the two tucked shots so that later poses are not tucked.
+                await Draw(st + "-30c-tucked-away", () => { _tucked = true; _yFloor = TuckedShotFloor; }, dark: false);
+                await Draw(st + "-30d-tucked-away-dark", () => { _tucked = true; _yFloor = TuckedShotFloor; }, dark: true);
                 _tucked = false; _yFloor = 0;
                 // This shot is drawn only when a real notification icon was found above.
                 if (realIcon != null) await Draw(st + "-3b-bubble-real-icon", () => PoseIntro(IntroKind.Notification, banner, DateTime.Now), dark: true);

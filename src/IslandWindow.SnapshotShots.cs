@@ -15,10 +15,10 @@ namespace WindowsNotch;
 public partial class IslandWindow
 {
     /// <summary>
-    /// The floor the tucked-away shots hold the island at, as they scale it (× 60 000): 7 DIPs
-    /// above the top edge, so half the dot still shows as it goes.
+    /// The floor the tucked-away shots hold the island at: 7 DIPs above the top edge, so half
+    /// the dot still shows as it goes.
     /// </summary>
-    private const double DragMinutes = -7 / 60000.0;
+    private const double TuckedShotFloor = -7;
 
     /// <summary>What a lock-in is shown doing: Drive is the run driving the island, the dot with the lock's ring its only light.</summary>
     private enum LockInTarget { Drive }
