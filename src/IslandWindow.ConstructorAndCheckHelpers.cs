@@ -278,7 +278,7 @@ public partial class IslandWindow
         double w = _w.Target, h = _h.Target;
         Expect(what + $": settles at {w:0}×{h:0} and stops animating",
             !_frameLoopRunning && Math.Abs(_w.Value - w) < .5 && Math.Abs(_h.Value - h) < .5
-            && Math.Abs(IslandHost.ActualHeight - h) < HeldLight,
+            && Math.Abs(IslandHost.ActualHeight - h) < 0.8,
             $"at {_w.Value:0.0}×{_h.Value:0.0}, drawn {IslandHost.ActualWidth:0}×{IslandHost.ActualHeight:0}, frame loop {(_frameLoopRunning ? "running" : "stopped")}");
 
         // The window is just big enough for the island and the glow that belongs in actual pixels:

@@ -246,7 +246,7 @@ namespace WindowsNotch
             var steps = new (string what, Action pose, int frames, int sampleGap)[]
             {
                 ("picked up", () => { _away = _lifted = true; ApplyTargets(); ApplyGlowOpacity(); }, 60, 420),
-                ("put down", () => { _lifted = false; ApplyTargets(); ApplyGlowOpacity(); }, 60, IntroPreviewFade),
+                ("put down", () => { _lifted = false; ApplyTargets(); ApplyGlowOpacity(); }, 60, 300),
                 ("home", ComeHome, 60, 360),
                 ("flicked up", () => Tuck(new Vector(0, -1800)), 40, 360),
                 ("back", () => { _settings.SleepWhenIdle = true; Untuck(); }, 60, 540),

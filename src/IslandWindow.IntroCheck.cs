@@ -179,10 +179,10 @@ public partial class IslandWindow
             Expect("once it ends, the newest pop-up shows: the audio device (not the charger before it; volume, brightness and an app's volume are dropped)",
                 _mode == Mode.Hud && _vm.Hud == HudKind.Device, $"{_mode}, {_vm.Hud}");
             Expect("…with the newest bubble behind it: the notification's logo, not the song's artwork", _bubbleActive && _bubbleIsNotification);
-            // The HUD timer is shortened so the pop-up clears within IntroWaitAtLeast, before the
+            // The HUD timer is shortened so the pop-up clears within 500 ms, before the
             // held bubble is checked.
             _hudTimer.Interval = TimeSpan.FromMilliseconds(100);
-            await Task.Delay(IntroWaitAtLeast);
+            await Task.Delay(500);
             ExpectMode("…which pops out once the pop-up has gone", Mode.Bubble);
             _bubbleTimer.Interval = TimeSpan.FromMilliseconds(150);
             await Task.Delay(400);

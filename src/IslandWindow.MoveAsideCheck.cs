@@ -71,12 +71,12 @@ public partial class IslandWindow
         // Turns the held press into a drag, so the following DragIsland carries it from where it
         // is rather than pressing again.
         TakePress();
-        DragIsland(260, IntroCalmAgainAt, 0.3, 0.15, false);
+        DragIsland(260, 160, 0.3, 0.15, false);
         (double Glow, double Core) carriedLight = (GlowHost.Opacity, CoreHost.Opacity);
         _settings.GlowIntensity = glow;
         _settings.RimWidth = rim;
         ApplyShape();
-        Expect("held and moved: it follows the cursor", Near(MovedBy, 260, IntroCalmAgainAt), $"moved {MovedBy}");
+        Expect("held and moved: it follows the cursor", Near(MovedBy, 260, 160), $"moved {MovedBy}");
         ExpectMode("…still the dot (grabbing it doesn't wake it)", Mode.Dot);
         Expect("…lifted: a little bigger", _lifted && _w.Target > 14 && _h.Target > 14, $"{_w.Target:0}×{_h.Target:0}");
         Info($"in the light Islet ships with, its glow at rest / pressed / carried: {atRest.Glow:0.00} / {pressedLight.Glow:0.00} / {carriedLight.Glow:0.00}, "
@@ -93,18 +93,18 @@ public partial class IslandWindow
         // one fell.
         await NextFrameAsync();
         Expect("…the window itself moved, on the next frame (not on every report of the mouse)",
-            movedBefore == home && WindowPos() == (home.Item1 + Px(260), home.Item2 + Px(IntroCalmAgainAt)),
+            movedBefore == home && WindowPos() == (home.Item1 + Px(260), home.Item2 + Px(160)),
             $"{movedBefore} as it was moved, {WindowPos()} a frame later; home {home}");
         // The cursor stays where the press put it for 0.1 s; while held, the window must keep the
         // mouse and not turn click-through.
         CursorFor(() => _simCursor.Value, 0.1, true);
         Expect("…and it keeps the mouse while held", !_clickThrough && _hovering, null);
         ReleaseIsland();
-        Expect("let go: it stays there", _away && !_lifted && Near(MovedBy, 260, IntroCalmAgainAt), $"moved {MovedBy}");
+        Expect("let go: it stays there", _away && !_lifted && Near(MovedBy, 260, 160), $"moved {MovedBy}");
         ExpectMode("…as the dot (letting go isn't a click)", Mode.Dot);
         await ExpectSettledAsync("dot, moved aside");
         Expect("…the window too, and nothing follows the cursor any more",
-            WindowPos() == (home.Item1 + Px(260), home.Item2 + Px(IntroCalmAgainAt)) && !_carrying, $"at {WindowPos()}, carrying {_carrying}");
+            WindowPos() == (home.Item1 + Px(260), home.Item2 + Px(160)) && !_carrying, $"at {WindowPos()}, carrying {_carrying}");
         // OnIsland and OffIsland are passed as functions, so the cursor follows the island
         // wherever it sits at each step.
         CursorFor(OnIsland, 3, false);
@@ -122,7 +122,7 @@ public partial class IslandWindow
         ComeBackIn(0.8);
         Stopwatch freed = Stopwatch.StartNew();
         // At 0.45 s it must still be away, well short of the 0.8 s.
-        await Task.Delay(IntroPreviewAfter);
+        await Task.Delay(450);
         Expect("(its time away cut to 0.8 s here) 0.45 s later: still there", _away && !_returning, null);
         // Counts taken before the glide; the differences after it show how much redrawing the
         // glide caused.
@@ -150,7 +150,7 @@ public partial class IslandWindow
             glideMoves >= 10 && draws <= 2, $"{glideMoves} moves, drawn {draws} times");
         await ExpectQuietAsync("home again");
 
-        DragIsland(260, IntroCalmAgainAt, 0.3, 0.15, true);
+        DragIsland(260, 160, 0.3, 0.15, true);
         await SettleAsync();
         ComeBackIn(0.8);
         CursorFor(HomeSpot, 0.05, false);
@@ -196,9 +196,9 @@ public partial class IslandWindow
         Expect("a quick toss glides on a little, and stops where it was thrown",
             _away && MovedBy.X > 200 && Near(MovedBy, thrownTo.X, thrownTo.Y), $"moved {MovedBy}, thrown to {thrownTo}");
         double right = OffsetLimits().Item2.X;
-        // Carried to IntroCalmFadeIn short of the right edge, so the 0.03 s throw after it would
+        // Carried to 280 DIPs short of the right edge, so the 0.03 s throw after it would
         // overshoot the edge if nothing stopped it.
-        DragIsland(right - IntroCalmFadeIn - MovedBy.X, 0, 0.3, 0.15, true);
+        DragIsland(right - 280 - MovedBy.X, 0, 0.3, 0.15, true);
         await SettleAsync();
         DragIsland(150, 0, 0.03, 0, true);
         double furthest = MovedBy.X;
@@ -315,7 +315,7 @@ public partial class IslandWindow
         OnNotificationArrived(this, CreateDemoNotification(0xFFFF_FFE0u, "Messages", "Alex Morgan", "Lunch?", 0));
         ExpectMode("a notification while it's away: its logo, there", Mode.Bubble);
         Expect("…still away", _away, null);
-        DragIsland(DockX, -30, 0.3, 0.15, true);
+        DragIsland(36, -30, 0.3, 0.15, true);
         Expect("the logo drags too, and letting go doesn't open the message", _away && _mode == Mode.Bubble, $"{_mode}");
         ClickIsland(false);
         ExpectMode("a click on the logo: the message, there", Mode.Notification);
@@ -357,7 +357,7 @@ public partial class IslandWindow
             Expect("a file dragged onto it on its way home: it stops and opens there", !_returning && _away && _mode == Mode.Expanded, $"{_mode}");
             OnIslandDragLeave(IslandHost, Drag(DragDrop.DragLeaveEvent, file));
             // Waits out the drag-leave before the time away is put back.
-            await Task.Delay(IntroPreviewAfter);
+            await Task.Delay(450);
             _comeBackForCheck = null;
         }
         await ResetAsideAsync();
@@ -420,7 +420,7 @@ public partial class IslandWindow
         Expect("…and clicks go straight through", _clickThrough, null);
         // The cursor stays on its home spot, yet coming back from tucked away doesn't wait on it.
         ComeBackIn(0.8);
-        await Task.Delay(IntroPreviewAfter);
+        await Task.Delay(450);
         Expect("it stays away a while", _tucked, null);
         await WaitUntilAsync(() => !_tucked, 3000);
         ExpectMode("its time up, it drops back in, resting", Mode.Dot);
@@ -438,14 +438,14 @@ public partial class IslandWindow
         Collapse();
         await ResetAsideAsync();
 
-        // HeldLight as the drag time: slow enough not to count as a flick.
-        DragIsland(0, -60, HeldLight, 0.15, true);
+        // 0.8 s as the drag time: slow enough not to count as a flick.
+        DragIsland(0, -60, 0.8, 0.15, true);
         Expect("pushed into the top edge and let go: it tucks away", _tucked, null);
         await ResetAsideAsync();
         DragIsland(0, 250, 0.3, 0.15, true);
         await SettleAsync();
         _comeBackTimer.Stop();
-        DragIsland(0, -150, HeldLight, 0.15, true);
+        DragIsland(0, -150, 0.8, 0.15, true);
         // Dragged slowly 150 up from 250 down, it rests at 100, short of the edge.
         Expect("dragged up slowly, short of the edge: it just moves", _away && !_tucked && Math.Abs(MovedBy.Y - 100) < 1, $"moved {MovedBy}");
         await ResetAsideAsync();
@@ -479,7 +479,7 @@ public partial class IslandWindow
             return (stopped, heldAt);
         }
 
-        DragIsland(-600, IntroCalmFadeIn, 0.3, 0.15, true);
+        DragIsland(-600, 280, 0.3, 0.15, true);
         await SettleAsync();
         _comeBackTimer.Stop();
         PushIntoTop(0);
@@ -518,7 +518,7 @@ public partial class IslandWindow
         UpdateMode();
         ClickIsland(false);
         DragIsland(0, -140, 0.08, 0, true);
-        Expect("the music card, flicked up at home: it tucks away", _tucked && _w.Target > IntroOpenAt,
+        Expect("the music card, flicked up at home: it tucks away", _tucked && _w.Target > 400,
             $"{(_tucked ? "tucked away" : $"{_mode}")}, {_w.Target:0} wide");
         await SettleAsync();
         // 200 DIPs to one side of where the dot sits at home, 22 px down.
@@ -555,7 +555,7 @@ public partial class IslandWindow
         Expect("…with the newest bubble behind it: the notification's logo, not the song's artwork", _bubbleActive && _bubbleIsNotification, null);
         // Shortened so the pop-up ends soon and the bubble after it can be checked.
         _hudTimer.Interval = TimeSpan.FromMilliseconds(100);
-        await Task.Delay(IntroWaitAtLeast);
+        await Task.Delay(500);
         ExpectMode("…which pops out once the pop-up has gone", Mode.Bubble);
         _bubbleTimer.Interval = TimeSpan.FromMilliseconds(150);
         await Task.Delay(400);
@@ -569,12 +569,12 @@ public partial class IslandWindow
         _vm.Timer.Start(TimeSpan.FromSeconds(1));
         // The 1 s timer ending while tucked away brings it straight back with the "Time's up"
         // pop-up.
-        await WaitUntilAsync(() => _mode == Mode.Hud, IntroWaitAtMost);
+        await WaitUntilAsync(() => _mode == Mode.Hud, 3000);
         Expect("tucked away when the time's up: it comes straight back, at home, and says so",
             !_tucked && _mode == Mode.Hud && _vm.HudTitle == "Time's up" && MovedBy.Length < 0.5,
             _tucked ? "still tucked away" : $"{_mode}, \"{_vm.HudTitle}\"");
         _hudTimer.Interval = TimeSpan.FromMilliseconds(100);
-        await WaitUntilAsync(() => !_hudActive, IntroWaitAtMost);
+        await WaitUntilAsync(() => !_hudActive, 3000);
         await ResetAsideAsync();
 
         DragIsland(0, -140, 0.08, 0, true);
@@ -584,7 +584,7 @@ public partial class IslandWindow
             !_tucked && _mode == Mode.Hud && _vm.HudTitle == "Lock-in complete" && MovedBy.Length < 0.5,
             _tucked ? "still tucked away" : $"{_mode}, \"{_vm.HudTitle}\"");
         _hudTimer.Interval = TimeSpan.FromMilliseconds(100);
-        await WaitUntilAsync(() => !_hudActive, IntroWaitAtMost);
+        await WaitUntilAsync(() => !_hudActive, 3000);
         _vm.LockIn.ShowLockIn = false;
         await ResetAsideAsync();
 
@@ -594,7 +594,7 @@ public partial class IslandWindow
             !_tucked && _mode == Mode.Hud && _vm.HudTitle == "Low battery" && MovedBy.Length < 0.5,
             _tucked ? "still tucked away" : $"{_mode}, \"{_vm.HudTitle}\"");
         _hudTimer.Interval = TimeSpan.FromMilliseconds(100);
-        await Task.Delay(IntroPreviewFade);
+        await Task.Delay(300);
         await ResetAsideAsync();
 
         DragIsland(0, -140, 0.08, 0, true);
@@ -606,11 +606,11 @@ public partial class IslandWindow
         ExpectMode("…then rests", Mode.Dot);
         await ResetAsideAsync();
 
-        DragIsland(260, IntroCalmAgainAt, 0.3, 0.15, true);
+        DragIsland(260, 160, 0.3, 0.15, true);
         _comeBackTimer.Stop();
         Greet();
         Expect("opened again while it's moved aside: it says hello where it is (not on its way home yet)",
-            _intro is { Kind: IntroKind.Again } && _away && !_returning && Near(MovedBy, 260, IntroCalmAgainAt),
+            _intro is { Kind: IntroKind.Again } && _away && !_returning && Near(MovedBy, 260, 160),
             $"{_mode}, moved {MovedBy}, {(_returning ? "on its way home" : "")}");
         await AdvanceIntroAsync(2600);
         Expect("…the intro over, it glides home", _intro == null && _returning, $"{_mode}, {(_returning ? "" : "not on its way home")}");
@@ -618,7 +618,7 @@ public partial class IslandWindow
         Expect("…and lands there", !_away && MovedBy.Length < 0.5 && WindowPos() == home, $"moved {MovedBy}");
         await ResetAsideAsync();
 
-        DragIsland(260, IntroCalmAgainAt, 0.3, 0.15, true);
+        DragIsland(260, 160, 0.3, 0.15, true);
         await SettleAsync();
         ComeBackIn(0.3);
         Greet();
@@ -626,7 +626,7 @@ public partial class IslandWindow
         await Task.Delay(700);
         // The time away stops while the hello plays.
         Expect("opened again just as its time away runs out: the hello plays where it is, and its time away waits for it",
-            _intro is { Kind: IntroKind.Again } && !_returning && Near(MovedBy, 260, IntroCalmAgainAt) && !_comeBackTimer.IsEnabled,
+            _intro is { Kind: IntroKind.Again } && !_returning && Near(MovedBy, 260, 160) && !_comeBackTimer.IsEnabled,
             $"{(_intro == null ? "the hello is over" : "the hello plays")}, {(_returning ? "on its way home" : "")}, moved {MovedBy}");
         await AdvanceIntroAsync(2600);
         Expect("…the hello over, it glides home", _intro == null && _returning, $"{_mode}, {(_returning ? "" : "not on its way home")}");
@@ -668,7 +668,7 @@ public partial class IslandWindow
         await ResetAsideAsync();
 
         _settings.PlayIntro = false;
-        DragIsland(260, IntroCalmAgainAt, 0.3, 0.15, true);
+        DragIsland(260, 160, 0.3, 0.15, true);
         Greet();
         Expect("with the intro off: it glides straight home, as the date & time", _returning && _mode == Mode.Idle, $"{_mode}");
         await ResetAsideAsync();
@@ -792,7 +792,7 @@ public partial class IslandWindow
         Expect("the display itself changes (its size): it goes straight home", !_away && MovedBy.Length < 0.5 && WindowPos() == home, $"moved {MovedBy}, at {WindowPos()}");
         _displayForCheck = null;
         PlaceOnDisplay();
-        DragIsland(IntroCalmFadeIn, 200, 0.3, 0.15, true);
+        DragIsland(280, 200, 0.3, 0.15, true);
         Vector where = MovedBy;
         bool showNotifications = _settings.ShowNotifications;
         _settings.ShowNotifications = false;
@@ -910,7 +910,7 @@ public partial class IslandWindow
             _vm.Settings.HoverToOpen = true;
             _settings.ShowNotifications = notifications;
             Expect("…\"Drag it out of the way\" or \"Rest on the dot\" off: the time that goes with it is dimmed, and bright again when it's on",
-                comeBackOff < 0.5 && restOff < 0.5 && timings[3].Opacity > RingTakesOver && timings[1].Opacity > RingTakesOver,
+                comeBackOff < 0.5 && restOff < 0.5 && timings[3].Opacity > 0.6 && timings[1].Opacity > 0.6,
                 $"Comes back after at {comeBackOff:0.00} off, {timings[3].Opacity:0.00} on; Open after resting at {restOff:0.00} off, {timings[1].Opacity:0.00} on");
             PillSlider slider = ((Panel)timings[3]).Children.OfType<PillSlider>().First();
 

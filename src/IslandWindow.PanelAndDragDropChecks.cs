@@ -144,7 +144,7 @@ public partial class IslandWindow : Window
             slider.RaiseEvent(new MouseButtonEventArgs(Mouse.PrimaryDevice, Environment.TickCount, MouseButton.Left)
                 { RoutedEvent = Mouse.PreviewMouseDownEvent });
             // Waits one fade length before reading opacity, so the fade-out has finished.
-            await Task.Delay(IntroPreviewFade);
+            await Task.Delay(300);
             held = glass.Max(g => g.Opacity);
             animated = AnimatedBrush(page);
             slider.RaiseEvent(new MouseEventArgs(Mouse.PrimaryDevice, Environment.TickCount) { RoutedEvent = Mouse.LostMouseCaptureEvent });
@@ -340,8 +340,8 @@ public partial class IslandWindow : Window
         CursorFor(OffIsland, 2.0, true);
         ExpectMode("it waits while the drag goes on elsewhere", WindowsNotch.IslandWindow.Mode.Expanded);
         OnIslandDragLeave(IslandHost, Drag(DragDrop.DragLeaveEvent, file));
-        // Waits the preview delay so the close can happen after DragLeave.
-        await Task.Delay(IntroPreviewAfter);
+        // Waits long enough for the close to happen after DragLeave.
+        await Task.Delay(450);
         Expect("dragged away again: it closes", _mode != WindowsNotch.IslandWindow.Mode.Expanded && !_vm.IsDropTarget,
             $"is {_mode}");
 

@@ -302,7 +302,7 @@ namespace WindowsNotch
                     ("Code editor", DemoArt.CreateLetterIcon("C", Color.FromRgb(150, 110, 255), Color.FromRgb(94, 60, 220)), 74),
                     ("Music", DemoArt.CreateLetterIcon("M", Color.FromRgb(255, 96, 120), Color.FromRgb(230, 50, 80)), 41),
                     ("Chat", DemoArt.CreateIcon(0), 27),
-                    ("Mail", DemoArt.CreateLetterIcon("@", Color.FromRgb(255, 176, 64), Color.FromRgb(240, 130, 20)), FloatOffset),
+                    ("Mail", DemoArt.CreateLetterIcon("@", Color.FromRgb(255, 176, 64), Color.FromRgb(240, 130, 20)), 12),
                     ("Photos", DemoArt.CreateLetterIcon("P", Color.FromRgb(255, 214, 80), Color.FromRgb(250, 160, 40)), 6),
                     ("Files", null, 3) },
                     new[] { 3.1, 4.6, 2.2, 5.0, 3.8, 1.9, 4.35 });   // this week's whiskers
