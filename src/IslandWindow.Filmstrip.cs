@@ -243,7 +243,7 @@ namespace WindowsNotch
             // brought back.
             var move = new List<BitmapSource>();
             var moveText = new List<string>();
-            var steps = new (string what, Action pose, int frames, int sampleGap)[]
+            var steps = new (string what, Action pose, int every, int until)[]
             {
                 ("picked up", () => { _away = _lifted = true; ApplyTargets(); ApplyGlowOpacity(); }, 60, 420),
                 ("put down", () => { _lifted = false; ApplyTargets(); ApplyGlowOpacity(); }, 60, 300),
@@ -253,9 +253,9 @@ namespace WindowsNotch
             };
             foreach (var step in steps)
             {
-                var (frames, windows) = await FilmIntroAsync(step.pose, step.frames, step.sampleGap);
+                var (frames, times) = await FilmIntroAsync(step.pose, step.every, step.until);
                 move.AddRange(frames);
-                moveText.AddRange(windows.Select(b => $"{step.what}: {b}"));
+                moveText.AddRange(times.Select(b => $"{step.what}: {b}"));
             }
             SaveSheet(move, Path.ChangeExtension(path, null) + "-move.png", true, moveText, 1.0);
             // SnapHome puts the island back in its home place after the moves, and the pill style

@@ -117,7 +117,7 @@ public partial class IslandWindow
 
             // The light it hands over to the rim with, both with the island's own
             // light and without it.
-            var (saved, merged) = (_settings.GlowIntensity, _settings.RimWidth);
+            var (intensity, rimWidth) = (_settings.GlowIntensity, _settings.RimWidth);
             try
             {
                 // The hand-over runs twice: once with the island's own light as configured, and
@@ -132,7 +132,7 @@ public partial class IslandWindow
             }
             finally
             {
-                (_settings.GlowIntensity, _settings.RimWidth) = (saved, merged);
+                (_settings.GlowIntensity, _settings.RimWidth) = (intensity, rimWidth);
                 // ApplyShape again, so the rim is redrawn from the restored settings, not the
                 // zeroed ones.
                 ApplyShape();
@@ -516,7 +516,7 @@ public partial class IslandWindow
         var brighter = IntroHost.Opacity - RimRestingOpacity;
         // Visibility is captured before EndIntro collapses the trace. If it has already gone by
         // 2.5 s, the width and brightness comparison means nothing, and the report says so.
-        var goneBy = IntroHost.Visibility == Visibility.Visible;
+        var stillShowing = IntroHost.Visibility == Visibility.Visible;
         EndIntro(IntroEnd.Finished);
         // This is read right after the hand-over. It must stay within 2% of the last eased value,
         // or the rim taking over would show as a visible jump.
@@ -532,8 +532,8 @@ public partial class IslandWindow
         Expect($"{look}: …then it eases to the rim's look in one slow ease (no 50 ms step more than a sixth of the way)",
             eased > 0.01 && biggestStep <= eased / 6,
             $"{running:0.00} → {last:0.00}, the biggest step {biggestStep:0.00}");
-        Expect($"{look}: …ending as thick and as bright as the rim", goneBy && Math.Abs(thicker) < 0.01 && Math.Abs(brighter) < 0.01,
-            goneBy ? $"{thicker:+0.00;-0.00;0} px thicker, {brighter:+0.00;-0.00;0} brighter" : "the light round it has gone");
+        Expect($"{look}: …ending as thick and as bright as the rim", stillShowing && Math.Abs(thicker) < 0.01 && Math.Abs(brighter) < 0.01,
+            stillShowing ? $"{thicker:+0.00;-0.00;0} px thicker, {brighter:+0.00;-0.00;0} brighter" : "the light round it has gone");
         Expect($"{look}: …so nothing changes as the rim takes over", Math.Abs(hereAfter - last) <= 0.02 * last,
             $"{last:0.000} just before, {hereAfter:0.000} just after");
         await SettleAsync();

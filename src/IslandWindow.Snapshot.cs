@@ -89,7 +89,7 @@ namespace WindowsNotch
             // on the monitor. It is closed right after saving.
             var overlay = new OverlayWindow(gaming) { Left = -20000, Top = -20000 };   // previewed at an off-screen spot
             overlay.Show(); overlay.UpdateLayout();
-            if (overlay.Content is FrameworkElement reader) SaveElement(reader, System.IO.Path.Combine(folder, "pill-27-gaming-overlay.png"));
+            if (overlay.Content is FrameworkElement content) SaveElement(content, System.IO.Path.Combine(folder, "pill-27-gaming-overlay.png"));
             overlay.Close();
             // The notifications are added in this order so the banner arrives last. What the
             // overlay shows as the latest comes from the banner.
@@ -314,7 +314,7 @@ namespace WindowsNotch
                 _settings.TrackAppUsage = true; _vm.Usage.NotifyOnOff();
                 // The welcome's sub-frames: the pill walking up under the moving glow, every phase and a lifted greeting.
                 var t = new DateTime(2026, 11, 11, 9, 41, 0);
-                foreach (var (name, y, kind, close) in new[] { ("28a-intro-spark", 180.0, IntroKind.Hello, true),
+                foreach (var (name, ms, kind, dark) in new[] { ("28a-intro-spark", 180.0, IntroKind.Hello, true),
                                                                ("28b-intro-light-running", 860.0, IntroKind.Hello, true),
                                                                ("28c-intro-greeting", 1800.0, IntroKind.Hello, true),
                                                                ("28d-intro-greeting-light", 1800.0, IntroKind.Hello, false),
@@ -325,14 +325,14 @@ namespace WindowsNotch
                     // sub-frame.
                     _expanded = _hudActive = _bannerActive = _bubbleActive = _mid = _glance = _asleep = _hovering = _dragOver = false;
                     _vm.ApplyMedia(null);
-                    PoseIntro(y, kind, t);
+                    PoseIntro(ms, kind, t);
                     // Waiting for ApplicationIdle lets layout and rendering finish before the
                     // frame is saved.
                     await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
-                    Save(System.IO.Path.Combine(folder, st + "-" + name + ".png"), close);
-                    // Only frames at y 1150 or later are checked for cut-off text. Those are the
+                    Save(System.IO.Path.Combine(folder, st + "-" + name + ".png"), dark);
+                    // Only frames at 1150 ms or later are checked for cut-off text. Those are the
                     // 1800 greeting frames in this list.
-                    if (y >= 1150) foreach (var hit in FindCutOff()) cutOff.AppendLine($"{st}-{name}: {hit}");
+                    if (ms >= 1150) foreach (var hit in FindCutOff()) cutOff.AppendLine($"{st}-{name}: {hit}");
                 }
                 DropIntro();
             }
