@@ -132,9 +132,9 @@ namespace WindowsNotch
                 await Draw(st + "-7-controls", () => Controls(demo));
                 // The real picks and the old placeholder: enough music bars to fill the mixer
                 _vm.Controls.Mixer.ShowDemo(new (string, ImageSource?, double, double, bool, bool)[] {
-                    ("Music", (ImageSource?)demo.Art, 0.72, 0.64, true, false),
-                    ("Web browser", (ImageSource?)DemoArt.CreateIcon(2), 0.45, 0.30, true, false),
-                    ("Video call", (ImageSource?)DemoArt.CreateIcon(0), 1.0, 0, false, false),
+                    ("Music", demo.Art, 0.72, 0.64, true, false),
+                    ("Web browser", DemoArt.CreateIcon(2), 0.45, 0.30, true, false),
+                    ("Video call", DemoArt.CreateIcon(0), 1.0, 0, false, false),
                     ("System sounds", null, 0.80, 0, false, true) });
                 // The mixer has to be open with demo apps when the HUD app is picked from Apps[0].
                 // Apps must have at least one entry, which the four-entry demo list provides.
