@@ -38,8 +38,7 @@ namespace WindowsNotch
             var c = _vm.Controls;
             // The machine's own volume and brightness, put back at the end: the shots turn both.
             var (volume, brightness) = (c.Volume, c.Brightness);
-            // Keeps the user's look values so that later steps can put them back (Item1 wallpaper,
-            // Item2 dim, Item3 glow theme, Item4 custom colour, Item5 lyrics).
+            // Keeps the user's look values so that later steps can put them back.
             var look = (_settings.Wallpaper, _settings.BackgroundDim, _settings.GlowTheme, _settings.CustomGlowColor, _settings.ShowLyrics);
             // This write replaces any earlier diagnostics.txt. The listener report is appended
             // below it later, so this write must come first.
@@ -153,7 +152,7 @@ namespace WindowsNotch
                     _vm.Settings.Section = tab;
                     // Only the Background tab switches to the live wallpaper. The other tabs get
                     // the user's wallpaper back.
-                    _settings.Wallpaper = tab == "Background" ? "live" : look.Item1;    // the Background tab shows its own look
+                    _settings.Wallpaper = tab == "Background" ? "live" : look.Wallpaper;    // the Background tab shows its own look
                     ApplyBackdrop(); _vm.Settings.RefreshBackground();
                     await Draw(st + "-10-settings-" + tab.ToLowerInvariant(), () => Expand(true));
                 }
@@ -187,7 +186,7 @@ namespace WindowsNotch
                 await Draw(st + "-15-panel-on-background", () => Controls(demo));
                 // Dim and wallpaper go back to the user's values. The backdrop is applied with
                 // "none" so the old backdrop is dropped before live is chosen again.
-                _settings.BackgroundDim = look.Item2; _settings.Wallpaper = "none"; ApplyBackdrop(); _settings.Wallpaper = "live";
+                _settings.BackgroundDim = look.BackgroundDim; _settings.Wallpaper = "none"; ApplyBackdrop(); _settings.Wallpaper = "live";
                 _settings.Live = new WindowsNotch.Services.LiveLook { ColorSource = "custom",
                     Colors = WindowsNotch.Services.IslandWallpapers.LivePalettes.First(s => s.Id == "sunset").Colors.Select(GlowPalette.ToHex).ToList(),
                     Motion = "orbit", Size = 0.70, Softness = 0.75, Brightness = 0.65, Lights = 6 };
@@ -225,7 +224,7 @@ namespace WindowsNotch
                 // Removes the picture looks and the custom path, then goes back to the user's
                 // wallpaper before the glow checks.
                 _settings.PictureLooks.Clear(); _settings.CustomWallpaperPath = null;
-                _settings.Wallpaper = look.Item1; ApplyBackdrop(); _vm.Settings.RefreshWallpaperChoices();
+                _settings.Wallpaper = look.Wallpaper; ApplyBackdrop(); _vm.Settings.RefreshWallpaperChoices();
                 _vm.Settings.Section = "Glow";
 
                 _settings.GlowTheme = GlowTheme.Custom; _settings.CustomGlowColor = "#2EE6C8";
@@ -233,7 +232,7 @@ namespace WindowsNotch
                 await Draw(st + "-13-custom-colour", () => PlayVolume(45), true);
                 // Puts back the user's glow theme and custom colour once the custom-colour shot is
                 // taken.
-                _settings.GlowTheme = look.Item3; _settings.CustomGlowColor = look.Item4;
+                _settings.GlowTheme = look.GlowTheme; _settings.CustomGlowColor = look.CustomGlowColor;
                 ApplyGlowTheme();
                 _settings.ShowLyrics = true;                                       // the match wobbles around this seam; the checks always want it on
                 foreach (var (name, line) in new[] { ("16-lyrics", "Neon lights are calling out my name"), ("16b-lyrics-short", "Oh-oh") })
@@ -244,7 +243,7 @@ namespace WindowsNotch
                 await Draw(st + "-16d-music-card-lyrics-on", () => AlbumMode(string.Empty, true), dark: true);  // the panel brightens with the lyric; the eye underneath is gone
                 // Restores the user's lyric setting. NotifyLyrics then lets the view pick up the
                 // change.
-                ResetLyrics(); _settings.ShowLyrics = look.Item5;
+                ResetLyrics(); _settings.ShowLyrics = look.ShowLyrics;
                 _vm.NotifyLyrics();
                 _settings.AlbumGlow = true;
                 await Draw(st + "-17-album-light", () => AlbumMode(string.Empty, true), dark: true);
