@@ -56,11 +56,10 @@ public partial class IslandWindow
         // the line running along its bottom edge.
         ClickIsland();
         ExpectMode("click on the line: the music card", Mode.MusicCard);
-        const string where = "…which sings along too, a little taller to fit the lines";
-        bool withLine = _vm.CardLyricsVisible
+        Expect("…which sings along too, a little taller to fit the lines",
+            _vm.CardLyricsVisible
             && _vm.CardLyric == "Oh-oh"
-            && Math.Abs(_h.Target - CardWithLyricsHeight) < 0.5;
-        Expect(where, withLine,
+            && Math.Abs(_h.Target - CardWithLyricsHeight) < 0.5,
             $"{(_vm.CardLyricsVisible ? "shows" : "hides")} '{_vm.CardLyric}', {_h.Target:0} tall");
 
         // Back to the dot: the card leaves, taking its line with it.
