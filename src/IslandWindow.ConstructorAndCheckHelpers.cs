@@ -533,11 +533,11 @@ public partial class IslandWindow
     private DragEventArgs? Drag(RoutedEvent routedEvent, IDataObject? data)
     {
         // DragEventArgs has no public constructor, so the internal one is found by reflection.
-        var arg = typeof(DragEventArgs).GetConstructors(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+        var ctor = typeof(DragEventArgs).GetConstructors(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
                       .FirstOrDefault(c => c.GetParameters().Length == 5);
         // Returns null when no internal constructor with five parameters is found.
-        if (arg == null) return null;
-        var e = (DragEventArgs)arg.Invoke(new object[] { data!, DragDropKeyStates.LeftMouseButton, DragDropEffects.Copy | DragDropEffects.Move, IslandHost, new Point(20, 10) });
+        if (ctor == null) return null;
+        var e = (DragEventArgs)ctor.Invoke(new object[] { data!, DragDropKeyStates.LeftMouseButton, DragDropEffects.Copy | DragDropEffects.Move, IslandHost, new Point(20, 10) });
         e.RoutedEvent = routedEvent;
         return e;
     }

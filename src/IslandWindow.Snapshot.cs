@@ -110,11 +110,11 @@ namespace WindowsNotch
                 await Draw(st + "-2-music-dark", () => _vm.ApplyMedia(demo, null), dark: true);
                 await Draw(st + "-2b-music-card", () => _vm.ApplyMedia(demo, null));
                 await Draw(st + "-2b-music-card-dark", () => _vm.ApplyMedia(demo, null), dark: true);
-                await Draw(st + "-3-notification", () => PoseIntro(IntroKind.Notification, PickNotification(banner, demo), DateTime.Now));
-                await Draw(st + "-3c-bubble-logo", () => PoseIntro(IntroKind.Notification, PickNotification(banner, demo), DateTime.Now), dark: true);
+                await Draw(st + "-3-notification", () => PoseBubble(IntroKind.Notification, PickNotification(banner, demo), DateTime.Now));
+                await Draw(st + "-3c-bubble-logo", () => PoseBubble(IntroKind.Notification, PickNotification(banner, demo), DateTime.Now), dark: true);
                 // The banner's App is only used here when it is empty. Otherwise null is passed,
                 // and the pose falls back to the demo track.
-                await Draw(st + "-3d-bubble-song", () => PoseIntro(IntroKind.Track, PickNotification(banner.App.Length == 0 ? banner : null, demo), DateTime.Now), dark: true);
+                await Draw(st + "-3d-bubble-song", () => PoseBubble(IntroKind.Track, PickNotification(banner.App.Length == 0 ? banner : null, demo), DateTime.Now), dark: true);
                 await Draw(st + "-4-expanded-home", () => Expand(true));
                 await Draw(st + "-30-dragged-clock", () => DragClock(true), dark: true);
                 // Everything below this point is captured for the pill only.
@@ -126,7 +126,7 @@ namespace WindowsNotch
                 await Draw(st + "-30d-tucked-away-dark", () => { _tucked = true; _yFloor = TuckedShotFloor; }, dark: true);
                 _tucked = false; _yFloor = 0;
                 // This shot is drawn only when a real notification icon was found above.
-                if (realIcon != null) await Draw(st + "-3b-bubble-real-icon", () => PoseIntro(IntroKind.Notification, banner, DateTime.Now), dark: true);
+                if (realIcon != null) await Draw(st + "-3b-bubble-real-icon", () => PoseBubble(IntroKind.Notification, banner, DateTime.Now), dark: true);
                 await Draw(st + "-5-volume", () => PlayVolume(20));
                 await Draw(st + "-7-controls", () => Controls(demo));
                 // The real picks and the old placeholder: enough music bars to fill the mixer

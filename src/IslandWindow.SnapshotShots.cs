@@ -85,7 +85,7 @@ public partial class IslandWindow
     /// What pops out of the dot as <paramref name="kind"/> arrives at <paramref name="at"/>: a
     /// notification's logo, or for a track its artwork.
     /// </summary>
-    internal void PoseIntro(IntroKind kind, IslandNotification notification, DateTime at)
+    internal void PoseBubble(IntroKind kind, IslandNotification notification, DateTime at)
     {
         if (kind == IntroKind.Track)
         {
