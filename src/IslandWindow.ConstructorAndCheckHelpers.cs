@@ -552,7 +552,7 @@ public partial class IslandWindow
 
     // GWL_EXSTYLE and WS_EX_NOACTIVATE.
     private bool NoActivate
-        => (WindowsNotch.Interop.Native.GetWindowLongPtr(_hwnd, -20) & 0x08000000L) != 0;
+        => (GetWindowLongPtr(_hwnd, -20) & 0x08000000L) != 0;
     private void UseLyrics(MediaSnapshot song, string line)
     {
         _lyricsTrack = song.TrackKey;

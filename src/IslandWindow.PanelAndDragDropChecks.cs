@@ -299,7 +299,7 @@ public partial class IslandWindow : Window
         // Ends the demo data so the mixer shows real audio sessions again.
         _vm.Controls.Mixer.EndDemo();                      // hands the real panel back
         // This check ends at the dot.
-        ExpectMode("closed", IslandWindow.Mode.Dot);
+        ExpectMode("closed", Mode.Dot);
         // SettleAsync lets the close animation finish before the next check begins.
         await SettleAsync();
     }
@@ -316,7 +316,7 @@ public partial class IslandWindow : Window
 
         // The handlers are called directly with made-up event args. No real OLE drag takes place.
         OnIslandDragEnter(IslandHost, entered);
-        ExpectMode("dragging text onto the dot: it opens", WindowsNotch.IslandWindow.Mode.Expanded);
+        ExpectMode("dragging text onto the dot: it opens", Mode.Expanded);
         Expect("…on Notes, ready for the drop", _vm.ActiveTab == IslandTab.Notes && _vm.IsDropTarget,
             $"{_vm.ActiveTab}, drop target {_vm.IsDropTarget}");
         int before = _vm.Notes.Notes.Count;
@@ -325,7 +325,7 @@ public partial class IslandWindow : Window
         OnIslandDrop(IslandHost, Drag(DragDrop.DropEvent, text));
         Expect("dropped text becomes a new note, open on Notes",
             _vm.Notes.Notes.Count == before + 1 && _vm.Notes.Selected?.Text == "Call the dentist on Monday"
-            && _mode == WindowsNotch.IslandWindow.Mode.Expanded && _vm.ActiveTab == IslandTab.Notes,
+            && _mode == Mode.Expanded && _vm.ActiveTab == IslandTab.Notes,
             $"{before} → {_vm.Notes.Notes.Count} notes, {_mode}, {_vm.ActiveTab}");
         Expect("…and the drop highlight goes", !_vm.IsDropTarget && !_dragOver);
         Collapse();
@@ -333,16 +333,16 @@ public partial class IslandWindow : Window
         // A dragged file lands on the shelf.
         var file = new DataObject(DataFormats.FileDrop, new[] { Environment.ProcessPath });
         OnIslandDragEnter(IslandHost, Drag(DragDrop.DragEnterEvent, file));
-        ExpectMode("dragging a file onto it: it opens", WindowsNotch.IslandWindow.Mode.Expanded);
+        ExpectMode("dragging a file onto it: it opens", Mode.Expanded);
         Expect("…on the shelf", _vm.ActiveTab == IslandTab.Shelf, $"on {_vm.ActiveTab}");
 
         // The wander-off: the drag goes elsewhere, with no drop here, and the panel closes.
         CursorFor(OffIsland, 2.0, true);
-        ExpectMode("it waits while the drag goes on elsewhere", WindowsNotch.IslandWindow.Mode.Expanded);
+        ExpectMode("it waits while the drag goes on elsewhere", Mode.Expanded);
         OnIslandDragLeave(IslandHost, Drag(DragDrop.DragLeaveEvent, file));
         // Waits long enough for the close to happen after DragLeave.
         await Task.Delay(450);
-        Expect("dragged away again: it closes", _mode != WindowsNotch.IslandWindow.Mode.Expanded && !_vm.IsDropTarget,
+        Expect("dragged away again: it closes", _mode != Mode.Expanded && !_vm.IsDropTarget,
             $"is {_mode}");
 
         // Then a real drop on the shelf: it adds the item and keeps the panel open.
@@ -350,7 +350,7 @@ public partial class IslandWindow : Window
         OnIslandDragEnter(IslandHost, Drag(DragDrop.DragEnterEvent, file));
         OnIslandDrop(IslandHost, Drag(DragDrop.DropEvent, file));
         Expect("a dropped file lands on the shelf, open on the shelf",
-            _vm.ShelfItems.Count == items + 1 && _mode == WindowsNotch.IslandWindow.Mode.Expanded
+            _vm.ShelfItems.Count == items + 1 && _mode == Mode.Expanded
             && _vm.ActiveTab == IslandTab.Shelf, $"{items} → {_vm.ShelfItems.Count} items, {_mode}, {_vm.ActiveTab}");
         Collapse();
 
@@ -360,7 +360,7 @@ public partial class IslandWindow : Window
         // the DragEnter.
         CursorFor(OffIsland, 0.1, false);
         Expect("a drag that vanished without a drop doesn't keep it open",
-            _mode != WindowsNotch.IslandWindow.Mode.Expanded && !_dragOver, $"is {_mode}");
+            _mode != Mode.Expanded && !_dragOver, $"is {_mode}");
 
         // Leaves the island in its sleep state for the checks that follow.
         Sleep();

@@ -187,8 +187,8 @@ namespace WindowsNotch
                 // Dim and wallpaper go back to the user's values. The backdrop is applied with
                 // "none" so the old backdrop is dropped before live is chosen again.
                 _settings.BackgroundDim = look.BackgroundDim; _settings.Wallpaper = "none"; ApplyBackdrop(); _settings.Wallpaper = "live";
-                _settings.Live = new WindowsNotch.Services.LiveLook { ColorSource = "custom",
-                    Colors = WindowsNotch.Services.IslandWallpapers.LivePalettes.First(s => s.Id == "sunset").Colors.Select(GlowPalette.ToHex).ToList(),
+                _settings.Live = new LiveLook { ColorSource = "custom",
+                    Colors = IslandWallpapers.LivePalettes.First(s => s.Id == "sunset").Colors.Select(GlowPalette.ToHex).ToList(),
                     Motion = "orbit", Size = 0.70, Softness = 0.75, Brightness = 0.65, Lights = 6 };
                 ApplyBackdrop();
                 _vm.Settings.RefreshBackground();
@@ -198,7 +198,7 @@ namespace WindowsNotch
                 await Draw(st + "-10d-settings-background-live-custom", () => Expand(true));
 
                 // A fresh LiveLook drops the custom sunset palette before the picture-look shots.
-                _settings.Live = new WindowsNotch.Services.LiveLook();                     // plain from here: the next Draw needs it that way
+                _settings.Live = new LiveLook();                     // plain from here: the next Draw needs it that way
                 _settings.Wallpaper = "aurora";
                 var auroraLook = _settings.EditLook("aurora");                             // the picture look: blur and colour
                 (auroraLook.Blur, auroraLook.Saturation, auroraLook.Tint, auroraLook.Zoom, auroraLook.FocusX, auroraLook.FocusY) = (0.35, 0.35, 0.25, 0.30, 0.25, 0.40);
