@@ -176,13 +176,13 @@ public partial class IslandWindow
         _hwnd = new WindowInteropHelper(this).Handle;
 
         // GWL_EXSTYLE: add WS_EX_NOACTIVATE and WS_EX_TOOLWINDOW, drop WS_EX_APPWINDOW.
-        long style = GetWindowLongPtr(_hwnd, -20);
+        long style = GetWindowLongPtr(_hwnd, GWL_EXSTYLE);
         // 0x08000080 sets WS_EX_NOACTIVATE and WS_EX_TOOLWINDOW, and 0x00040000 is
         // WS_EX_APPWINDOW. Together they keep the island out of the taskbar and Alt+Tab, and stop
         // a click on it from taking focus away from the app in front.
         style |= 0x08000080L;
         style &= ~0x00040000L;
-        SetWindowLongPtr(_hwnd, -20, new IntPtr(style));
+        SetWindowLongPtr(_hwnd, GWL_EXSTYLE, new IntPtr(style));
         HwndSource.FromHwnd(_hwnd)?.AddHook(WndProc);
 
         WatchDisplayPower();
@@ -550,9 +550,8 @@ public partial class IslandWindow
         SetNoActivate(false);
     }
 
-    // GWL_EXSTYLE and WS_EX_NOACTIVATE.
     private bool NoActivate
-        => (GetWindowLongPtr(_hwnd, -20) & 0x08000000L) != 0;
+        => (GetWindowLongPtr(_hwnd, GWL_EXSTYLE) & WS_EX_NOACTIVATE) != 0;
     private void UseLyrics(MediaSnapshot song, string line)
     {
         _lyricsTrack = song.TrackKey;
