@@ -176,13 +176,13 @@ public partial class IslandWindow
         _hwnd = new WindowInteropHelper(this).Handle;
 
         // GWL_EXSTYLE: add WS_EX_NOACTIVATE and WS_EX_TOOLWINDOW, drop WS_EX_APPWINDOW.
-        long style = GetWindowLongPtr(_hwnd, -20);
+        long style = GetWindowLongPtr(_hwnd, GWL_EXSTYLE);
         // 0x08000080 sets WS_EX_NOACTIVATE and WS_EX_TOOLWINDOW, and 0x00040000 is
         // WS_EX_APPWINDOW. Together they keep the island out of the taskbar and Alt+Tab, and stop
         // a click on it from taking focus away from the app in front.
         style |= 0x08000080L;
         style &= ~0x00040000L;
-        SetWindowLongPtr(_hwnd, -20, new IntPtr(style));
+        SetWindowLongPtr(_hwnd, GWL_EXSTYLE, new IntPtr(style));
         HwndSource.FromHwnd(_hwnd)?.AddHook(WndProc);
 
         WatchDisplayPower();
@@ -278,7 +278,7 @@ public partial class IslandWindow
         double w = _w.Target, h = _h.Target;
         Expect(what + $": settles at {w:0}×{h:0} and stops animating",
             !_frameLoopRunning && Math.Abs(_w.Value - w) < .5 && Math.Abs(_h.Value - h) < .5
-            && Math.Abs(IslandHost.ActualHeight - h) < HeldLight,
+            && Math.Abs(IslandHost.ActualHeight - h) < 0.8,
             $"at {_w.Value:0.0}×{_h.Value:0.0}, drawn {IslandHost.ActualWidth:0}×{IslandHost.ActualHeight:0}, frame loop {(_frameLoopRunning ? "running" : "stopped")}");
 
         // The window is just big enough for the island and the glow that belongs in actual pixels:
@@ -533,11 +533,11 @@ public partial class IslandWindow
     private DragEventArgs? Drag(RoutedEvent routedEvent, IDataObject? data)
     {
         // DragEventArgs has no public constructor, so the internal one is found by reflection.
-        var arg = typeof(DragEventArgs).GetConstructors(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+        var ctor = typeof(DragEventArgs).GetConstructors(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
                       .FirstOrDefault(c => c.GetParameters().Length == 5);
         // Returns null when no internal constructor with five parameters is found.
-        if (arg == null) return null;
-        var e = (DragEventArgs)arg.Invoke(new object[] { data!, DragDropKeyStates.LeftMouseButton, DragDropEffects.Copy | DragDropEffects.Move, IslandHost, new Point(20, 10) });
+        if (ctor == null) return null;
+        var e = (DragEventArgs)ctor.Invoke(new object[] { data!, DragDropKeyStates.LeftMouseButton, DragDropEffects.Copy | DragDropEffects.Move, IslandHost, new Point(20, 10) });
         e.RoutedEvent = routedEvent;
         return e;
     }
@@ -550,9 +550,8 @@ public partial class IslandWindow
         SetNoActivate(false);
     }
 
-    // GWL_EXSTYLE and WS_EX_NOACTIVATE.
     private bool NoActivate
-        => (WindowsNotch.Interop.Native.GetWindowLongPtr(_hwnd, -20) & 0x08000000L) != 0;
+        => (GetWindowLongPtr(_hwnd, GWL_EXSTYLE) & WS_EX_NOACTIVATE) != 0;
     private void UseLyrics(MediaSnapshot song, string line)
     {
         _lyricsTrack = song.TrackKey;

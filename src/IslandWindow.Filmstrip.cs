@@ -33,7 +33,7 @@ namespace WindowsNotch
         /// home, flicked up and brought back. The sheets are named after
         /// <paramref name="path"/>.
         /// </summary>
-        public async Task ShootAdvertAsync(string path)
+        public async Task ShootFilmstripAsync(string path)
         {
             // The cursor timer is stopped so pointer movement cannot change the island's state
             // while frames are being captured.
@@ -243,19 +243,19 @@ namespace WindowsNotch
             // brought back.
             var move = new List<BitmapSource>();
             var moveText = new List<string>();
-            var steps = new (string what, Action pose, int frames, int sampleGap)[]
+            var steps = new (string what, Action pose, int every, int until)[]
             {
                 ("picked up", () => { _away = _lifted = true; ApplyTargets(); ApplyGlowOpacity(); }, 60, 420),
-                ("put down", () => { _lifted = false; ApplyTargets(); ApplyGlowOpacity(); }, 60, IntroPreviewFade),
+                ("put down", () => { _lifted = false; ApplyTargets(); ApplyGlowOpacity(); }, 60, 300),
                 ("home", ComeHome, 60, 360),
                 ("flicked up", () => Tuck(new Vector(0, -1800)), 40, 360),
                 ("back", () => { _settings.SleepWhenIdle = true; Untuck(); }, 60, 540),
             };
             foreach (var step in steps)
             {
-                var (frames, windows) = await FilmIntroAsync(step.pose, step.frames, step.sampleGap);
+                var (frames, times) = await FilmIntroAsync(step.pose, step.every, step.until);
                 move.AddRange(frames);
-                moveText.AddRange(windows.Select(b => $"{step.what}: {b}"));
+                moveText.AddRange(times.Select(b => $"{step.what}: {b}"));
             }
             SaveSheet(move, Path.ChangeExtension(path, null) + "-move.png", true, moveText, 1.0);
             // SnapHome puts the island back in its home place after the moves, and the pill style
