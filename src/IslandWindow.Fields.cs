@@ -236,7 +236,7 @@ public partial class IslandWindow
     private const double IntroMeetAt = 1200;
     private const double IntroSettleAt = 1300;
     private const double IntroEaseFrom = 1350;
-    /// <summary>Not a time: the speed, in DIPs a second, of an upward flick that tucks the island away.</summary>
+    /// <summary>How fast, in DIPs a second, an upward flick must be to tuck the island away.</summary>
     private const double TuckFlick = 1400;
     private const double IntroRingBackFrom = 2000;
     private const double IntroEaseTo = 2200;
